@@ -1,0 +1,151 @@
+using System;
+using System.Text.RegularExpressions;
+
+namespace Lantaria.Pod.PreProcessor.Norravik
+{
+	/// <summary>
+	/// Builds the formatted fields of the meter-reading form. The results depend on the order of
+	/// calls, since the last address and estate are remembered to blank out repeats.
+	/// </summary>
+	class NorravikE4JobDataMap: JobDataMap
+	{
+		private String lastEstate;
+		private string lastAddressName;
+		private bool printDateNextTime=true;
+
+		public NorravikE4JobDataMap(): base()
+		{
+			lastEstate = "";
+			lastAddressName="";
+		}
+		
+		public override string GetValue(string key1, string key2)
+		{
+			lock(new object())
+			{
+				if (key1 == "print_date")
+				{
+					return System.DateTime.Now.ToString("yyyy-MM-dd");
+				}
+				else if (key1 == "Page")
+				{
+					return "Sida " + GetValue("PageNumber_1");
+				}
+				else if (Regex.Match(key1, "^CounterID_(\\d+)$").Success)
+				{
+					String counterIdNumber  = key1.Substring("CounterID_".Length);
+					return GetValue("SysNumber_"+counterIdNumber) + ":" + GetValue("CounterType_"+counterIdNumber);
+				}
+				else if (Regex.Match(key1, "^Datum_(\\d+)$").Success)
+				{
+					// "Datum:" is printed once per address group, and an address change resets
+					// this flag.
+					if (printDateNextTime)
+					{
+						printDateNextTime = false;
+						return "Datum:";
+					}
+					else
+						return "";
+				}
+				else if (Regex.Match(key1, "^AddressName_(\\d+)$").Success)
+				{
+					String addrname = GetValue(key1);
+					// Repeated address names come back empty, so only the first row of a group
+					// shows the name.
+					if (addrname == lastAddressName)
+						return "";
+					else
+					{
+						lastAddressName = addrname;
+						printDateNextTime = true;
+						return addrname;
+					}
+				}
+				else if (Regex.Match(key1, "^LastReading_(\\d+)$").Success)
+				{
+					String lr = "";
+					String lastreading = GetValue(key1);
+					String[] parts = lastreading.Split(',');
+					lr += parts[0];
+					if (parts.Length > 1)
+					{
+						// Keeps at most two decimals, e.g. "123,456" becomes "123,45" and "7,5"
+						// stays "7,5".
+						lr += ","+parts[1].Substring(0, (parts[1].Length<2)?1:2);
+					}
+					return lr;
+				}
+				else if (Regex.Match(key1, "^Estate_(\\d+)$").Success)
+				{
+					String estateIdNumber  = key1.Substring("Estate_".Length);
+					string es = GetValue("EstateName_"+estateIdNumber) + GetValue("EstateComment1_"+estateIdNumber);
+					// A row that starts a new address always shows its estate, even if the estate
+					// matches the previous row.
+					if (base.Contains("AddressName_"+estateIdNumber) && GetValue("AddressName_"+estateIdNumber) != lastAddressName)
+					{
+						lastEstate = es;
+						return es;
+					}
+					else if (es == lastEstate)
+					{
+						return "";
+					}
+					else
+					{
+						lastEstate = es;
+						return es;
+					}
+				}
+				else if (Regex.Match(key1, "^counter_(\\d+)$").Success)
+				{
+					String estateIdNumber  = key1.Substring("counter_".Length);
+					return GetValue("CounterGroupOrder_"+estateIdNumber) + ": " + GetValue("CounterName_"+estateIdNumber) + " " + GetValue("CounterNumber_"+estateIdNumber) + " " + GetValue("CounterComment_"+estateIdNumber);
+				}
+				else if (Regex.Match(key1, "^ConsumptionPoint_(\\d+)$").Success)
+				{
+					String estateIdNumber  = key1.Substring("ConsumptionPoint_".Length);
+					String cpt1 = GetValue("ConsumptionPointTypeName_"+estateIdNumber) + "(" + GetValue("ConsumptionPointTypeUnitName_"+estateIdNumber) + ") " +
+						GetValue("ConsumptionPointName_"+estateIdNumber) + "/" + GetValue("ConsumptionPointNumber_"+estateIdNumber);
+					return cpt1;
+				}
+				return base.GetValue(key1, key2);
+			}
+		}
+
+		/// <summary>
+		/// Composite keys exist when their main source field exists, which keeps this consistent
+		/// with GetValue.
+		/// </summary>
+		public override bool Contains(string key)
+		{
+			if (key == "print_date")
+				return true;
+			else if (key == "Page")
+				return base.Contains("PageNumber_1");
+			else if (Regex.Match(key, "^Datum_(\\d+)$").Success)
+				return true;
+			else if (Regex.Match(key, "^CounterID_(\\d+)$").Success)
+			{
+				String counterIdNumber  = key.Substring("CounterID_".Length);
+				return base.Contains("SysNumber_"+counterIdNumber);
+			}
+			else if (Regex.Match(key, "^Estate_(\\d+)$").Success)
+			{
+				String estateIdNumber  = key.Substring("Estate_".Length);
+				return base.Contains("EstateName_"+estateIdNumber);
+			}
+			else if (Regex.Match(key, "^counter_(\\d+)$").Success)
+			{
+				String estateIdNumber  = key.Substring("counter_".Length);
+				return base.Contains("CounterGroupOrder_"+estateIdNumber);
+			}
+			else if (Regex.Match(key, "^ConsumptionPoint_(\\d+)$").Success)
+			{
+				String estateIdNumber  = key.Substring("ConsumptionPoint_".Length);
+				return base.Contains("ConsumptionPointTypeName_"+estateIdNumber);
+			}
+			return base.Contains(key);
+		}
+	}
+}

@@ -1,0 +1,185 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Globalization;
+
+
+namespace Lantaria.PapgenApi
+{
+	/// <summary>
+	/// Wraps a native writable-area handle and its named application metadata strings.
+	/// </summary>
+	public class UserArea
+	{
+		private HandleRef userArea;
+		
+		public UserArea(IntPtr hpidPtr)
+		{
+			userArea = new HandleRef(this, hpidPtr);
+		}
+
+		public string GetName()
+		{
+			int len = UserArea_GetName(userArea, null, 0);
+			StringBuilder sb = new StringBuilder(len);
+			UserArea_GetName(userArea, sb, len);
+			return sb.ToString();
+		}
+		
+		public float GetTop()
+		{
+			return UserArea_GetTop(userArea);
+		}
+
+		public float GetLeft()
+		{
+			return UserArea_GetLeft(userArea);
+		}
+
+		public float GetWidth()
+		{
+			return UserArea_GetWidth(userArea);
+		}
+
+		public float GetHeight()
+		{
+			return UserArea_GetHeight(userArea);
+		}
+		
+		public void SetAppInfo(string name, float value)
+		{
+			// Formats with en-US so the decimal separator is always a dot; GetAppInfoAsFloat
+			// parses with the same culture to match.
+			SetAppInfo(name, value.ToString(new CultureInfo("en-us", false)));
+		}
+
+		public void SetAppInfo(string name, string value)
+		{
+			// The native call returns -1 when the name already exists, so an existing entry cannot
+			// be overwritten. Remove it first.
+			int rc = UserArea_SetAppInfo(userArea, name, value);
+			if (rc == -1) {
+				throw new PaperGeneratorException("Appinfo named " + name + " already exists");
+			}
+		}
+
+		public string GetAppInfo(string name)
+		{
+			// A length of -1 means no entry by that name, and null is returned instead of an
+			// exception.
+			int len = UserArea_GetAppInfo(userArea, name, null, 0);
+			if (len == -1) {
+				// user asked for non-existing Appinfo by name
+				return null;
+			}
+			StringBuilder sb = new StringBuilder(len);
+			UserArea_GetAppInfo(userArea, name, sb, len);
+			return sb.ToString();
+		}
+		
+		public float GetAppInfoAsFloat(string name)
+		{
+			string str = GetAppInfo(name);
+			// A missing entry and an unparsable value both yield 0, so 0 cannot be told apart from
+			// a stored zero.
+			if (str == null) {
+				return 0;
+			}
+			float f;
+			try {
+				f = Single.Parse(str, new CultureInfo("en-us", false));
+			}
+			catch (Exception) {
+				return 0;
+			}
+			return f;
+		}
+		
+		public int GetAppInfoAsInt(string name)
+		{
+			string str = GetAppInfo(name);
+			if (str == null) {
+				return 0;
+			}
+			int i;
+			try {
+				// Parses with the current culture, unlike the float path.
+				i = Int32.Parse(str);
+			}
+			catch (Exception) {
+				return 0;
+			}
+			return i;
+		}
+
+		public string GetAppInfoName(int index)
+		{
+			int len = UserArea_GetAppInfoName(userArea, index, null, 0);
+			// -1 means the index is outside 0 to GetAppInfoCount()-1.
+			if (len == -1) {
+				throw new PaperGeneratorException("Array index out of bounds");
+			}
+			StringBuilder sb = new StringBuilder(len);
+			UserArea_GetAppInfoName(userArea, index, sb, len);
+			return sb.ToString();
+		}
+
+		public int GetAppInfoCount()
+		{
+			return UserArea_GetAppInfoCount(userArea);
+		}
+
+		public void RemoveAppInfo(string name)
+		{
+			int rc = UserArea_RemoveAppInfo(userArea, name);
+			// -1 means no entry with that name exists.
+			if (rc == -1) {
+				throw new PaperGeneratorException("AppInfo " + name + " not found");
+			}
+		}
+
+		[DllImport("papgen")]
+		private static extern int UserArea_GetName(HandleRef jarg1, StringBuilder jarg2, int jarg3);
+
+		[DllImport("papgen")]
+		private static extern int UserArea_GetNameW(HandleRef jarg1, HandleRef jarg2, int jarg3);
+
+		[DllImport("papgen")]
+		private static extern float UserArea_GetTop(HandleRef jarg1);
+
+		[DllImport("papgen")]
+		private static extern float UserArea_GetLeft(HandleRef jarg1);
+
+		[DllImport("papgen")]
+		private static extern float UserArea_GetWidth(HandleRef jarg1);
+
+		[DllImport("papgen")]
+		private static extern float UserArea_GetHeight(HandleRef jarg1);
+
+		[DllImport("papgen")]
+		private static extern int UserArea_SetAppInfo(
+		          HandleRef jarg1,
+		          string jarg2,
+		          [MarshalAs(UnmanagedType.LPWStr)] string jarg3);
+
+		[DllImport("papgen")]
+		private static extern int UserArea_GetAppInfo(
+		          HandleRef jarg1,
+		          string jarg2,
+		          [MarshalAs(UnmanagedType.LPWStr)] StringBuilder jarg3,
+		          int jarg4);
+
+		[DllImport("papgen")]
+		private static extern int UserArea_GetAppInfoName(
+		          HandleRef jarg1,
+		          int jarg2,
+		          StringBuilder jarg3,
+		          int jarg4);
+
+		[DllImport("papgen")]
+		private static extern int UserArea_GetAppInfoCount(HandleRef jarg1);
+		
+		[DllImport("papgen")]
+		private static extern int UserArea_RemoveAppInfo(HandleRef jarg1, string jarg2);
+	}
+}
