@@ -263,10 +263,10 @@ namespace PrintProcessorManager
 			// The manager reads the service's own config file. When it runs from a
 			// PrintProcessorManager subfolder, that folder is stripped so the file is looked up
 			// one level up.
-			string filename = Path.GetDirectoryName(Application.ExecutablePath) + "\\PreProcessor.exe.config";
+			string filename = Path.GetDirectoryName(Application.ExecutablePath) + Path.DirectorySeparatorChar + "PreProcessor.exe.config";
 			if (filename.IndexOf("PrintProcessorManager") != -1)
 			{
-				filename = filename.Replace("PrintProcessorManager\\", "");
+				filename = filename.Replace("PrintProcessorManager" + Path.DirectorySeparatorChar, "");
 			}
 
 			// This port is used only when the config file is absent. If the file exists but the

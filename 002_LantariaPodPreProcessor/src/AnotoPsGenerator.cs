@@ -8,7 +8,7 @@ using System.Globalization;
 using System.IO;
 
 using log4net;
-using Lantaria.Pod.PreProcessor.PapgenApi;
+using Lantaria.PapgenApi;
 using PageNode = NPapgen.Anoto.ComponentModel.Page;
 
 namespace Lantaria.Pod.PreProcessor
@@ -199,8 +199,8 @@ namespace Lantaria.Pod.PreProcessor
 
             // Both paths are normalised so the name returned by the pattern manager can only
             // produce a file directly or below the license folder, and never the folder itself.
-            string licenseDirFull = Path.GetFullPath(strLicenseDir + "\\");
-            string fname = Path.GetFullPath(strLicenseDir + "\\" + fetchResponse.Filename);
+            string licenseDirFull = Path.GetFullPath(strLicenseDir + Path.DirectorySeparatorChar);
+            string fname = Path.GetFullPath(strLicenseDir + Path.DirectorySeparatorChar + fetchResponse.Filename);
 
             if (!fname.StartsWith(licenseDirFull, StringComparison.OrdinalIgnoreCase) || fname.Length == licenseDirFull.Length)
             {
@@ -347,7 +347,7 @@ namespace Lantaria.Pod.PreProcessor
                         {
                             logger.Debug("PsGenerator::CreatePs(), Inserting Anoto Functionality Statement");
 
-                            string fn = System.AppDomain.CurrentDomain.BaseDirectory + "\\afs.eps";
+                            string fn = System.AppDomain.CurrentDomain.BaseDirectory + Path.DirectorySeparatorChar + "afs.eps";
                             page.AddImage(new System.IO.FileInfo(fn), new PointF(w.Left, w.Top + w.Height), new SizeF(0, 0), 0);
                         }
 

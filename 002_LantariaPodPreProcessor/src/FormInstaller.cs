@@ -46,7 +46,7 @@ namespace Lantaria.Pod.PreProcessor
             string appVersion = (string) appData["version"];
             string appLastModified = (string) appData["modified"];
 
-            string formDir = DefaultAppHomeDirectory + "\\" + appId;            
+            string formDir = DefaultAppHomeDirectory + Path.DirectorySeparatorChar + appId;            
 
             if (!Directory.Exists(formDir))
             {
@@ -74,7 +74,7 @@ namespace Lantaria.Pod.PreProcessor
                 string data = node.InnerText;
                 if (!String.IsNullOrEmpty(data))
                 {
-                    string targetFile = formDir + "\\" + name;
+                    string targetFile = formDir + Path.DirectorySeparatorChar + name;
                     if (!IsInsideDirectory(formDir, targetFile))
                     {
                         logger.Warn("FormInstaller::InstallBase64Form, file name " + name + " resolves outside of " + formDir + ". Skipping.");
@@ -84,11 +84,11 @@ namespace Lantaria.Pod.PreProcessor
                 }
             }            
 
-            string formConfigFile = formDir + "\\config.xml";
+            string formConfigFile = formDir + Path.DirectorySeparatorChar + "config.xml";
             FormConfig formConfig = new FormConfig(formConfigFile);     
 
-            String backgroundFile = formDir + "\\background.eps.tar";            
-            ZipUtils.GZipExtractFile(formDir + "\\background.eps.tar.gz", backgroundFile);
+            String backgroundFile = formDir + Path.DirectorySeparatorChar + "background.eps.tar";            
+            ZipUtils.GZipExtractFile(formDir + Path.DirectorySeparatorChar + "background.eps.tar.gz", backgroundFile);
             ZipUtils.TarExtractFile(backgroundFile, formDir);
             File.Delete(backgroundFile);
 
@@ -128,7 +128,7 @@ namespace Lantaria.Pod.PreProcessor
 
             XmlElement patternType = configDoc.CreateElement("entry", "http://www.springframework.net");
             patternType.SetAttribute("key", "PatternType");
-            patternType.SetAttribute("value", (formConfig.PatternType == FormConfig.patternTypeEnum.copied ? "copied" : "unique"));
+            patternType.SetAttribute("value", (formConfig.PatternType == ProcessingConfig.PatternType.Copied ? "copied" : "unique"));
             propertiesDict.AppendChild(patternType);
 
             XmlElement deviceType = configDoc.CreateElement("entry", "http://www.springframework.net");
@@ -156,17 +156,17 @@ namespace Lantaria.Pod.PreProcessor
             string[] epsFiles = new string[appFormPages];;
             for (int i = 1; i <= appFormPages; i++)
             {
-                epsFiles[i-1] = appFormConfigDir + "\\background." + i + ".eps";
+                epsFiles[i-1] = appFormConfigDir + Path.DirectorySeparatorChar + "background." + i + ".eps";
             }
             eepFilesProp.SetAttribute("value", string.Join("|",epsFiles));
 
             XmlElement formConfigProp = (XmlElement)configDoc.SelectSingleNode("//mh:entry[@key='FormConfigFile']", configNsmgr);
-            formConfigProp.SetAttribute("value", appFormConfigDir + "\\config.xml");
+            formConfigProp.SetAttribute("value", appFormConfigDir + Path.DirectorySeparatorChar + "config.xml");
 
             XmlElement appDirProp = (XmlElement)configDoc.SelectSingleNode("//mh:entry[@key='ApplicationDirectory']", configNsmgr);
             appDirProp.SetAttribute("value", appFormConfigDir);
 
-            string watchedFolder = appFormConfigDir + "\\inbox";
+            string watchedFolder = appFormConfigDir + Path.DirectorySeparatorChar + "inbox";
             XmlElement watchedFolderProp = (XmlElement)configDoc.SelectSingleNode("//mh:property[@name='WatchedFolder']", configNsmgr);
             watchedFolderProp.SetAttribute("value", watchedFolder);
 
@@ -240,7 +240,7 @@ namespace Lantaria.Pod.PreProcessor
                 Directory.CreateDirectory(watchedFolder);
             }
 
-            configDoc.Save(appConfigDirectory + "\\app_" + appId + ".xml");
+            configDoc.Save(appConfigDirectory + Path.DirectorySeparatorChar + "app_" + appId + ".xml");
         }
 
         private static bool IsInsideDirectory(string baseDir, string path)
@@ -262,8 +262,8 @@ namespace Lantaria.Pod.PreProcessor
         }
 
         public void updateFormConfig(String appId, ProcessingJob job){
-            string formDir = DefaultAppHomeDirectory + "\\" + appId;
-            string formConfigFile = formDir + "\\config.xml";            
+            string formDir = DefaultAppHomeDirectory + Path.DirectorySeparatorChar + appId;
+            string formConfigFile = formDir + Path.DirectorySeparatorChar + "config.xml";            
 
             FormConfig formConfig = new FormConfig(formConfigFile);
             job.FormConfig=formConfig;
@@ -324,7 +324,7 @@ namespace Lantaria.Pod.PreProcessor
 
         private string GetFullPath(string appId)
         {                      
-            return Path.GetFullPath("appConfigs\\app_" + appId + ".xml");
+            return Path.GetFullPath("appConfigs" + Path.DirectorySeparatorChar + "app_" + appId + ".xml");
         }
 
         private string[] FilterApps(string[] apps, bool keepExisting)

@@ -108,7 +108,7 @@ namespace Lantaria.Pod.PreProcessor
 			// nkeymetadata.xml that getXmlElement reads.
 			ZipUtils.ZipExtract(licenseName, strLicenseDir);
 
-			string licensefile = strLicenseDir + "\\" + getXmlElement("licensefile");
+			string licensefile = strLicenseDir + Path.DirectorySeparatorChar + getXmlElement("licensefile");
 			paramRetVal = getXmlElement("basepage");
 			NCodeLib ncodelib = new NCodeLib();
 			string[] ids = patternId.Split('.');
@@ -168,10 +168,10 @@ namespace Lantaria.Pod.PreProcessor
 				return "";
 			}
 			// Write license to disc					
-			string path = strLicenseDir + "\\" + pmr.Filename;
+			string path = strLicenseDir + Path.DirectorySeparatorChar + pmr.Filename;
 			// Rejects a returned file name that resolves outside the license folder, for example
 			// one containing "..".
-			string licenseBaseDir = Path.GetFullPath(strLicenseDir).TrimEnd('\\', '/') + "\\";
+			string licenseBaseDir = Path.GetFullPath(strLicenseDir).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
 			if (!Path.GetFullPath(path).StartsWith(licenseBaseDir, StringComparison.OrdinalIgnoreCase))
 				throw new Exception("License file name does not lie within the license folder: " + pmr.Filename);
 			logger.Debug(path + " : " + pmr.ByteData.ToArray().Length);
@@ -249,7 +249,7 @@ namespace Lantaria.Pod.PreProcessor
 			XmlDocument xdoc = new XmlDocument();
 			// External entities and DTDs in the metadata file are not resolved.
 			xdoc.XmlResolver = null;
-			xdoc.Load(strLicenseDir + "\\nkeymetadata.xml");
+			xdoc.Load(strLicenseDir + Path.DirectorySeparatorChar + "nkeymetadata.xml");
 		
 			XmlElement root = (XmlElement) xdoc.SelectSingleNode("//"+element);
 			

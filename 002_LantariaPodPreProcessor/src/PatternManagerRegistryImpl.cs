@@ -13,7 +13,6 @@ using log4net.Config;
 using System.Security.Cryptography.X509Certificates;
 using CredentialManagement;
 using System.Web;
-using PODUtilities;
 
 namespace Lantaria.Pod.PreProcessor
 {
@@ -89,6 +88,12 @@ namespace Lantaria.Pod.PreProcessor
         {
             get { return proxyMode; }
             set { proxyMode = value; }
+        }
+
+        public string BasicAuthUsername
+        {
+            get { return basicAuthUsername; }
+            set { basicAuthUsername = value; }
         }
 
         public string BasicAuthPassword

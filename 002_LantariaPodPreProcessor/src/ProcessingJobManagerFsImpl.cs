@@ -64,7 +64,7 @@ namespace Lantaria.Pod.PreProcessor
 			{
 				// Adds a trailing backslash so the subfolder names can be appended directly, e.g.
 				// "C:\pp" becomes "C:\pp\inprocess".
-				strHomeDir = value.EndsWith("\\") ? value : value + "\\";
+				strHomeDir = value.EndsWith(Path.DirectorySeparatorChar.ToString()) ? value : value + Path.DirectorySeparatorChar;
 				strHomeDir = new DirectoryInfo(strHomeDir).FullName;
 				if(!Directory.Exists(strHomeDir)) Directory.CreateDirectory(strHomeDir);
 				strInprocessDir = strHomeDir+"inprocess";
@@ -276,7 +276,7 @@ namespace Lantaria.Pod.PreProcessor
 					logger.Error("ProcessingJobManagerFsImpl::GetPendingJobs(), Caught exception while loading job from file '" + strJobInfoFilePath + "'. Will move to failed folder.", e);
 					try
 					{
-						File.Move(strJobInfoFilePath, strFailedDir + "\\" + jobInfoFiles[i].Name);					
+						File.Move(strJobInfoFilePath, strFailedDir + Path.DirectorySeparatorChar + jobInfoFiles[i].Name);					
 					}
 					catch (Exception ex)
 					{
@@ -508,12 +508,12 @@ namespace Lantaria.Pod.PreProcessor
 		private String GetJobDataFileName(Int32 jobId, String configName, String strDirectory)
 		{
 			// Names follow "<id>_<config>.pjd", e.g. "inprocess\42_formA.pjd".
-			return strDirectory + "\\" + jobId + "_" + configName + ".pjd";
+			return strDirectory + Path.DirectorySeparatorChar + jobId + "_" + configName + ".pjd";
 		}
 				
 		private String GetJobInfoFileName(Int32 jobId, String configName, String strDirectory)
 		{
-			return strDirectory + "\\" + jobId + "_" + configName + ".pji";
+			return strDirectory + Path.DirectorySeparatorChar + jobId + "_" + configName + ".pji";
 		}
 
 	}

@@ -170,7 +170,7 @@ namespace Lantaria.Pod.PreProcessor
 		{
 			// do some paint job, to have a reference for the test cases
 			pdfCb.SetLineWidth(3);
-			pdfCb.SetColorFill(BaseColor.GREEN);
+			pdfCb.SetColorFill(BaseColor.Green);
 			pdfCb.MoveTo(0, 0);
 			pdfCb.LineTo(pageWidth, pageHeight);
 			pdfCb.LineTo(0, pageHeight);
@@ -197,7 +197,7 @@ namespace Lantaria.Pod.PreProcessor
 		private void DrawCornerDots(PdfContentByte pdfCb, float width, float height)
 		{
 			pdfCb.SetLineWidth(1);
-			pdfCb.SetColorStroke(BaseColor.WHITE);
+			pdfCb.SetColorStroke(BaseColor.White);
 			
 			pdfCb.MoveTo(0, 0);
 			pdfCb.LineTo(1, 0);
@@ -219,7 +219,7 @@ namespace Lantaria.Pod.PreProcessor
 		private void DrawBoxOutlines(PdfContentByte pdfCb, float llx, float lly, float urx, float ury)
 		{
 			pdfCb.SetLineWidth(1);
-			pdfCb.SetColorStroke(BaseColor.GREEN);
+			pdfCb.SetColorStroke(BaseColor.Green);
 			pdfCb.MoveTo(llx, lly);
 			pdfCb.LineTo(llx, ury);
 			pdfCb.LineTo(urx, ury);
@@ -339,7 +339,7 @@ namespace Lantaria.Pod.PreProcessor
 			//for debug messages
 			if(debugMode)
 			{
-				pdfCb.SetColorFill(BaseColor.RED);
+				pdfCb.SetColorFill(BaseColor.Red);
 			}
 			
 			// the widget type
@@ -388,7 +388,7 @@ namespace Lantaria.Pod.PreProcessor
 						if(debugMode)
 						{
 							pdfCb.SetLineWidth(1);
-							pdfCb.SetColorStroke(BaseColor.CYAN);
+							pdfCb.SetColorStroke(BaseColor.Cyan);
 							pdfCb.MoveTo(iTextLeft+i*box_size, iTextTop2);
 							pdfCb.LineTo(iTextLeft+i*box_size, iTextBottom);
 							pdfCb.Stroke();

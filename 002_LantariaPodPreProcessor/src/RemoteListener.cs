@@ -545,7 +545,7 @@ namespace Lantaria.Pod.PreProcessor
         string appDirectory = (string)cfg.Properties["applicationdirectory"];
         if (appDirectory != null)
         {
-          string filename = appDirectory + @"\config.xml";
+          string filename = appDirectory + Path.DirectorySeparatorChar + "config.xml";
           if (File.Exists(filename))
           {
             FormConfig formConfig = new FormConfig(filename);
@@ -559,7 +559,7 @@ namespace Lantaria.Pod.PreProcessor
         }
         printDoc.AppendChild(root);
         // Save xml file to inbox
-        string filename2 = contextRoot + @"\printjob_" + DateTime.Now.Ticks + ".xml";
+        string filename2 = contextRoot + Path.DirectorySeparatorChar + "printjob_" + DateTime.Now.Ticks + ".xml";
         printDoc.Save(filename2);
         logger.Debug("RemoteListener::OnPrintFormEvent(), Saved file to '" + filename2 + "'");
       }

@@ -42,7 +42,7 @@ namespace Lantaria.Pod.PreProcessor
 			set { 
 				// The trailing backslash is required because CreateBaseFilePath joins the name
 				// directly onto this value.
-				strTmpDir = value.EndsWith("\\") ? value : value + "\\";
+				strTmpDir = value.EndsWith(Path.DirectorySeparatorChar.ToString()) ? value : value + Path.DirectorySeparatorChar;
 				strTmpDir = new DirectoryInfo(strTmpDir).FullName;
 				
 				if (!Directory.Exists(strTmpDir))

@@ -82,7 +82,7 @@ namespace Lantaria.Pod.PreProcessor
 
 			int numCopies = 1;
 			// only multiple print every other printtype then pdf
-			if (job.FormConfig.PatternType == PreProcessor.FormConfig.ConfigPatternType.ANOTO_PLE)
+			if (job.FormConfig.PatternType == ProcessingConfig.PatternType.Copied)
 			{
 				numCopies = job.NumCopies;
 			}

@@ -46,7 +46,7 @@ namespace Lantaria.Pod.PreProcessor
                 tmpEntry = theEntry.Name;
                 // The entry name is resolved against the output directory, so names with ".." or
                 // rooted paths are caught by the check that follows.
-                string fileName = Path.GetFullPath(outputDirectory + @"\" + tmpEntry);
+                string fileName = Path.GetFullPath(outputDirectory + Path.DirectorySeparatorChar + tmpEntry);
                 // Case is ignored because Windows paths are case-insensitive.
                 if (!fileName.StartsWith(baseDirectory, StringComparison.OrdinalIgnoreCase))
                 {
