@@ -1,0 +1,207 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Xml;
+using Lantaria.Pod.PreProcessor;
+using log4net;
+using Spring.Context.Support;
+using Spring.Objects.Factory;
+using Xunit;
+
+namespace PrintProcessing.Tests
+{
+	/// <summary>
+	/// The service as its shipped configuration joins it: the object graph, the job lifecycle
+	/// through the director, and the per-job settings of a forwarding step. Each test runs in a
+	/// folder of its own, which is the working directory as under the service.
+	/// </summary>
+	public class ServiceTests : IDisposable
+	{
+		protected readonly string dir;
+		private readonly string oldDir = Directory.GetCurrentDirectory();
+		protected static readonly ILog Log = LogManager.GetLogger("test");
+
+		public ServiceTests()
+		{
+			dir = Path.Combine(Path.GetTempPath(), "pp-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			string bin = AppDomain.CurrentDomain.BaseDirectory;
+			File.Copy(Path.Combine(bin, "common.xml"), Path.Combine(dir, "common.xml"));
+			File.Copy(Path.Combine(bin, "default.xml"), Path.Combine(dir, "default.xml"));
+			Environment.SetEnvironmentVariable("CREDENTIAL_STORE_DIR", Path.Combine(dir, "credentials"));
+			Directory.SetCurrentDirectory(dir);
+		}
+
+		public void Dispose()
+		{
+			Directory.SetCurrentDirectory(oldDir);
+		}
+
+		/// <summary>The spring objects of the shipped PreProcessor.exe.config, on a free port.</summary>
+		protected XmlApplicationContext ServiceContext()
+		{
+			XmlDocument config = new XmlDocument();
+			config.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PreProcessor.exe.config"));
+			XmlElement objects = (XmlElement)config.SelectSingleNode("//spring/*[local-name()='objects']");
+			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+			probe.Start();
+			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+			probe.Stop();
+			string file = Path.Combine(dir, "objects-" + port + ".xml");
+			File.WriteAllText(file, objects.OuterXml.Replace("value=\"4711\"", "value=\"" + port + "\""));
+			return new XmlApplicationContext(file);
+		}
+
+		protected void WriteApp(string name, string destinationFile, string processor)
+		{
+			Directory.CreateDirectory(Path.Combine(dir, name + "-inbox"));
+			Directory.CreateDirectory(Path.Combine(dir, "appConfigs"));
+			File.WriteAllText(Path.Combine(dir, "appConfigs", "app_" + name + ".xml"),
+				"<objects xmlns='http://www.springframework.net'>" +
+				"<object id='app_" + name + "' type='Lantaria.Pod.PreProcessor.ProcessingConfig, PreProcessor' parent='loggable'>" +
+				"<property name='Name' value='" + name + "'/>" +
+				"<property name='Properties'><dictionary><entry key='DestinationFile' value='" + destinationFile + "'/></dictionary></property>" +
+				"<property name='Providers'><list><object type='Lantaria.Pod.PreProcessor.FsWatcherProcessingJobDataProvider, PreProcessor' parent='loggable'>" +
+				"<property name='Name' value='" + name + "'/><property name='WatchedFolder' value='" + name + "-inbox'/><property name='WatchFilter' value='*.xml'/></object></list></property>" +
+				"<property name='Processors'><list><object type='Lantaria.Pod.PreProcessor.ForwardingProcessor, PreProcessor' parent='loggable'>" +
+				"<property name='Id' value='step'/><property name='PropertyMapping' value='JobDataFile:FileToSave'/>" +
+				"<property name='Processor'>" + processor + "</property></object></list></property>" +
+				"</object></objects>");
+		}
+
+		protected static void WaitFor(string file)
+		{
+			for (int i = 0; i < 300 && !File.Exists(file); i++)
+			{
+				Thread.Sleep(100);
+			}
+			Assert.True(File.Exists(file), file + " never appeared");
+		}
+
+		[Fact]
+		public void ShippedConfigsBuildTheObjectGraph()
+		{
+			XmlApplicationContext service = ServiceContext();
+			ProcessingDirector director = (ProcessingDirector)service.GetObject("director");
+			Assert.Same(service.GetObject("configManager"), director.ConfigManager);
+			Assert.Equal("common.xml", director.ConfigManager.CommonConfigFile);
+			Assert.IsAssignableFrom<ILog>(director.Logger);
+
+			XmlApplicationContext common = new XmlApplicationContext("common.xml", "default.xml");
+			PatternManagerRegistryImpl registry = (PatternManagerRegistryImpl)common.GetObject("registry");
+			Assert.Equal(PatternManagerRegistryImpl.ProxyModeType.NONE, registry.ProxyMode);
+			Assert.StartsWith("https://localhost:", registry.Url);
+			Assert.Same(registry, ((FormInstaller)common.GetObject("formInstaller")).Registry);
+			Assert.Same(common.GetObject("formInstaller"), common.GetObject("formInstaller"));
+
+			ProcessingConfig app = (ProcessingConfig)common.GetObject("default");
+			Assert.Equal("false", app.Properties["generateoverlay"]);
+			Assert.IsType<FsWatcherProcessingJobDataProvider>(app.Providers[0]);
+			Assert.Equal("*.xml", ((FsWatcherProcessingJobDataProvider)app.Providers[0]).WatchFilter);
+			Assert.Equal(6, app.Processors.Count);
+			Assert.Equal("psGenPreProcessor", ((ForwardingProcessor)app.Processors[0]).Id);
+			Assert.Equal("formPrinter", ((ForwardingProcessor)app.Processors[5]).Id);
+
+			Assert.Throws<NoSuchObjectDefinitionException>(() => common.GetObject("nothing"));
+			Assert.ThrowsAny<Exception>(() => common.GetObject("loggable"));
+		}
+
+		[Fact]
+		public void JobsRunToSuccessFailureAndRetry()
+		{
+			WriteApp("copy", Path.Combine(dir, "copied.xml"), "<ref object='fileSaver'/>");
+			WriteApp("retry", Path.Combine(dir, "missing", "copied.xml"), "<ref object='fileSaver'/>");
+			WriteApp("move", "moved.xml", "<object type='Lantaria.Pod.PreProcessor.FileMoveAgent, PreProcessor' parent='loggable'>" +
+				"<property name='DestinationDir' value='" + Path.Combine(dir, "missing") + "/'/></object>");
+			XmlApplicationContext service = ServiceContext();
+			((ProcessingJobManagerFsImpl)service.GetObject("jobManager")).RetryInterval = 0;
+			ProcessingDirector director = ProcessingDirector.Startup((ProcessingDirector)service.GetObject("director"));
+			try
+			{
+				File.WriteAllText(Path.Combine(dir, "copy-inbox", "a.xml"), "<root>a</root>");
+				WaitFor(Path.Combine(dir, "jobs", "success", "1_copy.pji"));
+				Assert.Equal("<root>a</root>", File.ReadAllText(Path.Combine(dir, "copied.xml")));
+				Assert.False(File.Exists(Path.Combine(dir, "copy-inbox", "a.xml")));
+
+				File.WriteAllText(Path.Combine(dir, "move-inbox", "b.xml"), "<root>b</root>");
+				WaitFor(Path.Combine(dir, "jobs", "failed", "2_move.pji"));
+
+				File.WriteAllText(Path.Combine(dir, "retry-inbox", "c.xml"), "<root>c</root>");
+				string failed = Path.Combine(dir, "jobs", "failed", "3_retry.pji");
+				WaitFor(failed);
+				Thread.Sleep(200);
+				ProcessingJob job = new ProcessingJob(File.ReadAllLines(failed)[0], Log);
+				Assert.Equal(3, job.MaxRetries);
+				Assert.Equal(job.MaxRetries, job.RetryCount);
+			}
+			finally
+			{
+				director.Shutdown();
+			}
+		}
+
+		[Fact]
+		public void PendingJobRunsAtTheNextStart()
+		{
+			WriteApp("copy", Path.Combine(dir, "copied.xml"), "<ref object='fileSaver'/>");
+			string inprocess = Path.Combine(dir, "jobs", "inprocess");
+			Directory.CreateDirectory(inprocess);
+			File.WriteAllText(Path.Combine(dir, "jobs", "jid"), "7");
+			string data = Path.Combine(inprocess, "7_copy.pjd");
+			File.WriteAllText(data, "<root>left over</root>");
+			ProcessingJob pending = new ProcessingJob(7, "copy", Log);
+			pending.JobDataFile = data;
+			File.WriteAllText(Path.Combine(inprocess, "7_copy.pji"), pending.Serialize());
+			File.WriteAllText(Path.Combine(inprocess, "8_gone.pji"), new ProcessingJob(8, "gone", Log).Serialize());
+
+			ProcessingDirector director = ProcessingDirector.Startup((ProcessingDirector)ServiceContext().GetObject("director"));
+			try
+			{
+				WaitFor(Path.Combine(dir, "jobs", "success", "7_copy.pji"));
+				Assert.Equal("<root>left over</root>", File.ReadAllText(Path.Combine(dir, "copied.xml")));
+				Assert.True(File.Exists(Path.Combine(inprocess, "8_gone.pji")));
+			}
+			finally
+			{
+				director.Shutdown();
+			}
+		}
+
+		[Fact]
+		public void ForwardingStepFollowsTheJobFileSettings()
+		{
+			string data = Path.Combine(dir, "job.xml");
+			File.WriteAllText(data, "<root><settings xmlns='http://www.velrimex.se/printprocessor'><processors>" +
+				"<object ref='pdfSaver'><property name='Enabled' value='false'/></object>" +
+				"<object ref='psSaver'><propertymapping name='DestinationFile' value='Target'/></object>" +
+				"</processors></settings><CustomerName>Anna</CustomerName></root>");
+			ProcessingJob job = new ProcessingJob(1, "app", Log);
+			job.JobDataFile = data;
+			job.SetProperty("DestinationFile", Path.Combine(dir, "static.xml"));
+			job.SetProperty("Target", Path.Combine(dir, "target.xml"));
+			FileSaveAgent saver = new FileSaveAgent();
+			saver.Logger = Log;
+
+			ForwardingProcessor pdfSaver = new ForwardingProcessor();
+			pdfSaver.Logger = Log;
+			pdfSaver.Id = "pdfSaver";
+			pdfSaver.PropertyMapping = "JobDataFile:FileToSave";
+			pdfSaver.Processor = saver;
+			pdfSaver.Process(job);
+			Assert.False(File.Exists(Path.Combine(dir, "static.xml")));
+			Assert.Equal(data, job.GetStringProperty("FileToSave"));
+
+			ForwardingProcessor psSaver = new ForwardingProcessor();
+			psSaver.Logger = Log;
+			psSaver.Id = "psSaver";
+			psSaver.PropertyMapping = "JobDataFile:FileToSave";
+			psSaver.Processor = saver;
+			psSaver.Process(job);
+			Assert.True(File.Exists(Path.Combine(dir, "target.xml")));
+			Assert.Equal(ProcessingJob.JobStatus.NEW, job.Status);
+		}
+	}
+}
