@@ -6,4 +6,4 @@ export DEBIAN_FRONTEND=noninteractive
 SUDO=""; [ "$(id -u)" = 0 ] || SUDO=sudo
 $SUDO apt-get update -qq
 $SUDO apt-get install -y -qq --no-install-recommends \
-  mono-complete mono-devel xvfb xauth libgdiplus ghostscript gcc libc6-dev ca-certificates >/dev/null
+  mono-complete mono-devel xvfb xauth libgdiplus ghostscript gcc libc6-dev ca-certificates openssl python3 >/dev/null
