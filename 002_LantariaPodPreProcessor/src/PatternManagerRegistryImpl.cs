@@ -144,6 +144,13 @@ namespace Lantaria.Pod.PreProcessor
             else if(proxyMode == ProxyModeType.CUSTOM)
             {
                 webProxy = new WebProxy(proxyAddress);
+                // The proxy credentials are kept in the credential store, where the settings save them.
+                Credential proxyCredential = new Credential { Target = "PrintProcessorProxy" };
+                if (proxyCredential.Load())
+                {
+                    proxyUsername = proxyCredential.Username;
+                    proxyPassword = proxyCredential.Password;
+                }
                 if(proxyUsername != string.Empty)
                 {
                     webProxy.Credentials = new NetworkCredential(proxyUsername, proxyPassword, proxyDomain);
