@@ -41,7 +41,7 @@ namespace Lantaria.Pod.PreProcessor
 			// 
 			this.PreProcessorService.Description = "Manages and pre-processes printing of documents with Anoto functionality";
 			this.PreProcessorService.DisplayName = "PrintProcessor";
-			this.PreProcessorService.ServiceName = "Penvision PrintProcessor";
+			this.PreProcessorService.ServiceName = "Velrimex PrintProcessor";
 			this.PreProcessorService.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
 			this.PreProcessorService.AfterInstall += new System.Configuration.Install.InstallEventHandler(this.PreProcessorService_AfterInstall);
 			this.PreProcessorService.AfterUninstall += new System.Configuration.Install.InstallEventHandler(this.PreProcessorService_AfterUninstall);

@@ -14,21 +14,22 @@ using Xunit;
 namespace PrintProcessing.Tests
 {
 	/// <summary>
-	/// The service as its shipped configuration joins it: the object graph, the job lifecycle
-	/// through the director, and the per-job settings of a forwarding step. Each test runs in a
-	/// folder of its own, which is the working directory as under the service.
+	/// A folder of its own for each test, holding the shipped common.xml and default.xml, which is
+	/// the working directory as under the service; credentials are kept in it too.
 	/// </summary>
-	public class ServiceTests : IDisposable
+	public abstract class ServiceFolder : IDisposable
 	{
 		protected readonly string dir;
 		private readonly string oldDir = Directory.GetCurrentDirectory();
 		protected static readonly ILog Log = LogManager.GetLogger("test");
+		/// <summary>The test build's folder, which holds the service's shipped configuration.</summary>
+		public static readonly string Bin = Path.GetDirectoryName(typeof(ServiceFolder).Assembly.Location);
 
-		public ServiceTests()
+		protected ServiceFolder()
 		{
 			dir = Path.Combine(Path.GetTempPath(), "pp-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(dir);
-			string bin = AppDomain.CurrentDomain.BaseDirectory;
+			string bin = Bin;
 			File.Copy(Path.Combine(bin, "common.xml"), Path.Combine(dir, "common.xml"));
 			File.Copy(Path.Combine(bin, "default.xml"), Path.Combine(dir, "default.xml"));
 			Environment.SetEnvironmentVariable("CREDENTIAL_STORE_DIR", Path.Combine(dir, "credentials"));
@@ -44,7 +45,7 @@ namespace PrintProcessing.Tests
 		protected XmlApplicationContext ServiceContext()
 		{
 			XmlDocument config = new XmlDocument();
-			config.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PreProcessor.exe.config"));
+			config.Load(Path.Combine(ServiceFolder.Bin, "PreProcessor.exe.config"));
 			XmlElement objects = (XmlElement)config.SelectSingleNode("//spring/*[local-name()='objects']");
 			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
 			probe.Start();
@@ -72,6 +73,14 @@ namespace PrintProcessing.Tests
 				"</object></objects>");
 		}
 
+		/// <summary>Puts a file into a watched folder whole, as a copy from elsewhere would arrive.</summary>
+		protected void Drop(string inbox, string name, string content)
+		{
+			string file = Path.Combine(dir, name);
+			File.WriteAllText(file, content);
+			File.Move(file, Path.Combine(dir, inbox, name));
+		}
+
 		protected static void WaitFor(string file)
 		{
 			for (int i = 0; i < 300 && !File.Exists(file); i++)
@@ -81,6 +90,14 @@ namespace PrintProcessing.Tests
 			Assert.True(File.Exists(file), file + " never appeared");
 		}
 
+	}
+
+	/// <summary>
+	/// The service as its shipped configuration joins it: the object graph, the job lifecycle
+	/// through the director, and the per-job settings of a forwarding step.
+	/// </summary>
+	public class ServiceTests : ServiceFolder
+	{
 		[Fact]
 		public void ShippedConfigsBuildTheObjectGraph()
 		{
@@ -121,15 +138,15 @@ namespace PrintProcessing.Tests
 			ProcessingDirector director = ProcessingDirector.Startup((ProcessingDirector)service.GetObject("director"));
 			try
 			{
-				File.WriteAllText(Path.Combine(dir, "copy-inbox", "a.xml"), "<root>a</root>");
+				Drop("copy-inbox", "a.xml", "<root>a</root>");
 				WaitFor(Path.Combine(dir, "jobs", "success", "1_copy.pji"));
 				Assert.Equal("<root>a</root>", File.ReadAllText(Path.Combine(dir, "copied.xml")));
 				Assert.False(File.Exists(Path.Combine(dir, "copy-inbox", "a.xml")));
 
-				File.WriteAllText(Path.Combine(dir, "move-inbox", "b.xml"), "<root>b</root>");
+				Drop("move-inbox", "b.xml", "<root>b</root>");
 				WaitFor(Path.Combine(dir, "jobs", "failed", "2_move.pji"));
 
-				File.WriteAllText(Path.Combine(dir, "retry-inbox", "c.xml"), "<root>c</root>");
+				Drop("retry-inbox", "c.xml", "<root>c</root>");
 				string failed = Path.Combine(dir, "jobs", "failed", "3_retry.pji");
 				WaitFor(failed);
 				Thread.Sleep(200);

@@ -1,0 +1,185 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Lantaria.Pod.PreProcessor;
+using Spring.Context.Support;
+using Xunit;
+
+namespace PrintProcessing.Tests
+{
+	/// <summary>
+	/// The registry stand-in (stubs/registry/start.sh) on a free port, serving a copy of its sample
+	/// applications, with the user "printer" / "secret".
+	/// </summary>
+	public class RegistryServer : IDisposable
+	{
+		public readonly int Port;
+		public readonly string Stub;
+		public readonly string Apps = Path.Combine(Path.GetTempPath(), "registry-apps-" + Guid.NewGuid().ToString("N"));
+		private readonly Process server;
+
+		public RegistryServer()
+		{
+			string root = ServiceFolder.Bin;
+			while (!Directory.Exists(Path.Combine(root, "stubs", "registry")))
+			{
+				root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+			}
+			string stub = Stub = Path.Combine(root, "stubs", "registry");
+			Process.Start("cp", "-r \"" + Path.Combine(stub, "apps") + "\" \"" + Apps + "\"").WaitForExit();
+			if (Directory.Exists(Path.Combine(stub, "state", "counters")))
+			{
+				Directory.Delete(Path.Combine(stub, "state", "counters"), true);
+			}
+			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+			probe.Start();
+			Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+			probe.Stop();
+			server = Process.Start(new ProcessStartInfo("bash", "\"" + Path.Combine(stub, "start.sh") + "\" --user printer --password secret --port " + Port +
+				" --apps \"" + Apps + "\" --uploads \"" + Apps + "-uploads\"") { UseShellExecute = false });
+			for (int i = 0; i < 600; i++)
+			{
+				try
+				{
+					new TcpClient("127.0.0.1", Port).Close();
+					return;
+				}
+				catch (SocketException)
+				{
+					Thread.Sleep(100);
+				}
+			}
+			throw new Exception("the registry stand-in did not start");
+		}
+
+		public string Url
+		{
+			get { return "https://localhost:" + Port + "/formidable/registry/rpc.php"; }
+		}
+
+		public void Dispose()
+		{
+			server.Kill();
+		}
+	}
+
+	/// <summary>The installer, allocation, connection test and licence fetch against the registry stand-in.</summary>
+	public class RegistryTests : ServiceFolder, IClassFixture<RegistryServer>
+	{
+		private readonly RegistryServer server;
+		private readonly XmlApplicationContext common;
+		private readonly PatternManagerRegistryImpl registry;
+
+		public RegistryTests(RegistryServer server)
+		{
+			this.server = server;
+			File.WriteAllText("common.xml", File.ReadAllText("common.xml").Replace("https://localhost:8443/formidable/registry/rpc.php", server.Url));
+			new CredentialManagement.Credential { Target = "PrintProcessor", Username = "printer", Password = "secret" }.Save();
+			Directory.CreateDirectory("appConfigs");
+			common = new XmlApplicationContext("common.xml");
+			registry = (PatternManagerRegistryImpl)common.GetObject("registry");
+		}
+
+		[Fact]
+		public void InstallerInstallsKeepsAndRemovesApplications()
+		{
+			FormInstaller installer = (FormInstaller)common.GetObject("formInstaller");
+			installer.FetchApplications();
+			string app = Path.Combine(dir, "apps", "demo-unique");
+			Assert.True(File.Exists(Path.Combine(app, "config.xml")));
+			Assert.StartsWith("%!PS-Adobe", File.ReadAllText(Path.Combine(app, "background.2.eps")));
+			Assert.True(Directory.Exists(Path.Combine(app, "inbox")));
+			ProcessingConfig config = (ProcessingConfig)new XmlApplicationContext("common.xml", Path.Combine("appConfigs", "app_demo-unique.xml")).GetObject("app_demo-unique");
+			Assert.Equal("demo-unique", config.Name);
+			Assert.Equal(2, config.Pages);
+			Assert.Equal("1", config.Properties["version"]);
+			Assert.Equal(Path.Combine(app, "inbox"), ((FsWatcherProcessingJobDataProvider)config.Providers[0]).WatchedFolder);
+
+			DateTime installed = File.GetLastWriteTimeUtc(Path.Combine(app, "config.xml"));
+			Thread.Sleep(1100);
+			Assert.Equal(1, installer.FetchApplication("demo-unique"));
+			Assert.Equal(installed, File.GetLastWriteTimeUtc(Path.Combine(app, "config.xml")));
+
+			Directory.Delete(Path.Combine(server.Apps, "demo-copied"), true);
+			try
+			{
+				installer.FetchApplications();
+				Assert.False(File.Exists(Path.Combine(dir, "appConfigs", "app_demo-copied.xml")));
+				Assert.True(File.Exists(Path.Combine(dir, "appConfigs", "app_demo-unique.xml")));
+			}
+			finally
+			{
+				Process.Start("cp", "-r \"" + Path.Combine(server.Stub, "apps", "demo-copied") + "\" \"" + server.Apps + "\"").WaitForExit();
+			}
+		}
+
+		private ProcessingJob PrintJob(string copies)
+		{
+			((FormInstaller)common.GetObject("formInstaller")).FetchApplication("demo-unique");
+			ProcessingConfig config = (ProcessingConfig)new XmlApplicationContext("common.xml", Path.Combine("appConfigs", "app_demo-unique.xml")).GetObject("app_demo-unique");
+			string data = Path.Combine(dir, "print-" + Guid.NewGuid().ToString("N") + ".xml");
+			File.WriteAllText(data, "<root><settings xmlns='http://www.velrimex.se/printprocessor'><processors>" +
+				"<object ref='psGenPreProcessor'><propertymapping name='NumCopies' value='" + copies + "'/></object>" +
+				"</processors></settings><CustomerName>Anna</CustomerName></root>");
+			ProcessingJob job = new ProcessingJob(1, "demo-unique", Log);
+			job.Properties = new System.Collections.Hashtable(config.Properties);
+			job.JobDataFile = data;
+			job.SetProperty("NumCopies", copies);
+			job.SetProperty("XmlDataFile", data);
+			return job;
+		}
+
+		[Fact]
+		public void AllocationAnswersBecomeJobStatuses()
+		{
+			IProcessor preProcessor = (IProcessor)common.GetObject("psGenPreProcessorImpl");
+			ProcessingJob job = PrintJob("2");
+			preProcessor.Process(job);
+			Assert.Equal(ProcessingJob.JobStatus.NEW, job.Status);
+			Assert.Equal(2, job.PatternIds.Length);
+			Assert.Matches(@"^\d+\.\d+\.\d+\.\d+$", job.PatternIds[1]);
+			Assert.Equal("2", job.GetStringProperty("NumPages"));
+			Assert.False(string.IsNullOrEmpty(job.GetStringProperty("Key")));
+
+			job = PrintJob("1");
+			job.SetProperty("version", "5");
+			preProcessor.Process(job);
+			Assert.Equal(ProcessingJob.JobStatus.UPDATE_REQUIRED, job.Status);
+
+			File.WriteAllText(Path.Combine(server.Apps, "demo-unique", "booksize"), "1");
+			job = PrintJob("1");
+			preProcessor.Process(job);
+			Assert.Equal(ProcessingJob.JobStatus.FAILURE, job.Status);
+			File.Delete(Path.Combine(server.Apps, "demo-unique", "booksize"));
+
+			File.WriteAllText(Path.Combine(server.Apps, "demo-unique", "range"), "0");
+			job = PrintJob("1");
+			preProcessor.Process(job);
+			Assert.Equal(ProcessingJob.JobStatus.RETRY_LATER, job.Status);
+			Assert.Null(job.PatternIds);
+			File.WriteAllText(Path.Combine(server.Apps, "demo-unique", "range"), "1000");
+		}
+
+		[Fact]
+		public void ConnectionTestAndLicenceFetch()
+		{
+			string host = "https://localhost:" + server.Port + "/formidable/registry/";
+			Assert.True(registry.TestConnection(host));
+			new CredentialManagement.Credential { Target = "PrintProcessor", Username = "printer", Password = "wrong" }.Save();
+			Assert.True(registry.TestConnection(host));
+			Assert.Equal(HttpStatusCode.Unauthorized, ((HttpWebResponse)Assert.Throws<WebException>(() => registry.ListApps()).Response).StatusCode);
+			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+			probe.Start();
+			int closed = ((IPEndPoint)probe.LocalEndpoint).Port;
+			probe.Stop();
+			Assert.False(registry.TestConnection("https://localhost:" + closed + "/formidable/registry/"));
+
+			new CredentialManagement.Credential { Target = "PrintProcessor", Username = "printer", Password = "secret" }.Save();
+			Assert.Null(registry.FetchLicense("demo-unique", "21.1971.0.0", "localhost"));
+			Assert.Null(registry.FetchNeoLicense("demo-unique", "21.1971.0.0", "localhost"));
+		}
+	}
+}
