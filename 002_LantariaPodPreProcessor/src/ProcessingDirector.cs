@@ -79,6 +79,9 @@ namespace Lantaria.Pod.PreProcessor
 			if (args != null && args.Length > 0 && args[0].ToLower().IndexOf("standalone") != -1)
 			{
 				Startup(null);
+				// Main stays: once it returns Mono starts no new thread, and a reload starts the
+				// processing thread anew.
+				Thread.Sleep(Timeout.Infinite);
 			}
 			else
 			{
