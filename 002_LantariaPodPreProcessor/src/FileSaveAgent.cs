@@ -31,10 +31,8 @@ namespace Lantaria.Pod.PreProcessor
 			string strSourceFilePath = job.GetStringProperty("FileToSave");
 			string strDestinationFilePath = job.SubstituteWithProperties("DestinationFile");
 
-			// Relative sources are treated as temp files, so a relative destination is placed
-			// under DestinationDir.
-			if (!Path.IsPathRooted(strSourceFilePath)) {
-				// If the source is not rooted, then it is probably a tmp-file
+			// A relative destination is placed under DestinationDir.
+			if (!Path.IsPathRooted(strDestinationFilePath)) {
 				strDestinationFilePath = destinationDir + strDestinationFilePath; 
 			}
 

@@ -83,6 +83,9 @@ namespace Lantaria.Pod.PreProcessor
 		public void Startup()
 		{
 			Initialize();
+			// A restart reads every job anew from its info file, so none is left queued twice.
+			theJobQueue = new JobQueue();
+			theJobQueue.Logger = logger;
 			ProcessingJob[] pendingJobs = GetPendingJobs();
 			for (int i=0;i<pendingJobs.Length;i++)
 			{
@@ -99,6 +102,7 @@ namespace Lantaria.Pod.PreProcessor
 				IProcessingJobDataProvider provider = (IProcessingJobDataProvider)providerList[i];
 				provider.Shutdown();
 			}
+			providerList.Clear();
 		}
 
 		public ProcessingJob GetNextJob()
