@@ -242,7 +242,7 @@ namespace Lantaria.Pod.PreProcessor
 
                 for (int i = 0; i < prepopDocuments.Count; i++)
                 {
-                    JobDataMap jdm = new JobDataMap();
+                    JobDataMap jdm = NewJobDataMap();
                     jdm.OriginalXML = prepopDocuments[i];
                     jdm.PrepopValues = TraverseXmlTree(prepopDocuments[i]);
                     dataMaps[i] = jdm;
@@ -253,12 +253,21 @@ namespace Lantaria.Pod.PreProcessor
             }
             else
             {
-                JobDataMap jdm = new JobDataMap();
+                JobDataMap jdm = NewJobDataMap();
                 jdm.PrepopValues = TraverseXmlTree(current);
                 JobDataMap[] dataMaps = new JobDataMap[1];
                 dataMaps[0] = jdm;
                 return dataMaps;
             }
+        }
+
+        /// <summary>
+        /// A data map of the configured JobDataMapClass, such as a form's own formatted fields;
+        /// a plain JobDataMap when none is configured.
+        /// </summary>
+        private JobDataMap NewJobDataMap()
+        {
+            return strJobDataMapClass == null ? new JobDataMap() : (JobDataMap)Activator.CreateInstance(Type.GetType(strJobDataMapClass, true));
         }
 
         /// <summary>

@@ -325,7 +325,7 @@ namespace Lantaria.Pod.PreProcessor
 			}
 			
 			//el texto del campo
-			string fieldValue = (string) xmlData.GetValue(fieldName);
+			string fieldValue = (string) xmlData.GetValue(fieldName, null);
 			// Line height is the converted line spacing rounded to one decimal, e.g. 13.46 pt
 			// becomes 13.5.
 			float lineHeight = System.Convert.ToSingle( decimal.Round(((decimal)UnitConversionUtils.ADToPT(widget.LineSpacing)), 1) );

@@ -66,14 +66,14 @@ namespace PrintProcessing.Tests
 		}
 	}
 
-	/// <summary>The installer, allocation, connection test and licence fetch against the registry stand-in.</summary>
-	public class RegistryTests : ServiceFolder, IClassFixture<RegistryServer>
+	/// <summary>A test folder whose common.xml points at the registry stand-in, with its user stored.</summary>
+	public abstract class RegistryFolder : ServiceFolder
 	{
-		private readonly RegistryServer server;
-		private readonly XmlApplicationContext common;
-		private readonly PatternManagerRegistryImpl registry;
+		protected readonly RegistryServer server;
+		protected readonly XmlApplicationContext common;
+		private protected readonly PatternManagerRegistryImpl registry;
 
-		public RegistryTests(RegistryServer server)
+		protected RegistryFolder(RegistryServer server)
 		{
 			this.server = server;
 			File.WriteAllText("common.xml", File.ReadAllText("common.xml").Replace("https://localhost:8443/formidable/registry/rpc.php", server.Url));
@@ -81,6 +81,32 @@ namespace PrintProcessing.Tests
 			Directory.CreateDirectory("appConfigs");
 			common = new XmlApplicationContext("common.xml");
 			registry = (PatternManagerRegistryImpl)common.GetObject("registry");
+		}
+
+		/// <summary>The installed application's config, as the service loads it.</summary>
+		private protected ProcessingConfig InstalledApp(string id)
+		{
+			((FormInstaller)common.GetObject("formInstaller")).FetchApplication(id);
+			return (ProcessingConfig)new XmlApplicationContext("common.xml", Path.Combine("appConfigs", "app_" + id + ".xml")).GetObject("app_" + id);
+		}
+
+		/// <summary>A job as the job manager makes it from a print-job file dropped into the app's inbox.</summary>
+		private protected ProcessingJob NewJob(ProcessingConfig config, string printJob)
+		{
+			string data = Path.Combine(dir, "print-" + Guid.NewGuid().ToString("N") + ".xml");
+			File.WriteAllText(data, printJob);
+			ProcessingJob job = new ProcessingJob(1, config.Name, Log);
+			job.Properties = new System.Collections.Hashtable(config.Properties);
+			job.JobDataFile = data;
+			return job;
+		}
+	}
+
+	/// <summary>The installer, allocation, connection test and licence fetch against the registry stand-in.</summary>
+	public class RegistryTests : RegistryFolder, IClassFixture<RegistryServer>
+	{
+		public RegistryTests(RegistryServer server) : base(server)
+		{
 		}
 
 		[Fact]
@@ -118,17 +144,9 @@ namespace PrintProcessing.Tests
 
 		private ProcessingJob PrintJob(string copies)
 		{
-			((FormInstaller)common.GetObject("formInstaller")).FetchApplication("demo-unique");
-			ProcessingConfig config = (ProcessingConfig)new XmlApplicationContext("common.xml", Path.Combine("appConfigs", "app_demo-unique.xml")).GetObject("app_demo-unique");
-			string data = Path.Combine(dir, "print-" + Guid.NewGuid().ToString("N") + ".xml");
-			File.WriteAllText(data, "<root><settings xmlns='http://www.velrimex.se/printprocessor'><processors>" +
-				"<object ref='psGenPreProcessor'><propertymapping name='NumCopies' value='" + copies + "'/></object>" +
-				"</processors></settings><CustomerName>Anna</CustomerName></root>");
-			ProcessingJob job = new ProcessingJob(1, "demo-unique", Log);
-			job.Properties = new System.Collections.Hashtable(config.Properties);
-			job.JobDataFile = data;
+			ProcessingJob job = NewJob(InstalledApp("demo-unique"), "<root><CustomerName>Anna</CustomerName></root>");
 			job.SetProperty("NumCopies", copies);
-			job.SetProperty("XmlDataFile", data);
+			job.SetProperty("XmlDataFile", job.JobDataFile);
 			return job;
 		}
 
