@@ -199,7 +199,7 @@ namespace Lantaria.Pod.PreProcessor
       serverCredential.Load();
       proxyCredential.Load();
 
-      response.hashTable.Add("hostname", uri.Host);
+      response.hashTable.Add("hostname", uri.Authority);
       response.hashTable.Add("username", string.IsNullOrWhiteSpace(serverCredential.Username) ? "" : serverCredential.Username.ToString());
       response.hashTable.Add("password", serverCredential.Password.ToString());
       response.hashTable.Add("defaultPrinter", printAgent.PrinterName);
@@ -560,7 +560,10 @@ namespace Lantaria.Pod.PreProcessor
         printDoc.AppendChild(root);
         // Save xml file to inbox
         string filename2 = contextRoot + Path.DirectorySeparatorChar + "printjob_" + DateTime.Now.Ticks + ".xml";
-        printDoc.Save(filename2);
+        // Written beside the inbox and moved in whole, so its watcher never takes a half-written file.
+        string written = Path.GetDirectoryName(Path.GetFullPath(contextRoot)) + Path.DirectorySeparatorChar + Path.GetFileName(filename2);
+        printDoc.Save(written);
+        File.Move(written, filename2);
         logger.Debug("RemoteListener::OnPrintFormEvent(), Saved file to '" + filename2 + "'");
       }
       catch (Exception ex)

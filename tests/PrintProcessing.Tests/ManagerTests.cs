@@ -22,55 +22,48 @@ namespace PrintProcessing.Tests
 			((ProcessingConfigManager)service.GetObject("configManager")).StartUp();
 			RemoteListener listener = (RemoteListener)service.GetObject("remoteListener");
 			listener.StartUp();
-			try
-			{
-				XmlDocument config = new XmlDocument();
-				config.Load(Directory.GetFiles(dir, "objects-*.xml")[0]);
-				string port = config.SelectSingleNode("//*[@id='remoteListener']/*[@name='ListeningPort']/@value").Value;
-				cTransfer transfer = (cTransfer)Activator.GetObject(typeof(cTransfer), "tcp://localhost:" + port + "/PrintProcessorService");
+			XmlDocument config = new XmlDocument();
+			config.Load(Directory.GetFiles(dir, "objects-*.xml")[0]);
+			string port = config.SelectSingleNode("//*[@id='remoteListener']/*[@name='ListeningPort']/@value").Value;
+			cTransfer transfer = (cTransfer)Activator.GetObject(typeof(cTransfer), "tcp://localhost:" + port + "/PrintProcessorService");
 
-				ArrayList apps = transfer.GetAppList().appList;
-				Assert.Single(apps);
-				Assert.Equal("orders", ((FormApp)apps[0]).Name);
+			ArrayList apps = transfer.GetAppList().appList;
+			Assert.Single(apps);
+			Assert.Equal("orders", ((FormApp)apps[0]).Name);
 
-				Assert.True(transfer.SetRegistrySettings("registry.example:8443", "printer", "secret", "http://proxy:3128", "puser", "ppass", "corp", "CUSTOM").success);
-				Assert.True(transfer.SetDefaultPrinter("OfficeLaser").success);
-				Hashtable settings = transfer.GetRegistrySettings().hashTable;
-				Assert.Equal("registry.example", settings["hostname"]);
-				Assert.Equal("printer", settings["username"]);
-				Assert.Equal("secret", settings["password"]);
-				Assert.Equal("CUSTOM", settings["proxyMode"]);
-				Assert.Equal("puser", settings["proxyUsername"]);
-				Assert.Equal("OfficeLaser", settings["defaultPrinter"]);
-				Assert.Equal("https://registry.example:8443/formidable/registry/rpc.php",
-					((PatternManagerRegistryImpl)new XmlApplicationContext("common.xml").GetObject("registry")).Url);
+			Assert.True(transfer.SetRegistrySettings("registry.example:8443", "printer", "secret", "http://proxy:3128", "puser", "ppass", "corp", "CUSTOM").success);
+			Assert.True(transfer.SetDefaultPrinter("OfficeLaser").success);
+			Hashtable settings = transfer.GetRegistrySettings().hashTable;
+			Assert.Equal("registry.example", settings["hostname"]);
+			Assert.Equal("printer", settings["username"]);
+			Assert.Equal("secret", settings["password"]);
+			Assert.Equal("CUSTOM", settings["proxyMode"]);
+			Assert.Equal("puser", settings["proxyUsername"]);
+			Assert.Equal("OfficeLaser", settings["defaultPrinter"]);
+			Assert.Equal("https://registry.example:8443/formidable/registry/rpc.php",
+				((PatternManagerRegistryImpl)new XmlApplicationContext("common.xml").GetObject("registry")).Url);
 
-				PrintJob job = new PrintJob();
-				job.appId = "orders";
-				job.numCopies = 2;
-				job.duplex = true;
-				job.toFile = true;
-				job.pdf = true;
-				job.destination = "/tmp/order.pdf";
-				job.paperPrintCodeSize = 6.5f;
-				transfer.PrintForm(job);
-				string[] written = Directory.GetFiles(Path.Combine(dir, "orders-inbox"), "printjob_*.xml");
-				Assert.Single(written);
-				XmlDocument printJob = new XmlDocument();
-				printJob.Load(written[0]);
-				XmlNamespaceManager ns = new XmlNamespaceManager(printJob.NameTable);
-				ns.AddNamespace("p", "http://www.velrimex.se/printprocessor");
-				Assert.Equal("2", printJob.SelectSingleNode("/root/p:settings/p:processors/p:object[@ref='psGenPreProcessor']/p:propertymapping[@name='NumCopies']/@value", ns).Value);
-				Assert.Equal("True", printJob.SelectSingleNode("//p:object[@ref='psGenerator']/p:propertymapping[@name='Duplex']/@value", ns).Value);
-				Assert.Equal("6.5", printJob.SelectSingleNode("//p:object[@ref='psGenerator']/p:property[@name='PaperPrintCodeSize']/@value", ns).Value);
-				Assert.Equal("false", printJob.SelectSingleNode("//p:object[@ref='formPrinter']/p:property[@name='Enabled']/@value", ns).Value);
-				Assert.Equal("false", printJob.SelectSingleNode("//p:object[@ref='psSaver']/p:property[@name='Enabled']/@value", ns).Value);
-				Assert.Equal("/tmp/order.pdf", printJob.SelectSingleNode("//p:object[@ref='pdfSaver']/p:propertymapping[@name='DestinationFile']/@value", ns).Value);
-			}
-			finally
-			{
-				listener.Shutdown();
-			}
+			PrintJob job = new PrintJob();
+			job.appId = "orders";
+			job.numCopies = 2;
+			job.duplex = true;
+			job.toFile = true;
+			job.pdf = true;
+			job.destination = "/tmp/order.pdf";
+			job.paperPrintCodeSize = 6.5f;
+			transfer.PrintForm(job);
+			string[] written = Directory.GetFiles(Path.Combine(dir, "orders-inbox"), "printjob_*.xml");
+			Assert.Single(written);
+			XmlDocument printJob = new XmlDocument();
+			printJob.Load(written[0]);
+			XmlNamespaceManager ns = new XmlNamespaceManager(printJob.NameTable);
+			ns.AddNamespace("p", "http://www.velrimex.se/printprocessor");
+			Assert.Equal("2", printJob.SelectSingleNode("/root/p:settings/p:processors/p:object[@ref='psGenPreProcessor']/p:propertymapping[@name='NumCopies']/@value", ns).Value);
+			Assert.Equal("True", printJob.SelectSingleNode("//p:object[@ref='psGenerator']/p:propertymapping[@name='Duplex']/@value", ns).Value);
+			Assert.Equal("6.5", printJob.SelectSingleNode("//p:object[@ref='psGenerator']/p:property[@name='PaperPrintCodeSize']/@value", ns).Value);
+			Assert.Equal("false", printJob.SelectSingleNode("//p:object[@ref='formPrinter']/p:property[@name='Enabled']/@value", ns).Value);
+			Assert.Equal("false", printJob.SelectSingleNode("//p:object[@ref='psSaver']/p:property[@name='Enabled']/@value", ns).Value);
+			Assert.Equal("/tmp/order.pdf", printJob.SelectSingleNode("//p:object[@ref='pdfSaver']/p:propertymapping[@name='DestinationFile']/@value", ns).Value);
 		}
 
 		[Fact]

@@ -36,8 +36,21 @@ namespace PrintProcessing.Tests
 			Directory.SetCurrentDirectory(dir);
 		}
 
+		private readonly ArrayList services = new ArrayList();
+
+		/// <summary>Each service's remoting channel is let go, so the next test's listener can register its own.</summary>
 		public void Dispose()
 		{
+			foreach (XmlApplicationContext service in services)
+			{
+				try
+				{
+					((RemoteListener)service.GetObject("remoteListener")).Shutdown();
+				}
+				catch (System.Runtime.Remoting.RemotingException)
+				{
+				}
+			}
 			Directory.SetCurrentDirectory(oldDir);
 		}
 
@@ -53,7 +66,9 @@ namespace PrintProcessing.Tests
 			probe.Stop();
 			string file = Path.Combine(dir, "objects-" + port + ".xml");
 			File.WriteAllText(file, objects.OuterXml.Replace("value=\"4711\"", "value=\"" + port + "\""));
-			return new XmlApplicationContext(file);
+			XmlApplicationContext service = new XmlApplicationContext(file);
+			services.Add(service);
+			return service;
 		}
 
 		protected void WriteApp(string name, string destinationFile, string processor)
