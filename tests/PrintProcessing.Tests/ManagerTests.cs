@@ -34,7 +34,7 @@ namespace PrintProcessing.Tests
 			Assert.True(transfer.SetRegistrySettings("registry.example:8443", "printer", "secret", "http://proxy:3128", "puser", "ppass", "corp", "CUSTOM").success);
 			Assert.True(transfer.SetDefaultPrinter("OfficeLaser").success);
 			Hashtable settings = transfer.GetRegistrySettings().hashTable;
-			Assert.Equal("registry.example", settings["hostname"]);
+			Assert.Equal("registry.example:8443", settings["hostname"]);
 			Assert.Equal("printer", settings["username"]);
 			Assert.Equal("secret", settings["password"]);
 			Assert.Equal("CUSTOM", settings["proxyMode"]);
