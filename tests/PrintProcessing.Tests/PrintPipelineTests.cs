@@ -28,14 +28,24 @@ namespace PrintProcessing.Tests
 			return xml;
 		}
 
+		/// <summary>The characters of that text run together.</summary>
+		private static string Joined(string pageText)
+		{
+			return Regex.Replace(pageText, "<[^>]*c=\"(.)\"/>\\s*", "$1");
+		}
+
 		[Fact]
 		public void PrintJobBecomesDataPatternsAndOverlays()
 		{
 			ProcessingConfig app = InstalledApp("demo-unique");
+			string background = Path.Combine(dir, "background.ps");
+			File.WriteAllText(background, "%!PS\n/Helvetica findfont 20 scalefont setfont 72 700 moveto (Backdrop) show showpage\nshowpage\n");
+			PdfUtils.PS2Pdf(background, background + ".pdf", "");
 			ProcessingJob job = NewJob(app, "<root><settings xmlns='http://www.velrimex.se/printprocessor'><processors>" +
 				"<object ref='psGenPreProcessor'><propertymapping name='NumCopies' value='2'/></object>" +
 				"<object ref='psGenerator'><propertymapping name='Duplex' value='True'/><property name='PaperPrintCodeSize' value='6.5'/></object>" +
-				"</processors><layout><Widget type='boxed' name='Zip' top='350' left='60' width='250' height='40' page='1' boxes='5' font='Helvetica' fontSize='12' prepop='true'/></layout></settings>" +
+				"</processors><layout><Widget type='boxed' name='Zip' top='350' left='60' width='250' height='40' page='1' boxes='5' font='Helvetica' fontSize='12' prepop='true'/>" +
+				"<Background page='2' ref='" + background + ".pdf' type='application/pdf'/></layout></settings>" +
 				"<CustomerName>Anna</CustomerName><Agree>yes</Agree><Zip>41301</Zip></root>");
 			IProcessor preProcessor = (IProcessor)app.Processors[0];
 			IProcessor generator = (IProcessor)app.Processors[1];
@@ -46,6 +56,10 @@ namespace PrintProcessing.Tests
 			Assert.Equal(2, job.NumCopies);
 			Assert.Equal(2, job.PatternIds.Length);
 			Assert.NotNull(job.FormConfig.GetWidget("Zip"));
+			string[] backgrounds = job.GetStringArrayProperty("BackgroundEpsFiles");
+			Assert.EndsWith("background.1.eps", backgrounds[0]);
+			Assert.StartsWith("%!PS-Adobe-3.0 EPSF", File.ReadAllText(backgrounds[1]));
+			Assert.Contains("Backdrop", Joined(PageText(backgrounds[1])));
 
 			generator.Process(job);
 			Assert.True(job.Duplex);
@@ -53,7 +67,7 @@ namespace PrintProcessing.Tests
 			string[] pages = job.GetOverlayFiles(job.PatternIds[1]);
 			Assert.Equal(2, pages.Length);
 			string text = PageText(pages[0]);
-			Assert.Contains("Anna", Regex.Replace(text, "<[^>]*c=\"(.)\"/>\\s*", "$1"));
+			Assert.Contains("Anna", Joined(text));
 			Assert.Matches("c=\"x\"", text);
 			MatchCollection zip = Regex.Matches(text, "<char bbox=\"([0-9.]+) [^\"]*\" c=\"([0-9])\"");
 			Assert.Equal(5, zip.Count);
@@ -63,6 +77,17 @@ namespace PrintProcessing.Tests
 
 			Assert.Equal(ProcessingJob.JobStatus.RETRY_LATER, job.Status);
 			Assert.False(job.HasProperty("PrintPsFile"));
+		}
+
+		[Fact]
+		public void MissingBackgroundFailsTheJob()
+		{
+			ProcessingConfig app = InstalledApp("demo-unique");
+			ProcessingJob job = NewJob(app, "<root><settings xmlns='http://www.velrimex.se/printprocessor'><layout>" +
+				"<Background page='2' ref='" + Path.Combine(dir, "none.pdf") + "' type='application/pdf'/></layout></settings></root>");
+			((IProcessor)app.Processors[0]).Process(job);
+			Assert.Equal(ProcessingJob.JobStatus.FAILURE, job.Status);
+			Assert.Null(job.PatternIds);
 		}
 
 		[Fact]
@@ -81,7 +106,7 @@ namespace PrintProcessing.Tests
 			Assert.Equal("Bertil", job.PrepopDocuments[1].GetValue("CustomerName"));
 
 			((IProcessor)app.Processors[1]).Process(job);
-			string second = Regex.Replace(PageText(job.GetOverlayFile(job.PatternIds[1], 0)), "<[^>]*c=\"(.)\"/>\\s*", "$1");
+			string second = Joined(PageText(job.GetOverlayFile(job.PatternIds[1], 0)));
 			Assert.Contains("Bertil", second);
 			Assert.Contains("S8:Heat", second);
 		}
