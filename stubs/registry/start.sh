@@ -50,9 +50,11 @@ KEY="$TLS/registry.key"
 mkdir -p "$TLS"
 if [ ! -s "$CERT" ] || [ ! -s "$KEY" ]; then
   echo "start.sh: making a self-signed certificate for localhost in $TLS" >&2
+  # A subject of its own (OU): Mono's store files certificates by subject hash, and a second
+  # certificate under an earlier one's subject would not be found.
   umask 077
   openssl req -x509 -newkey rsa:2048 -sha256 -nodes -days 3650 \
-    -subj "/CN=localhost/O=Lantaria registry stand-in" \
+    -subj "/CN=localhost/O=Lantaria registry stand-in/OU=$(date +%s%N)" \
     -addext "subjectAltName=DNS:localhost,IP:127.0.0.1" \
     -addext "basicConstraints=critical,CA:TRUE" \
     -addext "keyUsage=critical,digitalSignature,keyEncipherment,keyCertSign" \
