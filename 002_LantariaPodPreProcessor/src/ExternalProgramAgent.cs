@@ -90,17 +90,10 @@ namespace Lantaria.Pod.PreProcessor
                 p.Start();
 
                 logger.Debug("ExternalProgramAgent::Execute(), process started with id " + p.Id);
-                string output = p.StandardOutput.ReadToEnd();
-                string errors = p.StandardError.ReadToEnd();
-
-                if (output.Length > 0)
-                {
-                    logger.Debug("ExternalProgramAgent::Execute(), standard ouput: " + output);
-                }
-                if (errors.Length > 0)
-                {
-                    logger.Debug("ExternalProgramAgent::Execute(), standard error: " + errors);
-                }
+                // Read while waiting: reading to the end first would wait for the program to end,
+                // so the timeout would never apply.
+                var outputRead = p.StandardOutput.ReadToEndAsync();
+                var errorsRead = p.StandardError.ReadToEndAsync();
 
                 //depending on the settings it either waits forever or stops after the timeout.
                 if (timeOut == 0)
@@ -126,6 +119,17 @@ namespace Lantaria.Pod.PreProcessor
                             logger.Debug("ExternalProgramAgent::Execute(), process " + p.Id + " was successfully killed.");
                         }
                     }
+                }
+
+                string output = outputRead.Result;
+                string errors = errorsRead.Result;
+                if (output.Length > 0)
+                {
+                    logger.Debug("ExternalProgramAgent::Execute(), standard ouput: " + output);
+                }
+                if (errors.Length > 0)
+                {
+                    logger.Debug("ExternalProgramAgent::Execute(), standard error: " + errors);
                 }
 
                 if (p.HasExited)

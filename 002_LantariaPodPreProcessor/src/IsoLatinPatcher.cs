@@ -120,7 +120,7 @@ namespace Lantaria.Pod.PreProcessor
             try
             {
                 //Insert the Encoding declaration before the %%EndProlog
-                StreamReader sr = new StreamReader(fileName);
+                StreamReader sr = new StreamReader(fileName, System.Text.Encoding.GetEncoding("ISO-8859-1"));
                 string psFile = sr.ReadToEnd();
                 sr.Close();
 
@@ -151,8 +151,8 @@ namespace Lantaria.Pod.PreProcessor
                 // %%EndProlog line.
                 psFile = psFile.Insert(position, isoLatinPatch);
 
-                // The file is rewritten in place with the default StreamWriter encoding.
-                StreamWriter writer = new StreamWriter(fileName);
+                // The file is rewritten in place in Latin-1, as read, so every other byte stays as it was.
+                StreamWriter writer = new StreamWriter(fileName, false, System.Text.Encoding.GetEncoding("ISO-8859-1"));
                 writer.Write(psFile);
                 writer.Close();
 
