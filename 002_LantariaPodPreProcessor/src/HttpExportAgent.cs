@@ -81,7 +81,7 @@ namespace Lantaria.Pod.PreProcessor
             if (proxyAddress != "")
             {
                 wc.Proxy = new WebProxy(proxyAddress);
-                wc.Proxy.Credentials = credCache;
+                wc.Proxy.Credentials = new NetworkCredential(ProxyUsername, ProxyPassword);
             }
 
             try

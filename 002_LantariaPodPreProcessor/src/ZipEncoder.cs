@@ -31,9 +31,9 @@ namespace Lantaria.Pod.PreProcessor {
 				return;
 			}
 
-			// Sized by overlay count, but the loop runs max(prepop count, copies) times. For
-			// example, 3 copies with 1 overlay write to index 2 of a 1-slot array.
-			string[] zippedFilePaths = new string[job.OverlayFiles.Count];
+			// Sized by the loop count, max(prepop count, copies), not by overlay count: copies of
+			// a copied pattern share its one overlay, so 3 copies need 3 slots with 1 overlay.
+			string[] zippedFilePaths = new string[Math.Max(job.PrepopDocuments.Length, job.NumCopies)];
 
 			// only create new prepop files if one overlay is used for several print jobs
 			for (int i = 0; i < Math.Max(job.PrepopDocuments.Length, job.NumCopies); i++) {
