@@ -25,15 +25,6 @@ namespace PrintProcessing.Tests
 		{
 		}
 
-		private static int FreePort()
-		{
-			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
-			return port;
-		}
-
 		/// <summary>
 		/// An upload target on a free port: it asks for Basic auth (407 when asked as a proxy) and
 		/// keeps the URL, the x-lantaria headers and the body of each request it lets through.

@@ -34,10 +34,7 @@ namespace PrintProcessing.Tests
 			{
 				Directory.Delete(Path.Combine(stub, "state", "counters"), true);
 			}
-			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
+			Port = ServiceFolder.FreePort();
 			server = Process.Start(new ProcessStartInfo("bash", "\"" + Path.Combine(stub, "start.sh") + "\" --user printer --password secret --port " + Port +
 				" --apps \"" + Apps + "\" --uploads \"" + Apps + "-uploads\"") { UseShellExecute = false });
 			for (int i = 0; i < 600; i++)
@@ -189,10 +186,7 @@ namespace PrintProcessing.Tests
 			new CredentialManagement.Credential { Target = "PrintProcessor", Username = "printer", Password = "wrong" }.Save();
 			Assert.True(registry.TestConnection(host));
 			Assert.Equal(HttpStatusCode.Unauthorized, ((HttpWebResponse)Assert.Throws<WebException>(() => registry.ListApps()).Response).StatusCode);
-			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			int closed = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
+			int closed = FreePort();
 			Assert.False(registry.TestConnection("https://localhost:" + closed + "/formidable/registry/"));
 
 			new CredentialManagement.Credential { Target = "PrintProcessor", Username = "printer", Password = "secret" }.Save();

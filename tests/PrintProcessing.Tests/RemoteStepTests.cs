@@ -29,15 +29,6 @@ namespace PrintProcessing.Tests
 			return new ScpAgent { Logger = Log, RemoteHost = "127.0.0.1", RemotePort = port, UserName = "scpuser", UserPassword = "secret", RemoteDir = remoteDir };
 		}
 
-		private static int FreePort()
-		{
-			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
-			return port;
-		}
-
 		[Fact]
 		public void ScpCopiesTheJobFileAndRetriesAFailedTransfer()
 		{

@@ -54,16 +54,22 @@ namespace PrintProcessing.Tests
 			Directory.SetCurrentDirectory(oldDir);
 		}
 
+		public static int FreePort()
+		{
+			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+			probe.Start();
+			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+			probe.Stop();
+			return port;
+		}
+
 		/// <summary>The spring objects of the shipped PreProcessor.exe.config, on a free port.</summary>
 		protected XmlApplicationContext ServiceContext()
 		{
 			XmlDocument config = new XmlDocument();
 			config.Load(Path.Combine(ServiceFolder.Bin, "PreProcessor.exe.config"));
 			XmlElement objects = (XmlElement)config.SelectSingleNode("//spring/*[local-name()='objects']");
-			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
+			int port = FreePort();
 			string file = Path.Combine(dir, "objects-" + port + ".xml");
 			File.WriteAllText(file, objects.OuterXml.Replace("value=\"4711\"", "value=\"" + port + "\""));
 			XmlApplicationContext service = new XmlApplicationContext(file);
