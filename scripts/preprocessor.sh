@@ -9,7 +9,9 @@ dir=${PREPROCESSOR_DIR:-$(cd "$(dirname "$0")/.." && pwd)/002_LantariaPodPreProc
 lock=$dir/preprocessor.lock
 case "$1" in
   standalone) cd "$dir" && exec mono PreProcessor.exe standalone ;;
-  start) cd "$dir" && mono-service -l:"$lock" -d:"$dir" PreProcessor.exe ;;
+  start) # a lock file left by a service that died would keep mono-service from starting
+    [ -f "$lock" ] && ! kill -0 "$(cat "$lock")" 2>/dev/null && rm -f "$lock"
+    cd "$dir" && mono-service -l:"$lock" -d:"$dir" PreProcessor.exe ;;
   stop) [ -f "$lock" ] && kill "$(cat "$lock")" && while kill -0 "$(cat "$lock" 2>/dev/null)" 2>/dev/null; do sleep 0.2; done ;;
   status) if [ -f "$lock" ] && kill -0 "$(cat "$lock")" 2>/dev/null; then echo running; else echo stopped; fi ;;
   *) echo "usage: $0 standalone|start|stop|status"; exit 2 ;;
