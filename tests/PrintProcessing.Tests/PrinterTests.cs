@@ -47,12 +47,7 @@ namespace PrintProcessing.Tests
 			WindowsPrintAgent agent = new WindowsPrintAgent();
 			agent.Logger = Log;
 			agent.PrinterName = "";
-			ForwardingProcessor formPrinter = new ForwardingProcessor();
-			formPrinter.Logger = Log;
-			formPrinter.Id = "formPrinter";
-			formPrinter.PropertyMapping = "PrintPsFile:FilesToPrint";
-			formPrinter.Processor = agent;
-			formPrinter.Process(job);
+			Forward("formPrinter", "PrintPsFile:FilesToPrint", agent).Process(job);
 			return job;
 		}
 

@@ -54,6 +54,12 @@ namespace PrintProcessing.Tests
 			Directory.SetCurrentDirectory(oldDir);
 		}
 
+		/// <summary>A step as an app config wraps it: a ForwardingProcessor with its id and mapping.</summary>
+		private protected static ForwardingProcessor Forward(string id, string mapping, IProcessor processor)
+		{
+			return new ForwardingProcessor { Logger = Log, Id = id, PropertyMapping = mapping, Processor = processor };
+		}
+
 		public static int FreePort()
 		{
 			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
@@ -223,21 +229,11 @@ namespace PrintProcessing.Tests
 			FileSaveAgent saver = new FileSaveAgent();
 			saver.Logger = Log;
 
-			ForwardingProcessor pdfSaver = new ForwardingProcessor();
-			pdfSaver.Logger = Log;
-			pdfSaver.Id = "pdfSaver";
-			pdfSaver.PropertyMapping = "JobDataFile:FileToSave";
-			pdfSaver.Processor = saver;
-			pdfSaver.Process(job);
+			Forward("pdfSaver", "JobDataFile:FileToSave", saver).Process(job);
 			Assert.False(File.Exists(Path.Combine(dir, "static.xml")));
 			Assert.Equal(data, job.GetStringProperty("FileToSave"));
 
-			ForwardingProcessor psSaver = new ForwardingProcessor();
-			psSaver.Logger = Log;
-			psSaver.Id = "psSaver";
-			psSaver.PropertyMapping = "JobDataFile:FileToSave";
-			psSaver.Processor = saver;
-			psSaver.Process(job);
+			Forward("psSaver", "JobDataFile:FileToSave", saver).Process(job);
 			Assert.True(File.Exists(Path.Combine(dir, "target.xml")));
 			Assert.Equal(ProcessingJob.JobStatus.NEW, job.Status);
 		}
