@@ -138,12 +138,12 @@ namespace Lantaria.Pod.PreProcessor
 
             XmlElement formWidth = configDoc.CreateElement("entry", "http://www.springframework.net");
             formWidth.SetAttribute("key", "FormWidth");
-            formWidth.SetAttribute("value", formConfig.Width.ToString());
+            formWidth.SetAttribute("value", formConfig.Width.ToString(System.Globalization.CultureInfo.InvariantCulture));
             propertiesDict.AppendChild(formWidth);
 
             XmlElement formHeight = configDoc.CreateElement("entry", "http://www.springframework.net");
             formHeight.SetAttribute("key", "FormHeight");
-            formHeight.SetAttribute("value", formConfig.Height.ToString());
+            formHeight.SetAttribute("value", formConfig.Height.ToString(System.Globalization.CultureInfo.InvariantCulture));
             propertiesDict.AppendChild(formHeight);
 
             XmlElement urlProp = (XmlElement)configDoc.SelectSingleNode( "//mh:property[@name='Name']", configNsmgr);

@@ -44,7 +44,7 @@ namespace Lantaria.Pod.PreProcessor
 
 		public PatternManagerRegistryImpl()
 		{
-            System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
+            System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
             instance = this;
 		}
@@ -285,6 +285,7 @@ namespace Lantaria.Pod.PreProcessor
                 {
                     HttpWebResponse errorResponse = (HttpWebResponse)ex.Response;
                     response.StatusCode = (int)errorResponse.StatusCode;
+                    errorResponse.Close();
                     logger.Warn("PatternManager::Allocate, protocol error: '" + ex.Message + "'");
                 }
                 else if (ex.Status == WebExceptionStatus.Timeout)
@@ -446,6 +447,7 @@ namespace Lantaria.Pod.PreProcessor
                 if ((ex.Status == WebExceptionStatus.ProtocolError) && (((HttpWebResponse)ex.Response).StatusCode == HttpStatusCode.NotModified))
                 {
                     logger.Debug("PatternManagerRegistryImpl::FetchApp - Application doesn't need to be updated");
+                    ex.Response.Close();
                     return null;
                 }
                 else
@@ -506,6 +508,7 @@ namespace Lantaria.Pod.PreProcessor
                         // These errors are okay, maybe required, and mean that the registry is actually working...
                         stdProtocolError = true;
                     }
+                    errResp.Close();
                 }
 
                 if (!stdProtocolError)
@@ -563,6 +566,7 @@ namespace Lantaria.Pod.PreProcessor
             
             // Header
             byte[] boundarybytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "\r\n");
+            byte[] closingbytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
             string formdataTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\nContent-Type: application/octet-stream\r\n\r\n";
 
 			Stream stream = wr.GetRequestStream();
@@ -574,11 +578,13 @@ namespace Lantaria.Pod.PreProcessor
                 byte[] formitembytes = System.Text.Encoding.UTF8.GetBytes(formitem);
                 stream.Write(formitembytes, 0, formitembytes.Length);
 
-                FileStream overlayFileStream = new FileStream(overlayDataFiles[i], FileMode.Open);
-                CopyStream(overlayFileStream, stream);
-                overlayFileStream.Close();
+                using (FileStream overlayFileStream = new FileStream(overlayDataFiles[i], FileMode.Open))
+                {
+                    CopyStream(overlayFileStream, stream);
+                }
 
-                stream.Write(boundarybytes, 0, boundarybytes.Length);
+                byte[] delimiterbytes = i < patternIds.Length - 1 ? boundarybytes : closingbytes;
+                stream.Write(delimiterbytes, 0, delimiterbytes.Length);
             }
 
             stream.Close();
@@ -621,6 +627,7 @@ namespace Lantaria.Pod.PreProcessor
             {
                 // Header
                 byte[] boundarybytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "\r\n");
+                byte[] closingbytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
                 mem.Write(boundarybytes, 0, boundarybytes.Length);
 
 
@@ -636,7 +643,8 @@ namespace Lantaria.Pod.PreProcessor
                     byte[] buffer = File.ReadAllBytes(filePath);
                     mem.Write(buffer, 0, buffer.Length);
 
-                    mem.Write(boundarybytes, 0, boundarybytes.Length);
+                    byte[] delimiterbytes = startPos <= filePaths.Length ? boundarybytes : closingbytes;
+                    mem.Write(delimiterbytes, 0, delimiterbytes.Length);
                 }
 
                 wr.ContentLength = mem.Length;

@@ -30,6 +30,7 @@ namespace Lantaria.Pod.PreProcessor {
                     System.Net.HttpWebResponse errorResponse = (System.Net.HttpWebResponse)e.Response;
                     string errMsg = e.Message;
                     string desc = errorResponse.Headers.Get(HEADER_PAPER_DESC);
+                    errorResponse.Close();
                     if (desc != null) {
                         errMsg = desc;
                     }

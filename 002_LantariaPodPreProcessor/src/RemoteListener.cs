@@ -124,7 +124,11 @@ namespace Lantaria.Pod.PreProcessor
 
       try
       {
-        mi_Channel = new TcpChannel(listeningPort);
+        // Only the manager on this computer calls the service: the channel listens on the loopback address alone.
+        IDictionary channelProperties = new Hashtable();
+        channelProperties["port"] = listeningPort;
+        channelProperties["bindTo"] = "127.0.0.1";
+        mi_Channel = new TcpChannel(channelProperties, null, null);
         ChannelServices.RegisterChannel(mi_Channel, false);
         mi_Transfer = new cTransfer();
         mi_Service = RemotingServices.Marshal(mi_Transfer, "PrintProcessorService");
@@ -169,8 +173,8 @@ namespace Lantaria.Pod.PreProcessor
         app.Modified = (string)config.Properties["modified"];
         app.PatternType = (string)config.Properties["patterntype"];
         app.DeviceType = (string)config.Properties["devicetype"];
-        app.Width = config.Properties.Contains("formwidth") ? double.Parse((string)config.Properties["formwidth"]) : 0;
-        app.Height = config.Properties.Contains("formheight") ? double.Parse((string)config.Properties["formheight"]) : 0;
+        app.Width = config.Properties.Contains("formwidth") ? double.Parse((string)config.Properties["formwidth"], cultureInfo) : 0;
+        app.Height = config.Properties.Contains("formheight") ? double.Parse((string)config.Properties["formheight"], cultureInfo) : 0;
 
         appList.Add(app);
       }
@@ -201,13 +205,13 @@ namespace Lantaria.Pod.PreProcessor
 
       response.hashTable.Add("hostname", uri.Authority);
       response.hashTable.Add("username", string.IsNullOrWhiteSpace(serverCredential.Username) ? "" : serverCredential.Username.ToString());
-      response.hashTable.Add("password", serverCredential.Password.ToString());
+      response.hashTable.Add("password", serverCredential.Password ?? "");
       response.hashTable.Add("defaultPrinter", printAgent.PrinterName);
       response.hashTable.Add("logfile", GetLogFilePath());
       response.hashTable.Add("proxyMode", registry.ProxyMode.ToString());
       response.hashTable.Add("proxyAddress", registry.ProxyAddress);
       response.hashTable.Add("proxyUsername", string.IsNullOrWhiteSpace(proxyCredential.Username) ? "" : proxyCredential.Username);
-      response.hashTable.Add("proxyPassword", proxyCredential.Password.ToString());
+      response.hashTable.Add("proxyPassword", proxyCredential.Password ?? "");
       response.hashTable.Add("proxyDomain", registry.ProxyDomain);
 
       return response;
@@ -274,13 +278,15 @@ namespace Lantaria.Pod.PreProcessor
         elm = (XmlElement)xmlDoc.SelectSingleNode("/ns:objects/ns:object[@id='registry']", nsmgr);
 
         XmlElement urlElm;
-        urlElm = (XmlElement)elm.SelectSingleNode("//ns:property[@name='Url']", nsmgr);
+        urlElm = (XmlElement)elm.SelectSingleNode("ns:property[@name='Url']", nsmgr);
 
         string url = "https://" + host + "/formidable/registry/rpc.php";
         urlElm.SetAttribute("value", url);
 
         setNodeProperty(elm, "BasicAuthUsername", "", nsmgr);
         setNodeProperty(elm, "BasicAuthPassword", "", nsmgr);
+        setNodeProperty(elm, "ProxyUsername", "", nsmgr);
+        setNodeProperty(elm, "ProxyPassword", "", nsmgr);
         CredentialManagement.Credential serverCredential = new CredentialManagement.Credential
         {
           Target = "PrintProcessor",
@@ -328,7 +334,7 @@ namespace Lantaria.Pod.PreProcessor
 
     private void setNodeProperty(XmlElement element, string propertyName, string propertyValue, XmlNamespaceManager mngr)
     {
-      string path = "//ns:property[@name='" + propertyName + "']";
+      string path = "ns:property[@name='" + propertyName + "']";
       XmlElement property = (XmlElement)element.SelectSingleNode(path, mngr);
       if (property == null)
       {
@@ -353,9 +359,9 @@ namespace Lantaria.Pod.PreProcessor
       elm = (XmlElement)xmlDoc.SelectSingleNode("/ns:objects/ns:object[@id='registry']", nsmgr);
 
       XmlElement usernameElm;
-      usernameElm = (XmlElement)elm.SelectSingleNode("//ns:property[@name='BasicAuthUsername']", nsmgr);
+      usernameElm = (XmlElement)elm.SelectSingleNode("ns:property[@name='BasicAuthUsername']", nsmgr);
       XmlElement passwordElm;
-      passwordElm = (XmlElement)elm.SelectSingleNode("//ns:property[@name='BasicAuthPassword']", nsmgr);
+      passwordElm = (XmlElement)elm.SelectSingleNode("ns:property[@name='BasicAuthPassword']", nsmgr);
 
       string username = usernameElm.GetAttribute("value");
       string password = passwordElm.GetAttribute("value");
@@ -373,9 +379,9 @@ namespace Lantaria.Pod.PreProcessor
       }
 
       XmlElement proxyUsernameElm;
-      proxyUsernameElm = (XmlElement)elm.SelectSingleNode("//ns:property[@name='ProxyUsername']", nsmgr);
+      proxyUsernameElm = (XmlElement)elm.SelectSingleNode("ns:property[@name='ProxyUsername']", nsmgr);
       XmlElement proxyPasswordElm;
-      proxyPasswordElm = (XmlElement)elm.SelectSingleNode("//ns:property[@name='ProxyPassword']", nsmgr);
+      proxyPasswordElm = (XmlElement)elm.SelectSingleNode("ns:property[@name='ProxyPassword']", nsmgr);
 
       string proxyUsername = proxyUsernameElm.GetAttribute("value");
       string proxyPassword = proxyPasswordElm.GetAttribute("value");
@@ -432,6 +438,10 @@ namespace Lantaria.Pod.PreProcessor
           {
             response.message = "Could not contact formidable registry. The requested file was not found: "
               + ex.Response.ResponseUri + ". Please verify the hostname and that your formidable system is properly installed.";
+          }
+          else
+          {
+            response.message = "Unable to download applications due to error: " + ex.Message;
           }
         }
         else

@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 # STAND-IN for the pattern "registry" server (an outside HTTPS server that can't be had
-# here). It serves what PatternManagerRegistryImpl and FormInstaller ask of it, over HTTPS that
-# still allows TLS 1.0 (the client sets SecurityProtocolType.Tls only) and behind HTTP Basic auth
+# here). It serves what PatternManagerRegistryImpl and FormInstaller ask of it, over HTTPS
+# (TLS 1.2 or later, as the client sets SecurityProtocolType.Tls12) and behind HTTP Basic auth
 # that answers 401 first (the client does not send credentials pre-emptively):
 #   GET  /formidable/registry/                       TestConnection: 200 with credentials, else 401
 #   GET  /formidable/registry/rpc.php?action=listapps    the application ids (folders of the apps folder)
@@ -34,7 +34,6 @@ import threading
 import time
 import urllib.parse
 import uuid
-import warnings
 import xml.etree.ElementTree as ET
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from xml.sax.saxutils import quoteattr
@@ -381,14 +380,15 @@ def version_param(q):
 
 def parse_multipart(body, boundary):
     """Parts of a multipart/form-data body as (Content-Disposition parameters, data). Takes the
-    client's form too: a CRLF before the first delimiter and no closing "--boundary--"."""
+    client's form too: a CRLF before the first delimiter. A body with no closing "--boundary--"
+    is cut short: 400."""
     delimiter = b"\r\n--" + boundary
     if not body.startswith(b"\r\n"):
         body = b"\r\n" + body
     parts = []
     for segment in body.split(delimiter)[1:]:
         if segment.startswith(b"--"):
-            break                                   # the closing delimiter
+            return parts                            # the closing delimiter
         eol = segment.find(b"\r\n")
         if eol < 0:
             continue                                # the end of the body after the last delimiter
@@ -403,7 +403,7 @@ def parse_multipart(body, boundary):
                 for param in re.finditer(r';\s*([A-Za-z*]+)="?([^";]*)"?', value):
                     disp[param.group(1).lower()] = param.group(2)
         parts.append((disp, data))
-    return parts
+    raise RequestError(400, "the multipart body has no closing delimiter\n")
 
 
 class Handler(BaseHTTPRequestHandler):
@@ -573,7 +573,7 @@ def stop_on_signal(signum, frame):
 
 def main():
     env = os.environ.get
-    p = argparse.ArgumentParser(description="Stand-in for the pattern registry (HTTPS, TLS 1.0 allowed).")
+    p = argparse.ArgumentParser(description="Stand-in for the pattern registry (HTTPS, TLS 1.2 or later).")
     p.add_argument("--port", type=int, default=int(env("REGISTRY_PORT", "8443")), help="port on 127.0.0.1 (REGISTRY_PORT, 8443)")
     p.add_argument("--user", default=env("REGISTRY_USER"), help="Basic auth user name (REGISTRY_USER)")
     p.add_argument("--password", default=env("REGISTRY_PASSWORD"), help="Basic auth password (REGISTRY_PASSWORD)")
@@ -591,10 +591,7 @@ def main():
 
     registry = Registry(a.apps, a.state, uploads, a.user, a.password)
     context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-    with warnings.catch_warnings():
-        warnings.simplefilter("ignore", DeprecationWarning)   # TLS 1.0 is wanted here
-        context.minimum_version = ssl.TLSVersion.TLSv1
-    context.set_ciphers("DEFAULT:@SECLEVEL=0")
+    context.minimum_version = ssl.TLSVersion.TLSv1_2
     context.load_cert_chain(cert, key)
     server = Server(("127.0.0.1", a.port), registry, context)
     signal.signal(signal.SIGTERM, stop_on_signal)

@@ -18,6 +18,10 @@ namespace PrintProcessing.Tests
 		public void RemotingRoundTripToTheRemoteListener()
 		{
 			WriteApp("orders", Path.Combine(dir, "out.xml"), "<ref object='fileSaver'/>");
+			string app = Path.Combine(dir, "appConfigs", "app_orders.xml");
+			File.WriteAllText(app, File.ReadAllText(app).Replace("</dictionary>", "<entry key='FormWidth' value='210.5'/></dictionary>"));
+			File.WriteAllText("common.xml", File.ReadAllText("common.xml")
+				.Replace("name=\"ProxyUsername\" value=\"\"", "name=\"ProxyUsername\" value=\"olduser\"").Replace("name=\"ProxyPassword\" value=\"\"", "name=\"ProxyPassword\" value=\"oldpass\""));
 			XmlApplicationContext service = ServiceContext();
 			((ProcessingConfigManager)service.GetObject("configManager")).StartUp();
 			RemoteListener listener = (RemoteListener)service.GetObject("remoteListener");
@@ -27,9 +31,31 @@ namespace PrintProcessing.Tests
 			string port = config.SelectSingleNode("//*[@id='remoteListener']/*[@name='ListeningPort']/@value").Value;
 			cTransfer transfer = (cTransfer)Activator.GetObject(typeof(cTransfer), "tcp://localhost:" + port + "/PrintProcessorService");
 
-			ArrayList apps = transfer.GetAppList().appList;
+			// Only this computer reaches the service.
+			foreach (System.Net.IPAddress address in System.Net.Dns.GetHostAddresses(System.Net.Dns.GetHostName()))
+			{
+				if (!System.Net.IPAddress.IsLoopback(address))
+				{
+					Assert.Throws<System.Net.Sockets.SocketException>(() => new System.Net.Sockets.TcpClient(address.ToString(), int.Parse(port)));
+				}
+			}
+
+			// The form width is read the same under a culture with a decimal comma.
+			System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+			System.Globalization.CultureInfo.DefaultThreadCurrentCulture = System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+			ArrayList apps;
+			try
+			{
+				apps = transfer.GetAppList().appList;
+			}
+			finally
+			{
+				System.Globalization.CultureInfo.DefaultThreadCurrentCulture = null;
+				System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+			}
 			Assert.Single(apps);
 			Assert.Equal("orders", ((FormApp)apps[0]).Name);
+			Assert.Equal(210.5, ((FormApp)apps[0]).Width);
 
 			Assert.True(transfer.SetRegistrySettings("registry.example:8443", "printer", "secret", "http://proxy:3128", "puser", "ppass", "corp", "CUSTOM").success);
 			Assert.True(transfer.SetDefaultPrinter("OfficeLaser").success);
@@ -39,6 +65,10 @@ namespace PrintProcessing.Tests
 			Assert.Equal("secret", settings["password"]);
 			Assert.Equal("CUSTOM", settings["proxyMode"]);
 			Assert.Equal("puser", settings["proxyUsername"]);
+			// A restart keeps the proxy user just saved.
+			listener.Shutdown();
+			listener.StartUp();
+			Assert.Equal("puser", transfer.GetRegistrySettings().hashTable["proxyUsername"]);
 			Assert.Equal("OfficeLaser", settings["defaultPrinter"]);
 			Assert.Equal("https://registry.example:8443/formidable/registry/rpc.php",
 				((PatternManagerRegistryImpl)new XmlApplicationContext("common.xml").GetObject("registry")).Url);
