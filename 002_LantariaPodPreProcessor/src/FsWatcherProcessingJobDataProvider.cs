@@ -118,6 +118,7 @@ namespace Lantaria.Pod.PreProcessor
 			// only after that succeeds.
 			while ((fileName = eventQueue.Dequeue()) != null)
 			{
+				bool taken = false;
 				try
 				{
                     // Open stream and read
@@ -125,6 +126,7 @@ namespace Lantaria.Pod.PreProcessor
                     {
                         consumer.OnProcessingJobDataAvailable(reader, strCfgName, fileName);
                     }
+					taken = true;
 
 					// Remove file
 					File.Delete(fileName);
@@ -133,9 +135,22 @@ namespace Lantaria.Pod.PreProcessor
 				catch (Exception e)
 				{
 					logger.Warn("FsWatcherProcessingJobDataProvider::Run, " + e.GetType() + ": " + e.Message);
-					// A failed file goes back on the queue and is retried, for example while it is
-					// still being written; a file that always fails repeats with no limit.
-					eventQueue.Enqueue(fileName);
+					// A file the consumer has not taken goes back on the queue and is retried after
+					// the queue's 100 ms pause, for example while it is still being written; a file
+					// that always fails repeats with no limit. A taken file that could not be
+					// deleted is not handed on again.
+					if (!taken)
+					{
+						eventQueue.Enqueue(fileName);
+						try
+						{
+							Thread.Sleep(100);
+						}
+						catch (ThreadInterruptedException)
+						{
+							return;
+						}
+					}
 				}
 			}
 		}
@@ -168,6 +183,8 @@ namespace Lantaria.Pod.PreProcessor
 			if (watcher != null)
 			{
 				watcher.EnableRaisingEvents = false;
+				watcher.Dispose();
+				watcher = null;
 			}
 
 			if (worker != null)
@@ -184,6 +201,7 @@ namespace Lantaria.Pod.PreProcessor
 			if (watcher != null)
 			{
 				watcher.EnableRaisingEvents = false;
+				watcher.Dispose();
 			}
 
 			watcher = new FileSystemWatcher(strWatchedFolder);

@@ -180,6 +180,12 @@ namespace Lantaria.Pod.PreProcessor
 			}
 			catch (Exception e)
 			{
+				// A shutdown interrupting a step leaves the job in "inprocess", to be resumed at the
+				// next start, as the check after each step does.
+				if (!fRun)
+				{
+					return;
+				}
 				logger.Error("ProcessingDirector::Run, Exception while processing job: " + job.JobId + " in configuration " + job.ConfigName, e);
 				job.Status = ProcessingJob.JobStatus.FAILURE;
 				job.StatusMessage = e.ToString();

@@ -365,7 +365,7 @@ namespace Lantaria.Pod.PreProcessor
 
 		/// <summary>
 		/// FileMode.CreateNew throws if the file already exists, so a reused job id is logged and
-		/// returns null instead of overwriting an earlier job's data.
+		/// rethrown instead of overwriting an earlier job's data; the provider keeps the input.
 		/// </summary>
 		private String CreateJobDataFile(Int32 jobId, String configName, BinaryReader br)
 		{
@@ -385,7 +385,7 @@ namespace Lantaria.Pod.PreProcessor
 			catch (Exception e)
 			{
 				logger.Fatal("ProcessingJobManagerFsImpl::CreateJobDataFile(), Can not create job data file: " + strJobDataFileName, e);
-				return null;
+				throw;
 			}
 			
 			return strJobDataFileName;
@@ -435,8 +435,8 @@ namespace Lantaria.Pod.PreProcessor
 
 		/// <summary>
 		/// Reads the counter, returns it and writes back the value plus one, under a lock so
-		/// concurrent providers get distinct ids. It returns -1 if the file cannot be read or is
-		/// empty.
+		/// concurrent providers get distinct ids. It throws if the file cannot be read or holds no
+		/// number, so no job is given the id -1.
 		/// </summary>
 		private int NewJobId()
 		{
@@ -472,6 +472,10 @@ namespace Lantaria.Pod.PreProcessor
                         logger.Fatal("ProcessingJobManagerFsImpl::NewJobId(), Can not write jid-file: " + strJobIdFile, e);
                     }
 
+                }
+                else
+                {
+                    throw new IOException("ProcessingJobManagerFsImpl::NewJobId(), no job id in jid-file: " + strJobIdFile);
                 }
             }
 			return jobId;

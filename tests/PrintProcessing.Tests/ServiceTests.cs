@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -236,6 +237,147 @@ namespace PrintProcessing.Tests
 			Forward("psSaver", "JobDataFile:FileToSave", saver).Process(job);
 			Assert.True(File.Exists(Path.Combine(dir, "target.xml")));
 			Assert.Equal(ProcessingJob.JobStatus.NEW, job.Status);
+		}
+
+		[Fact]
+		public void DataFileThatCannotBeMadeKeepsTheInput()
+		{
+			WriteApp("copy", Path.Combine(dir, "copied.xml"), "<ref object='fileSaver'/>");
+			string inprocess = Path.Combine(dir, "jobs", "inprocess");
+			Directory.CreateDirectory(inprocess);
+			File.WriteAllText(Path.Combine(dir, "jobs", "jid"), "7");
+			// A data file that a crash left without its info file already holds the next id.
+			File.WriteAllText(Path.Combine(inprocess, "7_copy.pjd"), "<root>left over</root>");
+			ProcessingDirector director = ProcessingDirector.Startup((ProcessingDirector)ServiceContext().GetObject("director"));
+			try
+			{
+				Drop("copy-inbox", "a.xml", "<root>a</root>");
+				WaitFor(Path.Combine(dir, "jobs", "success", "8_copy.pji"));
+				Assert.Equal("<root>a</root>", File.ReadAllText(Path.Combine(dir, "copied.xml")));
+			}
+			finally
+			{
+				director.Shutdown();
+			}
+		}
+
+		[Fact]
+		public void UnreadableJobCounterKeepsTheInput()
+		{
+			WriteApp("copy", Path.Combine(dir, "copied.xml"), "<ref object='fileSaver'/>");
+			Directory.CreateDirectory(Path.Combine(dir, "jobs"));
+			string jid = Path.Combine(dir, "jobs", "jid");
+			File.WriteAllText(jid, "garbage");
+			ProcessingDirector director = ProcessingDirector.Startup((ProcessingDirector)ServiceContext().GetObject("director"));
+			try
+			{
+				Drop("copy-inbox", "a.xml", "<root>a</root>");
+				Thread.Sleep(1000);
+				Assert.True(File.Exists(Path.Combine(dir, "copy-inbox", "a.xml")));
+				File.WriteAllText(jid, "5");
+				WaitFor(Path.Combine(dir, "jobs", "success", "5_copy.pji"));
+			}
+			finally
+			{
+				director.Shutdown();
+			}
+		}
+
+		[Fact]
+		public void ShutdownLeavesARunningJobToResume()
+		{
+			WriteApp("wait", Path.Combine(dir, "copied.xml"), "<object type='PrintProcessing.Tests.WaitingStep, PrintProcessing.Tests'/>");
+			ProcessingDirector director = ProcessingDirector.Startup((ProcessingDirector)ServiceContext().GetObject("director"));
+			try
+			{
+				Drop("wait-inbox", "a.xml", "<root>a</root>");
+				Assert.True(WaitingStep.Entered.WaitOne(30000));
+			}
+			finally
+			{
+				director.Shutdown();
+			}
+			Assert.True(File.Exists(Path.Combine(dir, "jobs", "inprocess", "1_wait.pji")));
+			Assert.False(File.Exists(Path.Combine(dir, "jobs", "failed", "1_wait.pji")));
+		}
+
+		/// <summary>A provider watching a folder of the test for *.xml files, handing them to the consumer.</summary>
+		private FsWatcherProcessingJobDataProvider Watch(string inbox, IProcessingJobDataConsumer consumer)
+		{
+			Directory.CreateDirectory(Path.Combine(dir, inbox));
+			FsWatcherProcessingJobDataProvider provider = new FsWatcherProcessingJobDataProvider { Logger = Log, Name = inbox, WatchedFolder = Path.Combine(dir, inbox), WatchFilter = "*.xml" };
+			provider.SetConfigName("app");
+			provider.SetProcessingJobDataConsumer(consumer);
+			provider.Startup();
+			return provider;
+		}
+
+		[Fact]
+		public void FileThatAlwaysFailsIsRetriedWithAPause()
+		{
+			CountingConsumer consumer = new CountingConsumer { OnData = file => { throw new IOException("corrupt"); } };
+			FsWatcherProcessingJobDataProvider provider = Watch("inbox", consumer);
+			try
+			{
+				Drop("inbox", "a.xml", "<root>a</root>");
+				Thread.Sleep(1000);
+			}
+			finally
+			{
+				provider.Shutdown();
+			}
+			Assert.InRange(consumer.Calls, 1, 20);
+		}
+
+		[Fact]
+		public void TakenFileThatCannotBeDeletedIsNotTakenAgain()
+		{
+			string held = Path.Combine(dir, "inbox", "a.xml");
+			// Another program holds the file from when its data is taken until it lets it go below.
+			CountingConsumer consumer = new CountingConsumer { OnData = file => Process.Start("chattr", "+i \"" + file + "\"").WaitForExit() };
+			FsWatcherProcessingJobDataProvider provider = Watch("inbox", consumer);
+			try
+			{
+				Drop("inbox", "a.xml", "<root>a</root>");
+				for (int i = 0; i < 300 && consumer.Calls == 0; i++)
+				{
+					Thread.Sleep(100);
+				}
+				Thread.Sleep(500);
+				Process.Start("chattr", "-i \"" + held + "\"").WaitForExit();
+				Thread.Sleep(1000);
+			}
+			finally
+			{
+				provider.Shutdown();
+				Process.Start("chattr", "-i \"" + held + "\"").WaitForExit();
+			}
+			Assert.Equal(1, consumer.Calls);
+		}
+	}
+
+	/// <summary>A step that waits until the director's shutdown interrupts it.</summary>
+	internal class WaitingStep : IProcessor
+	{
+		public static readonly ManualResetEvent Entered = new ManualResetEvent(false);
+
+		public void Process(ProcessingJob job)
+		{
+			Entered.Set();
+			Thread.Sleep(Timeout.Infinite);
+		}
+	}
+
+	/// <summary>A consumer that counts the files handed to it and runs OnData on each.</summary>
+	internal class CountingConsumer : IProcessingJobDataConsumer
+	{
+		public int Calls;
+		public Action<string> OnData;
+
+		public void OnProcessingJobDataAvailable(BinaryReader br, string configName, string originalFileName)
+		{
+			Calls++;
+			OnData(originalFileName);
 		}
 	}
 }
