@@ -60,9 +60,9 @@ namespace Lantaria.Pod.PreProcessor
             XmlElement widthNode = (XmlElement)configNode.SelectSingleNode("//Width");
             if (widthNode != null)
             {
-                // Parsed with the current culture, unlike widget coordinates. A value such as
-                // "210.5" can fail or scale by ten under a comma-decimal culture.
-                width = Double.Parse(widthNode.InnerText);
+                // Parsed with the invariant culture, like widget coordinates, so a value such as
+                // "210.5" reads the same under a comma-decimal culture.
+                width = Double.Parse(widthNode.InnerText, System.Globalization.CultureInfo.InvariantCulture);
             }
 
             //Height
@@ -71,7 +71,7 @@ namespace Lantaria.Pod.PreProcessor
             XmlElement heightNode = (XmlElement)configNode.SelectSingleNode("//Height");
             if (heightNode != null)
             {
-                height = Double.Parse(heightNode.InnerText);
+                height = Double.Parse(heightNode.InnerText, System.Globalization.CultureInfo.InvariantCulture);
             }
 
             //Name
@@ -111,8 +111,8 @@ namespace Lantaria.Pod.PreProcessor
             if (devSupportNode != null)
             {
                 // Pen/Tablet
-                XmlElement tabletNode = (XmlElement)devSupportNode.SelectSingleNode("//Neopen");
-                if (tabletNode != null && tabletNode.Attributes["enabled"].Value == "true")
+                XmlElement tabletNode = (XmlElement)devSupportNode.SelectSingleNode(".//Neopen");
+                if (tabletNode != null && tabletNode.GetAttribute("enabled") == "true")
                 {
                     appType = appTypeEnum.Neopen;
                 }

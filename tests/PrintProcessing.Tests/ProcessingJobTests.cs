@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
+using System.Globalization;
 using System.IO;
+using System.Threading;
 using Lantaria.Pod.PreProcessor;
 using log4net;
 using Xunit;
@@ -120,6 +122,41 @@ namespace PrintProcessing.Tests
 				ProcessingJob other = new ProcessingJob(2, "formA", Log);
 				other.JobDataFile = file;
 				Assert.Empty(other.JobDataFileSettings);
+			}
+			finally
+			{
+				File.Delete(file);
+			}
+		}
+
+		[Fact]
+		public void FormSizesReadTheSameInAnyCulture()
+		{
+			string file = Path.GetTempFileName();
+			File.WriteAllText(file, "<Form><Width>210.5</Width><Height>297.25</Height></Form>");
+			CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				FormConfig config = new FormConfig(file);
+				Assert.Equal(210.5, config.Width);
+				Assert.Equal(297.25, config.Height);
+			}
+			finally
+			{
+				Thread.CurrentThread.CurrentCulture = culture;
+				File.Delete(file);
+			}
+		}
+
+		[Fact]
+		public void FormNeopenWithoutEnabledIsNoNeopenForm()
+		{
+			string file = Path.GetTempFileName();
+			File.WriteAllText(file, "<Form><DeviceSupport><Neopen/></DeviceSupport></Form>");
+			try
+			{
+				Assert.Equal(FormConfig.appTypeEnum.Pen, new FormConfig(file).AppType);
 			}
 			finally
 			{
