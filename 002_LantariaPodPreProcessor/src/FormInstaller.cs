@@ -255,10 +255,16 @@ namespace Lantaria.Pod.PreProcessor
             byte[] layoutData = Convert.FromBase64String(data);
 
             FileStream fs = new FileStream(outputFileName, FileMode.Create, FileAccess.Write);
-            BinaryWriter bw = new BinaryWriter(fs);
-            bw.Write(layoutData);
-            bw.Close();
-            fs.Close();
+            try
+            {
+                BinaryWriter bw = new BinaryWriter(fs);
+                bw.Write(layoutData);
+                bw.Close();
+            }
+            finally
+            {
+                fs.Close();
+            }
         }
 
         public void updateFormConfig(String appId, ProcessingJob job){
@@ -324,7 +330,7 @@ namespace Lantaria.Pod.PreProcessor
 
         private string GetFullPath(string appId)
         {                      
-            return Path.GetFullPath("appConfigs" + Path.DirectorySeparatorChar + "app_" + appId + ".xml");
+            return Path.GetFullPath(appConfigDir + Path.DirectorySeparatorChar + "app_" + appId + ".xml");
         }
 
         private string[] FilterApps(string[] apps, bool keepExisting)

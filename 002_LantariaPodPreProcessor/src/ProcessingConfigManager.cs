@@ -77,7 +77,10 @@ namespace Lantaria.Pod.PreProcessor
 			// freshly installed one; the return value is the installer's count of installed forms.
 			int updated = formInstaller.FetchApplication(cfgName);
 			FileInfo fi = new FileInfo( AppConfigDirectory+Path.DirectorySeparatorChar+"app_"+cfgName+".xml" );
-			LoadProcessingConfig( fi );
+			if( !LoadProcessingConfig( fi ) )
+			{
+				throw new ApplicationException("ProcessingConfigManager::UpdateProcessingConfig, Unable to load the updated application in "+fi.FullName);
+			}
 			
 			return updated;
 		}
@@ -130,7 +133,7 @@ namespace Lantaria.Pod.PreProcessor
 			}
 		}
 		
-		private void LoadProcessingConfig(FileInfo fi)
+		private bool LoadProcessingConfig(FileInfo fi)
 		{
 			try
 			{
@@ -159,7 +162,9 @@ namespace Lantaria.Pod.PreProcessor
 				// A config that fails to load is logged and skipped; other configs still load and
 				// any earlier copy with the same name stays in the list.
 				logger.Error("ProcessingConfigManager::BuildApplicationList, Unable to initialize application in "+fi.FullName+". Exception:"+e);
+				return false;
 			}
+			return true;
 		}
 		
 	}

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -137,6 +138,39 @@ namespace PrintProcessing.Tests
 			{
 				Process.Start("cp", "-r \"" + Path.Combine(server.Stub, "apps", "demo-copied") + "\" \"" + server.Apps + "\"").WaitForExit();
 			}
+		}
+
+		[Fact]
+		public void InstallerUsesItsAppConfigDirectory()
+		{
+			FormInstaller installer = (FormInstaller)common.GetObject("formInstaller");
+			installer.AppConfigDirectory = Path.Combine(dir, "installed");
+			installer.FetchApplication("demo-unique");
+			Assert.Equal(1, installer.GetAppVersion("demo-unique"));
+		}
+
+		[Fact]
+		public void InstallerClosesAFileItCannotWrite()
+		{
+			FormInstaller installer = (FormInstaller)common.GetObject("formInstaller");
+			string file = Path.Combine(dir, "apps", "full", "big.bin");
+			Directory.CreateDirectory(Path.GetDirectoryName(file));
+			// The file lies on a full disk.
+			Process.Start("ln", "-s /dev/full \"" + file + "\"").WaitForExit();
+			Hashtable appData = new Hashtable();
+			appData["filedata"] = System.Text.Encoding.UTF8.GetBytes("<Files><File name='big.bin'>" + Convert.ToBase64String(new byte[100000]) + "</File></Files>");
+			Assert.Throws<IOException>(() => installer.InstallBase64Form("full", appData, "default.xml"));
+			File.Open(file, FileMode.Open, FileAccess.Write, FileShare.None).Close();
+		}
+
+		[Fact]
+		public void UpdatedAppThatFailsToLoadIsReported()
+		{
+			// The app configs the installer builds from default.xml name a step type that is not there.
+			File.WriteAllText("default.xml", File.ReadAllText("default.xml").Replace("Lantaria.Pod.PreProcessor.ForwardingProcessor", "Lantaria.Pod.PreProcessor.MissingProcessor"));
+			ProcessingConfigManager configs = new ProcessingConfigManager { CommonConfigFile = "common.xml", AppConfigDirectory = "appConfigs", Logger = Log };
+			configs.StartUp();
+			Assert.Throws<ApplicationException>(() => configs.UpdateProcessingConfig("demo-unique"));
 		}
 
 		private ProcessingJob PrintJob(string copies)
