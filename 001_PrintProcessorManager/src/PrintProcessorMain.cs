@@ -406,13 +406,13 @@ namespace PrintProcessorManager
                 if (controller.CanStop)
                 {
                     controller.Stop();
-                    controller.WaitForStatus(ServiceControllerStatus.StopPending);
+                    controller.WaitForStatus(ServiceControllerStatus.Stopped);
                     updateStatusLabel();
                     controller.WaitForStatus(ServiceControllerStatus.Stopped);
                     updateStatusLabel();
                 }
 				controller.Start();
-                controller.WaitForStatus(ServiceControllerStatus.StartPending);
+                controller.WaitForStatus(ServiceControllerStatus.Running);
                 updateStatusLabel();
                 controller.WaitForStatus(ServiceControllerStatus.Running);
                 updateStatusLabel();
@@ -535,7 +535,7 @@ namespace PrintProcessorManager
                 if (controller.Status == ServiceControllerStatus.Stopped)
                 {
                     controller.Start();
-                    controller.WaitForStatus(ServiceControllerStatus.StartPending);
+                    controller.WaitForStatus(ServiceControllerStatus.Running);
                     updateStatusLabel();
                     controller.WaitForStatus(ServiceControllerStatus.Running);
                     updateStatusLabel();
