@@ -995,6 +995,7 @@ namespace PrintProcessorManager
         {
             if (disposing)
             {
+                stopTail();
                 if (components != null)
                 {
                     components.Dispose();
