@@ -125,7 +125,11 @@ namespace Lantaria.PapgenApi
 		{
 			// Frees the native document. Pages, areas and the licence obtained from it hold raw
 			// pointers into it and must not be used afterwards.
-			AnotoDoc_Delete(doc);
+			if (doc.Handle != IntPtr.Zero)
+			{
+				AnotoDoc_Delete(doc);
+				doc = new HandleRef(this, IntPtr.Zero);
+			}
 			// Take objct off finalizaton queue
 			// to prevent finalizaton code for this object
 			// from executing a second time.

@@ -33,10 +33,13 @@ namespace Lantaria.PapgenApi {
 
     /// <summary>
     /// Dispose can run twice, once explicitly and once from the finalizer if SuppressFinalize was
-    /// not reached, and each run deletes the native handle.
+    /// not reached; only the first run deletes the native handle.
     /// </summary>
     public void Dispose() {
-      License_Delete(lic);
+      if (lic.Handle != IntPtr.Zero) {
+        License_Delete(lic);
+        lic = new HandleRef(this, IntPtr.Zero);
+      }
       GC.SuppressFinalize(this);
     }
 

@@ -25,7 +25,12 @@ namespace Lantaria.PapgenApi
 
 		public void Dispose()
 		{
+      if (upc.Handle == IntPtr.Zero)
+      {
+        return;
+      }
       int rc = Upc_Delete(upc);
+      upc = new HandleRef(this, IntPtr.Zero);
       if (rc == -1)
       {
         throw new PaperGeneratorException("Unable to do Upc_Delete()!");
