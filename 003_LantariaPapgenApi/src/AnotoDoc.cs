@@ -832,9 +832,9 @@ namespace Lantaria.PapgenApi
 			try
 			{
 				// Only a sign and a decimal point are allowed. Whitespace, thousands separators
-				// and exponents fail, and the separator follows the current culture. With a '.'
-				// culture, "-1.5" gives -1.5 and "1e3" gives 0.
-				appinfofloat = Single.Parse(appinfo, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint);
+				// and exponents fail, and the separator is always '.'. "-1.5" gives -1.5 and
+				// "1e3" gives 0.
+				appinfofloat = Single.Parse(appinfo, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture);
 			}
 			catch (Exception e)
 			{

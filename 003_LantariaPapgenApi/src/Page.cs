@@ -253,8 +253,8 @@ namespace Lantaria.PapgenApi {
       float fl;
       try {
         // Only sign and decimal point are accepted, so thousands separators or exponents fall back
-        // to 0; parsing uses the current culture's decimal separator.
-        fl = float.Parse(f, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint);
+        // to 0; the decimal separator is always '.'.
+        fl = float.Parse(f, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture);
       } catch (Exception e) {
         Trace.Write(e.ToString());
         return 0f;
