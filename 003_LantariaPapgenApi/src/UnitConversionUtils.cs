@@ -18,16 +18,17 @@ namespace Lantaria.PapgenApi
 
     public static float PixelsToInch(int pixels)
     {
-      Form form = new Form();
-      Graphics graphics = form.CreateGraphics();
-      dpiX = graphics.DpiX;
-      dpiY = graphics.DpiY;
+      using (Form form = new Form())
+      using (Graphics graphics = form.CreateGraphics())
+      {
+        dpiX = graphics.DpiX;
+        dpiY = graphics.DpiY;
 
-      // At 96 DPI, 96 pixels give 1 inch, which is 25.4 mm or about 84.7 AD.
-      float number = pixels / dpiX;
-      Trace.WriteLine("dpix: " + dpiX + ", dpiy: " + dpiY + ", inches: " + number + ", mm: " + InchToMM(number) + " ad: " + InchToAD(number));
-      graphics.Dispose();
-      return number;
+        // At 96 DPI, 96 pixels give 1 inch, which is 25.4 mm or about 84.7 AD.
+        float number = pixels / dpiX;
+        Trace.WriteLine("dpix: " + dpiX + ", dpiy: " + dpiY + ", inches: " + number + ", mm: " + InchToMM(number) + " ad: " + InchToAD(number));
+        return number;
+      }
     }
 
     public static double PTToAD(double pt)

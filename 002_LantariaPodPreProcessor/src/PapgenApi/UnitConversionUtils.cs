@@ -18,18 +18,18 @@ namespace Lantaria.Pod.PreProcessor.PapgenApi
         /// </summary>
         public static float PixelsToInch(int pixels)
         {
-            Form form = new Form();
-            Graphics g = form.CreateGraphics();
+            using (Form form = new Form())
+            using (Graphics g = form.CreateGraphics())
+            {
+                //store screen resolution in static fields..
+                dpiX = g.DpiX;
+                dpiY = g.DpiY;
 
-            //store screen resolution in static fields..
-            dpiX = g.DpiX;
-            dpiY = g.DpiY;
+                float inch = pixels/ dpiX;
 
-            float inch = pixels/ dpiX;
-
-            Trace.WriteLine("dpix: " + dpiX + ", dpiy: " + dpiY + ", inches: " + inch + ", mm: " + InchToMM(inch) + " ad: "+ InchToAD(inch));
-            g.Dispose();
-            return inch;
+                Trace.WriteLine("dpix: " + dpiX + ", dpiy: " + dpiY + ", inches: " + inch + ", mm: " + InchToMM(inch) + " ad: "+ InchToAD(inch));
+                return inch;
+            }
         }
 
         /// <summary>
