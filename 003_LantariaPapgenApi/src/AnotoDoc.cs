@@ -397,14 +397,16 @@ namespace Lantaria.PapgenApi
 		{
 			// Get the data size of the PAD
 			int size = AnotoDoc_GeneratePADAsString(doc, null, 0, dpi);
+			if (size == -1)
+			{
+				throw new PaperGeneratorException("Unknown error creating PAD as string!");
+			}
 
 			// 1. acquire memory
 			StringBuilder strBuf = new StringBuilder(size);
 
 			// 2. get xpad-string in buffer
 			int result = AnotoDoc_GeneratePADAsString(doc, strBuf, size, dpi);
-			// The size probe result is not checked on its own; only this second call is tested for
-			// -1.
 			if (result == -1)
 			{
 				throw new PaperGeneratorException("Unknown error creating PAD as string!");
@@ -733,6 +735,10 @@ namespace Lantaria.PapgenApi
 			 */
 			// TWO STEPS: do it first with a NULL handle-point which returns the number of pages...
 			int noPages = AnotoDoc_GetPages(doc, null, 0);
+			if (noPages == -1)
+			{
+				throw new PaperGeneratorException("Unknown error getting pages!");
+			}
 			// The first call with a null array returns the page count, which sizes the array for
 			// the second call.
 			IntPtr[] pagePointers = new IntPtr[noPages];

@@ -242,6 +242,10 @@ namespace Lantaria.PapgenApi
 			 * C# Find the maximum number of characters
 			 */
 			int result = DrawingArea_GetNameW(_handle, null, 0);
+			if (result == -1)
+			{
+				throw new PaperGeneratorException(result);
+			}
 
 			// 1. acquire memory
 			StringBuilder strBuf = new StringBuilder(result);
@@ -249,7 +253,6 @@ namespace Lantaria.PapgenApi
 			// 2. get name in buffer
 			DrawingArea_GetNameW(_handle, strBuf, result);
 
-			// Unlike GetName, the size probe is not checked for -1 before allocating the buffer.
 			return (strBuf.ToString());
 		}//public String GetNameW()
 

@@ -24,6 +24,9 @@ namespace Lantaria.PapgenApi {
      */
     public string GetAddress() {
       int len = Page_GetAddress(page, null, 0);
+      if (len == -1) {
+        throw new PaperGeneratorException(len);
+      }
       StringBuilder sb = new StringBuilder(len);
       Page_GetAddress(page, sb, len);
       return sb.ToString();
@@ -35,6 +38,9 @@ namespace Lantaria.PapgenApi {
 
     public string GetName() {
       int len = Page_GetName(page, null, 0);
+      if (len == -1) {
+        throw new PaperGeneratorException(len);
+      }
       StringBuilder sb = new StringBuilder(len);
       Page_GetName(page, sb, len);
       return sb.ToString();
@@ -125,6 +131,9 @@ namespace Lantaria.PapgenApi {
      */
     public DrawingArea[] GetDrawingAreas() {
       int len = Page_GetDrawingAreas(page, null, 0);
+      if (len == -1) {
+        throw new PaperGeneratorException(len);
+      }
       IntPtr[] arr = new IntPtr[len];
       Page_GetDrawingAreas(page, arr, len);
       DrawingArea[] da = new DrawingArea[len];
@@ -189,6 +198,9 @@ namespace Lantaria.PapgenApi {
      */
     public Pidget[] GetPidgets() {
       int len = Page_GetPidgets(page, null, 0);
+      if (len == -1) {
+        throw new PaperGeneratorException(len);
+      }
       IntPtr[] arr = new IntPtr[len];
       Page_GetPidgets(page, arr, len);
       Pidget[] pidgets = new Pidget[len];
