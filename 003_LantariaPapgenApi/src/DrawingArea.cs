@@ -23,16 +23,15 @@ namespace Lantaria.PapgenApi
 		[DllImport("papgen", EntryPoint = "DrawingArea_CreateUserArea")]
 		private static extern IntPtr DrawingArea_CreateUserArea(HandleRef hDrawingArea, String name, float top, float left, float width, float height);
 		/// <summary>
-		/// A second entry point taking the same String marshalling; which text encoding the native
-		/// side expects for the name is not visible here.
+		/// A second entry point that takes the name as wide characters.
 		/// </summary>
-		[DllImport("papgen", EntryPoint = "DrawingArea_CreateUserAreaW")]
+		[DllImport("papgen", EntryPoint = "DrawingArea_CreateUserAreaW", CharSet = CharSet.Unicode)]
 		private static extern IntPtr DrawingArea_CreateUserAreaW(HandleRef hDrawingArea, String name, float top, float left, float width, float height);
 		[DllImport("papgen", EntryPoint = "DrawingArea_GetUserAreas")]
 		private static extern int DrawingArea_GetUserAreas(HandleRef hDrawingArea, IntPtr[] userAreaHandles, int noAreas);
 		[DllImport("papgen", EntryPoint = "DrawingArea_GetName")]
 		private static extern int DrawingArea_GetName(HandleRef hDrawingArea, StringBuilder charBuf, int size);
-		[DllImport("papgen", EntryPoint = "DrawingArea_GetNameW")]
+		[DllImport("papgen", EntryPoint = "DrawingArea_GetNameW", CharSet = CharSet.Unicode)]
 		private static extern int DrawingArea_GetNameW(HandleRef hDrawingArea, StringBuilder charBuf, int size);
 		[DllImport("papgen", EntryPoint = "DrawingArea_GetTop")]
 		private static extern float DrawingArea_GetTop(HandleRef hDrawingArea);
