@@ -97,9 +97,10 @@ namespace Lantaria.PapgenApi {
     }
 
     public void AddImageToUserArea(UserArea ua, string epsImageFile, float width, float height) {
-      // Images are placed by their bottom edge, so the user area's top plus height gives the
-      // bottom; 100 top and 40 height places the image at 140.
-      float bottom = ua.GetTop() + ua.GetHeight();
+      // Images are placed by their bottom edge, which lies the user area's height below its top:
+      // 100 top and 40 height places the image at 140 with a top-left origin, at 60 with a
+      // bottom-left origin.
+      float bottom = Context.CurrentOrigo == Context.Origo.BOTTOM_LEFT ? ua.GetTop() - ua.GetHeight() : ua.GetTop() + ua.GetHeight();
       float left = ua.GetLeft();
       AddImage(epsImageFile, bottom, left, width, height, 0);
     }
@@ -476,9 +477,14 @@ namespace Lantaria.PapgenApi {
       if (leftOff != 0) {
         leftOffset = leftOff;
       }
+
+      topOffset += globalTopOffset;
+      leftOffset += globalLeftOffset;
       for (int i = 0; i < lines.Count; i++) {
         string line = ((MeasuredString)lines[i]).text;
-        float lineWidth = (float)((MeasuredString)lines[i]).width;
+        // The measured width is in points and is converted to the unit of the user area, as for
+        // text fields.
+        float lineWidth = (float)UnitConversionUtils.PTToAD(((MeasuredString)lines[i]).width);
         float left = 0;
         float top = 0;
         // Lines step downward on the page: with a bottom-left origin y decreases per line, with a
