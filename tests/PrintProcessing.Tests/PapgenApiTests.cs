@@ -1,5 +1,10 @@
 using System;
+using System.Collections;
+using System.Globalization;
 using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using Lantaria.PapgenApi;
 using Xunit;
 
@@ -21,6 +26,38 @@ namespace PrintProcessing.Tests
 				Assert.Null(doc.GetAppInfo("missing"));
 				Assert.Throws<PaperGeneratorException>(() => doc.SetAppInfo("form", "again"));
 				Assert.Throws<PaperGeneratorException>(() => doc.GetAppInfoName(2));
+			}
+		}
+
+		[Fact]
+		public void SecondDisposeLeavesOtherDocumentsAlone()
+		{
+			AnotoDoc first = new AnotoDoc();
+			first.Dispose();
+			using (AnotoDoc second = new AnotoDoc())
+			{
+				first.Dispose();
+				second.SetAppInfo("form", "Order");
+				Assert.Equal("Order", second.GetAppInfo("form"));
+			}
+		}
+
+		[Fact]
+		public void AppInfoAsFloatReadsDotDecimalsInACommaCulture()
+		{
+			CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				using (AnotoDoc doc = new AnotoDoc())
+				{
+					doc.SetAppInfo("fontsize", "10.5");
+					Assert.Equal(10.5f, doc.GetAppInfoAsFloat("fontsize"));
+				}
+			}
+			finally
+			{
+				Thread.CurrentThread.CurrentCulture = culture;
 			}
 		}
 
@@ -72,6 +109,19 @@ namespace PrintProcessing.Tests
 			Assert.Equal(144f, UnitConversionUtils.InchToPT(2), 3);
 			Assert.Equal(84.667f, UnitConversionUtils.InchToAD(1), 3);
 			Assert.Equal(101.235f, UnitConversionUtils.OffsetToLaserCoordinates(100), 3);
+		}
+
+		[Fact]
+		public void PixelConversionsCloseTheirForm()
+		{
+			// Mono keeps every window handle that is still open in this table; the first form also
+			// opens one that stays for the process.
+			ICollection windows = (ICollection)typeof(NativeWindow).GetField("window_collection", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+			UnitConversionUtils.PixelsToMM(96);
+			int open = windows.Count;
+			UnitConversionUtils.PixelsToMM(96);
+			Lantaria.Pod.PreProcessor.PapgenApi.UnitConversionUtils.PixelsToMM(96);
+			Assert.Equal(open, windows.Count);
 		}
 	}
 }
