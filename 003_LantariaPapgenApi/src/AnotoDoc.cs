@@ -125,7 +125,11 @@ namespace Lantaria.PapgenApi
 		{
 			// Frees the native document. Pages, areas and the licence obtained from it hold raw
 			// pointers into it and must not be used afterwards.
-			AnotoDoc_Delete(doc);
+			if (doc.Handle != IntPtr.Zero)
+			{
+				AnotoDoc_Delete(doc);
+				doc = new HandleRef(this, IntPtr.Zero);
+			}
 			// Take objct off finalizaton queue
 			// to prevent finalizaton code for this object
 			// from executing a second time.
@@ -393,14 +397,16 @@ namespace Lantaria.PapgenApi
 		{
 			// Get the data size of the PAD
 			int size = AnotoDoc_GeneratePADAsString(doc, null, 0, dpi);
+			if (size == -1)
+			{
+				throw new PaperGeneratorException("Unknown error creating PAD as string!");
+			}
 
 			// 1. acquire memory
 			StringBuilder strBuf = new StringBuilder(size);
 
 			// 2. get xpad-string in buffer
 			int result = AnotoDoc_GeneratePADAsString(doc, strBuf, size, dpi);
-			// The size probe result is not checked on its own; only this second call is tested for
-			// -1.
 			if (result == -1)
 			{
 				throw new PaperGeneratorException("Unknown error creating PAD as string!");
@@ -729,6 +735,10 @@ namespace Lantaria.PapgenApi
 			 */
 			// TWO STEPS: do it first with a NULL handle-point which returns the number of pages...
 			int noPages = AnotoDoc_GetPages(doc, null, 0);
+			if (noPages == -1)
+			{
+				throw new PaperGeneratorException("Unknown error getting pages!");
+			}
 			// The first call with a null array returns the page count, which sizes the array for
 			// the second call.
 			IntPtr[] pagePointers = new IntPtr[noPages];
@@ -828,9 +838,9 @@ namespace Lantaria.PapgenApi
 			try
 			{
 				// Only a sign and a decimal point are allowed. Whitespace, thousands separators
-				// and exponents fail, and the separator follows the current culture. With a '.'
-				// culture, "-1.5" gives -1.5 and "1e3" gives 0.
-				appinfofloat = Single.Parse(appinfo, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint);
+				// and exponents fail, and the separator is always '.'. "-1.5" gives -1.5 and
+				// "1e3" gives 0.
+				appinfofloat = Single.Parse(appinfo, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture);
 			}
 			catch (Exception e)
 			{

@@ -24,6 +24,9 @@ namespace Lantaria.PapgenApi {
      */
     public string GetAddress() {
       int len = Page_GetAddress(page, null, 0);
+      if (len == -1) {
+        throw new PaperGeneratorException(len);
+      }
       StringBuilder sb = new StringBuilder(len);
       Page_GetAddress(page, sb, len);
       return sb.ToString();
@@ -35,6 +38,9 @@ namespace Lantaria.PapgenApi {
 
     public string GetName() {
       int len = Page_GetName(page, null, 0);
+      if (len == -1) {
+        throw new PaperGeneratorException(len);
+      }
       StringBuilder sb = new StringBuilder(len);
       Page_GetName(page, sb, len);
       return sb.ToString();
@@ -91,9 +97,10 @@ namespace Lantaria.PapgenApi {
     }
 
     public void AddImageToUserArea(UserArea ua, string epsImageFile, float width, float height) {
-      // Images are placed by their bottom edge, so the user area's top plus height gives the
-      // bottom; 100 top and 40 height places the image at 140.
-      float bottom = ua.GetTop() + ua.GetHeight();
+      // Images are placed by their bottom edge, which lies the user area's height below its top:
+      // 100 top and 40 height places the image at 140 with a top-left origin, at 60 with a
+      // bottom-left origin.
+      float bottom = Context.CurrentOrigo == Context.Origo.BOTTOM_LEFT ? ua.GetTop() - ua.GetHeight() : ua.GetTop() + ua.GetHeight();
       float left = ua.GetLeft();
       AddImage(epsImageFile, bottom, left, width, height, 0);
     }
@@ -125,6 +132,9 @@ namespace Lantaria.PapgenApi {
      */
     public DrawingArea[] GetDrawingAreas() {
       int len = Page_GetDrawingAreas(page, null, 0);
+      if (len == -1) {
+        throw new PaperGeneratorException(len);
+      }
       IntPtr[] arr = new IntPtr[len];
       Page_GetDrawingAreas(page, arr, len);
       DrawingArea[] da = new DrawingArea[len];
@@ -189,6 +199,9 @@ namespace Lantaria.PapgenApi {
      */
     public Pidget[] GetPidgets() {
       int len = Page_GetPidgets(page, null, 0);
+      if (len == -1) {
+        throw new PaperGeneratorException(len);
+      }
       IntPtr[] arr = new IntPtr[len];
       Page_GetPidgets(page, arr, len);
       Pidget[] pidgets = new Pidget[len];
@@ -253,8 +266,8 @@ namespace Lantaria.PapgenApi {
       float fl;
       try {
         // Only sign and decimal point are accepted, so thousands separators or exponents fall back
-        // to 0; parsing uses the current culture's decimal separator.
-        fl = float.Parse(f, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint);
+        // to 0; the decimal separator is always '.'.
+        fl = float.Parse(f, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture);
       } catch (Exception e) {
         Trace.Write(e.ToString());
         return 0f;
@@ -464,9 +477,14 @@ namespace Lantaria.PapgenApi {
       if (leftOff != 0) {
         leftOffset = leftOff;
       }
+
+      topOffset += globalTopOffset;
+      leftOffset += globalLeftOffset;
       for (int i = 0; i < lines.Count; i++) {
         string line = ((MeasuredString)lines[i]).text;
-        float lineWidth = (float)((MeasuredString)lines[i]).width;
+        // The measured width is in points and is converted to the unit of the user area, as for
+        // text fields.
+        float lineWidth = (float)UnitConversionUtils.PTToAD(((MeasuredString)lines[i]).width);
         float left = 0;
         float top = 0;
         // Lines step downward on the page: with a bottom-left origin y decreases per line, with a
