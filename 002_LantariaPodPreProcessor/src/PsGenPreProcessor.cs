@@ -350,7 +350,7 @@ namespace Lantaria.Pod.PreProcessor
             }
             string[] newBgPaths = new string[totalNumPages];
             // Clone initial background references to make sure all referenced pages have a background ref
-            bgPaths.CopyTo(newBgPaths, 0);
+            Array.Copy(bgPaths, newBgPaths, Math.Min(bgPaths.Length, totalNumPages));
             // Keep track of temporary reference files to delete them afterwards
             ArrayList filesToDelete = new ArrayList();
 

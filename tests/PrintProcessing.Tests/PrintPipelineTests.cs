@@ -91,6 +91,19 @@ namespace PrintProcessing.Tests
 		}
 
 		[Fact]
+		public void LayoutWithFewerPagesKeepsTheFirstBackgrounds()
+		{
+			ProcessingConfig app = InstalledApp("demo-unique");
+			ProcessingJob job = NewJob(app, "<root><settings xmlns='http://www.velrimex.se/printprocessor'><layout><Pages>1</Pages></layout></settings>" +
+				"<CustomerName>Anna</CustomerName></root>");
+			((IProcessor)app.Processors[0]).Process(job);
+			Assert.Equal(ProcessingJob.JobStatus.NEW, job.Status);
+			string[] backgrounds = job.GetStringArrayProperty("BackgroundEpsFiles");
+			Assert.Single(backgrounds);
+			Assert.EndsWith("background.1.eps", backgrounds[0]);
+		}
+
+		[Fact]
 		public void EachDocumentGetsItsPatternAndTheConfiguredDataMap()
 		{
 			File.WriteAllText("common.xml", Regex.Replace(File.ReadAllText("common.xml"), "(id=\"psGenPreProcessorImpl\"[^>]*>)",
