@@ -214,7 +214,7 @@ namespace Lantaria.Pod.PreProcessor
                 Hashtable childTree = TraverseXmlTree(current);
                 foreach (DictionaryEntry de in childTree)
                 {
-                    retVal.Add(de.Key, de.Value);
+                    retVal[de.Key] = de.Value;
                 }
             }
             return retVal;

@@ -104,6 +104,16 @@ namespace PrintProcessing.Tests
 		}
 
 		[Fact]
+		public void SameNameInTwoBranchesKeepsTheLastValue()
+		{
+			ProcessingConfig app = InstalledApp("demo-unique");
+			ProcessingJob job = NewJob(app, "<root><Customer><Name>Anna</Name></Customer><Agent><Name>Bertil</Name></Agent></root>");
+			((IProcessor)app.Processors[0]).Process(job);
+			Assert.Equal(ProcessingJob.JobStatus.NEW, job.Status);
+			Assert.Equal("Bertil", job.PrepopDocuments[0].GetValue("Name"));
+		}
+
+		[Fact]
 		public void EachDocumentGetsItsPatternAndTheConfiguredDataMap()
 		{
 			File.WriteAllText("common.xml", Regex.Replace(File.ReadAllText("common.xml"), "(id=\"psGenPreProcessorImpl\"[^>]*>)",
