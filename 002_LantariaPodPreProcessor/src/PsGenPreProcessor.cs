@@ -122,7 +122,9 @@ namespace Lantaria.Pod.PreProcessor
 
                     if (copies > 1 && prepopulationValues.Length > 1)
                     {
-                        throw new Exception("Cannot have multiple copies of multiple prepopulated forms");
+                        logger.Error("PsGenPreProcessor::Process, Cannot have multiple copies of multiple prepopulated forms");
+                        job.Status = ProcessingJob.JobStatus.FAILURE;
+                        return;
                     }
 
                     copies = Math.Max(prepopulationValues.Length, copies);

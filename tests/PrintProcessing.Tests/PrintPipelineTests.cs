@@ -114,6 +114,18 @@ namespace PrintProcessing.Tests
 		}
 
 		[Fact]
+		public void CopiesOfSeveralDocumentsFailTheJob()
+		{
+			ProcessingConfig app = InstalledApp("demo-unique");
+			ProcessingJob job = NewJob(app, "<root><prepopdocument><CustomerName>Anna</CustomerName></prepopdocument>" +
+				"<prepopdocument><CustomerName>Bertil</CustomerName></prepopdocument></root>");
+			job.SetProperty("NumCopies", "2");
+			((IProcessor)app.Processors[0]).Process(job);
+			Assert.Equal(ProcessingJob.JobStatus.FAILURE, job.Status);
+			Assert.Null(job.PatternIds);
+		}
+
+		[Fact]
 		public void EachDocumentGetsItsPatternAndTheConfiguredDataMap()
 		{
 			File.WriteAllText("common.xml", Regex.Replace(File.ReadAllText("common.xml"), "(id=\"psGenPreProcessorImpl\"[^>]*>)",
