@@ -271,40 +271,43 @@ namespace Lantaria.Pod.PreProcessor
 			
 			//see http://code.google.com/p/itextsharp/wiki/MigrationFrom4  for details
 			Document doc = new Document( new Rectangle(0, 0, width, height) );
-			PdfWriter pdfWriter = PdfWriter.GetInstance( doc, new FileStream(outputFileName, FileMode.Create));
-			
-			doc.Open();
-			PdfContentByte pdfCb = pdfWriter.DirectContent;
-			
-			// ok, crear una página por cada página de la aplicación
-			// que cree el writer lo que necesite	
-			for(int page=0; page<formConfig.Pages; page++)
+			using (FileStream overlayStream = new FileStream(outputFileName, FileMode.Create))
 			{
+				PdfWriter pdfWriter = PdfWriter.GetInstance( doc, overlayStream);
 				
-				doc.NewPage();
+				doc.Open();
+				PdfContentByte pdfCb = pdfWriter.DirectContent;
 				
-				//all right, we are in a new page
-				if(debugMode)
+				// ok, crear una página por cada página de la aplicación
+				// que cree el writer lo que necesite	
+				for(int page=0; page<formConfig.Pages; page++)
 				{
-					// 1. crear un borde del color de la hoja
-					// 2. crear unas lineas para marcar el area de prepopulado
-					// -- these two points hide or modify the overlay, so cannot be defined all the time
-					// 3. crear unas lineas verticales cada 5 cm
-					DrawDebugLines(job, pdfCb, width, height, page);
+					
+					doc.NewPage();
+					
+					//all right, we are in a new page
+					if(debugMode)
+					{
+						// 1. crear un borde del color de la hoja
+						// 2. crear unas lineas para marcar el area de prepopulado
+						// -- these two points hide or modify the overlay, so cannot be defined all the time
+						// 3. crear unas lineas verticales cada 5 cm
+						DrawDebugLines(job, pdfCb, width, height, page);
+					}
+					//	4. marcar la hoja por detrás, de alguna forma sencilla.
+					DrawCornerDots(pdfCb, width, height);
+					
+					//ok, we are on a new page, now lets put the values onto it
+					FormWidget[] widgetsToRead = formConfig.GetPrepopWidgetsOnPage(page+1);
+					// get only the FormWidgetS for the corresponding fields
+					foreach(FormWidget widget in widgetsToRead)
+					{
+						AddWidgetToOverlayPDF( xmlData, height, doc, pdfCb, widget );
+					}
 				}
-				//	4. marcar la hoja por detrás, de alguna forma sencilla.
-				DrawCornerDots(pdfCb, width, height);
-				
-				//ok, we are on a new page, now lets put the values onto it
-				FormWidget[] widgetsToRead = formConfig.GetPrepopWidgetsOnPage(page+1);
-				// get only the FormWidgetS for the corresponding fields
-				foreach(FormWidget widget in widgetsToRead)
-				{
-					AddWidgetToOverlayPDF( xmlData, height, doc, pdfCb, widget );
-				}
+				logger.Debug("PsGenerator::CreateOverlayPS(), starting creating overlay PDF");
+				doc.Close();
 			}
-			logger.Debug("PsGenerator::CreateOverlayPS(), starting creating overlay PDF");
-			doc.Close();
 		}
 		
 		private void AddWidgetToOverlayPDF( JobDataMap xmlData, float pageHeight, Document pdfDoc, PdfContentByte pdfCb, FormWidget widget )

@@ -126,6 +126,20 @@ namespace PrintProcessing.Tests
 		}
 
 		[Fact]
+		public void FailedOverlayLeavesItsPdfClosed()
+		{
+			ProcessingConfig app = InstalledApp("demo-unique");
+			ProcessingJob job = NewJob(app, "<root><settings xmlns='http://www.velrimex.se/printprocessor'><layout>" +
+				"<Widget type='textfield' name='Zip' top='350' left='60' width='250' height='40' page='1' font='Helvetica' fontSize='12' fontStyle='heavy' prepop='true'/>" +
+				"</layout></settings><Zip>41301</Zip></root>");
+			((IProcessor)app.Processors[0]).Process(job);
+			((IProcessor)app.Processors[1]).Process(job);
+			Assert.Equal(ProcessingJob.JobStatus.RETRY_LATER, job.Status);
+			string overlay = Assert.Single(Directory.GetFiles(Path.Combine(dir, "tmp"), "*-overlay.pdf"));
+			File.Open(overlay, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
+		}
+
+		[Fact]
 		public void EachDocumentGetsItsPatternAndTheConfiguredDataMap()
 		{
 			File.WriteAllText("common.xml", Regex.Replace(File.ReadAllText("common.xml"), "(id=\"psGenPreProcessorImpl\"[^>]*>)",
