@@ -118,7 +118,7 @@ namespace Lantaria.Pod.PreProcessor
 
 				ArrayList keys = new ArrayList(alWrapPoints.Keys);
 				int lastLineBreakPos = 0;
-				for (int i=0 ; i < alWrapPoints.Count ; i += 1) {
+				for (int i=1 ; i < alWrapPoints.Count ; i += 1) {
 					// Greedy fit: keep advancing while the width from the last break to the next
 					// wrap point stays under boxWidth. Widths are cumulative from the line start,
 					// so a segment is a difference, e.g. 180.0 - 60.0 = 120.0.
@@ -163,19 +163,18 @@ namespace Lantaria.Pod.PreProcessor
 			IntPtr font_handle = IntPtr.Zero;
 			try {
 				// Create font. fdwWeight 400 = normal, 700 = FW_BOLD
-				int fdwWeight = 400;
+				int fdwWeight = font.Bold ? 700 : 400;
 				// The point size is truncated to an integer, so fractional sizes measure as the
 				// next smaller size.
 				int size = (int)font.SizeInPoints;
 				// A negative nHeight asks for the character height rather than the cell height.
-				// Weight and italic are fixed, so bold or italic fonts measure as regular.
 				font_handle = CreateFont(
 					-1 * size, // nHeight
 					0, // nWidth
 					0, //nEscapement
 					0, //nOrientation
 					fdwWeight, // fdwWeight
-					0, //fdwItalic
+					font.Italic ? 1 : 0, //fdwItalic
 					0, // fdwUnderline
 					0, // fdwStrikeOut
 					0, // fdwCharSet
