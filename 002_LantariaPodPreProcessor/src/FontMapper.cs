@@ -153,7 +153,7 @@ namespace Lantaria.Pod.PreProcessor
                     fontFamily = "Times New Roman";
                     break;
                 default:
-                    fontFamily = psFont;
+                    fontFamily = windowsFont;
                     break;
             }
 
