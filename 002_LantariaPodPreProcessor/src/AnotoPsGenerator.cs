@@ -123,18 +123,23 @@ namespace Lantaria.Pod.PreProcessor
             logger.Info("AnotoPsGenerator::CreatePs, Starting generating postscript");
             logger.Debug("AnotoPsGenerator::CreatePs, postscript file: " + "'" + strPsFile + "'" + ", switches: " + "'" + switches + "'"); 
             
-            if (isRaw)
+            try
             {
-                anotoDoc.GeneratePatternForOffset(strPsFile);
+                if (isRaw)
+                {
+                    anotoDoc.GeneratePatternForOffset(strPsFile);
+                }
+                else
+                {
+                    anotoDoc.GeneratePatternForLaser(strPsFile, safeMode);
+                }
             }
-            else
+            finally
             {
-                anotoDoc.GeneratePatternForLaser(strPsFile, safeMode);
+                // The document is disposed once its PostScript is written or has failed; it must
+                // not be used after this.
+                anotoDoc.Dispose();
             }
-            
-            // The document is disposed once its PostScript is written; it must not be used after
-            // this.
-            anotoDoc.Dispose();
 
             logger.Debug("AnotoPsGenerator::CreatePs, PS-file created");
 
