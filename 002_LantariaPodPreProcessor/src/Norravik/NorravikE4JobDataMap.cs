@@ -72,7 +72,7 @@ namespace Lantaria.Pod.PreProcessor.Norravik
 					{
 						// Keeps at most two decimals, e.g. "123,456" becomes "123,45" and "7,5"
 						// stays "7,5".
-						lr += ","+parts[1].Substring(0, (parts[1].Length<2)?1:2);
+						lr += ","+parts[1].Substring(0, Math.Min(parts[1].Length, 2));
 					}
 					return lr;
 				}
