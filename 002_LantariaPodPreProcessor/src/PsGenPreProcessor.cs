@@ -122,7 +122,9 @@ namespace Lantaria.Pod.PreProcessor
 
                     if (copies > 1 && prepopulationValues.Length > 1)
                     {
-                        throw new Exception("Cannot have multiple copies of multiple prepopulated forms");
+                        logger.Error("PsGenPreProcessor::Process, Cannot have multiple copies of multiple prepopulated forms");
+                        job.Status = ProcessingJob.JobStatus.FAILURE;
+                        return;
                     }
 
                     copies = Math.Max(prepopulationValues.Length, copies);
@@ -214,7 +216,7 @@ namespace Lantaria.Pod.PreProcessor
                 Hashtable childTree = TraverseXmlTree(current);
                 foreach (DictionaryEntry de in childTree)
                 {
-                    retVal.Add(de.Key, de.Value);
+                    retVal[de.Key] = de.Value;
                 }
             }
             return retVal;
@@ -350,7 +352,7 @@ namespace Lantaria.Pod.PreProcessor
             }
             string[] newBgPaths = new string[totalNumPages];
             // Clone initial background references to make sure all referenced pages have a background ref
-            bgPaths.CopyTo(newBgPaths, 0);
+            Array.Copy(bgPaths, newBgPaths, Math.Min(bgPaths.Length, totalNumPages));
             // Keep track of temporary reference files to delete them afterwards
             ArrayList filesToDelete = new ArrayList();
 

@@ -91,6 +91,55 @@ namespace PrintProcessing.Tests
 		}
 
 		[Fact]
+		public void LayoutWithFewerPagesKeepsTheFirstBackgrounds()
+		{
+			ProcessingConfig app = InstalledApp("demo-unique");
+			ProcessingJob job = NewJob(app, "<root><settings xmlns='http://www.velrimex.se/printprocessor'><layout><Pages>1</Pages></layout></settings>" +
+				"<CustomerName>Anna</CustomerName></root>");
+			((IProcessor)app.Processors[0]).Process(job);
+			Assert.Equal(ProcessingJob.JobStatus.NEW, job.Status);
+			string[] backgrounds = job.GetStringArrayProperty("BackgroundEpsFiles");
+			Assert.Single(backgrounds);
+			Assert.EndsWith("background.1.eps", backgrounds[0]);
+		}
+
+		[Fact]
+		public void SameNameInTwoBranchesKeepsTheLastValue()
+		{
+			ProcessingConfig app = InstalledApp("demo-unique");
+			ProcessingJob job = NewJob(app, "<root><Customer><Name>Anna</Name></Customer><Agent><Name>Bertil</Name></Agent></root>");
+			((IProcessor)app.Processors[0]).Process(job);
+			Assert.Equal(ProcessingJob.JobStatus.NEW, job.Status);
+			Assert.Equal("Bertil", job.PrepopDocuments[0].GetValue("Name"));
+		}
+
+		[Fact]
+		public void CopiesOfSeveralDocumentsFailTheJob()
+		{
+			ProcessingConfig app = InstalledApp("demo-unique");
+			ProcessingJob job = NewJob(app, "<root><prepopdocument><CustomerName>Anna</CustomerName></prepopdocument>" +
+				"<prepopdocument><CustomerName>Bertil</CustomerName></prepopdocument></root>");
+			job.SetProperty("NumCopies", "2");
+			((IProcessor)app.Processors[0]).Process(job);
+			Assert.Equal(ProcessingJob.JobStatus.FAILURE, job.Status);
+			Assert.Null(job.PatternIds);
+		}
+
+		[Fact]
+		public void FailedOverlayLeavesItsPdfClosed()
+		{
+			ProcessingConfig app = InstalledApp("demo-unique");
+			ProcessingJob job = NewJob(app, "<root><settings xmlns='http://www.velrimex.se/printprocessor'><layout>" +
+				"<Widget type='textfield' name='Zip' top='350' left='60' width='250' height='40' page='1' font='Helvetica' fontSize='12' fontStyle='heavy' prepop='true'/>" +
+				"</layout></settings><Zip>41301</Zip></root>");
+			((IProcessor)app.Processors[0]).Process(job);
+			((IProcessor)app.Processors[1]).Process(job);
+			Assert.Equal(ProcessingJob.JobStatus.RETRY_LATER, job.Status);
+			string overlay = Assert.Single(Directory.GetFiles(Path.Combine(dir, "tmp"), "*-overlay.pdf"));
+			File.Open(overlay, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
+		}
+
+		[Fact]
 		public void EachDocumentGetsItsPatternAndTheConfiguredDataMap()
 		{
 			File.WriteAllText("common.xml", Regex.Replace(File.ReadAllText("common.xml"), "(id=\"psGenPreProcessorImpl\"[^>]*>)",
