@@ -62,8 +62,9 @@ namespace Lantaria.Pod.PreProcessor
         {
             logger.Debug("PsGenPreProcessor::Process, Start. jobId: " + job.JobId);
 
-            // Get the FormConfig 
-            FormConfig fc = job.FormConfig;
+            // Get the FormConfig, read afresh so that a retried job merges its layout into the
+            // form's own widgets again
+            FormConfig fc = job.FormConfig = new FormConfig(job.GetStringProperty("FormConfigFile"));
 
             // Replace prepopulated XML file by merging layout settings
             // // // The order in which preprocessing is done is important, merging must be done before backgrounds are handed

@@ -77,6 +77,11 @@ namespace PrintProcessing.Tests
 
 			Assert.Equal(ProcessingJob.JobStatus.RETRY_LATER, job.Status);
 			Assert.False(job.HasProperty("PrintPsFile"));
+
+			// A retry runs the steps again, the layout's new widget included.
+			job.Status = ProcessingJob.JobStatus.NEW;
+			preProcessor.Process(job);
+			Assert.Equal(ProcessingJob.JobStatus.NEW, job.Status);
 		}
 
 		[Fact]
