@@ -93,31 +93,38 @@ namespace Lantaria.Pod.PreProcessor
 			
 			// Create a BinaryReader on the file.
 			System.IO.BinaryReader br = new System.IO.BinaryReader(fs);
-			byte[] bytes = new byte[fs.Length];
+			try
+			{
+				byte[] bytes = new byte[fs.Length];
 
-			bool success = false;
+				bool success = false;
 
-			// Unmanaged pointer.
-			IntPtr ptrUnmanagedBytes = new IntPtr(0);
-			int nLength = Convert.ToInt32(fs.Length);
+				// Unmanaged pointer.
+				IntPtr ptrUnmanagedBytes = new IntPtr(0);
+				int nLength = Convert.ToInt32(fs.Length);
 			
-			// Read binary data from file
-			bytes = br.ReadBytes( nLength );
-			br.Close();
+				// Read binary data from file
+				bytes = br.ReadBytes( nLength );
+				br.Close();
 
 			
-			// Allocate some unmanaged memory for those bytes.
-			ptrUnmanagedBytes =  Marshal.AllocCoTaskMem( nLength );
+				// Allocate some unmanaged memory for those bytes.
+				ptrUnmanagedBytes =  Marshal.AllocCoTaskMem( nLength );
 			
-			// Copy the managed byte arry into the unmanaged array.
-			Marshal.Copy(bytes, 0, ptrUnmanagedBytes, nLength);
+				// Copy the managed byte arry into the unmanaged array.
+				Marshal.Copy(bytes, 0, ptrUnmanagedBytes, nLength);
 			
-			// Send the unmanaged bytes to the printer.
-			success = SendBytesToPrinter( szPrinterName, ptrUnmanagedBytes, nLength, documentName );
+				// Send the unmanaged bytes to the printer.
+				success = SendBytesToPrinter( szPrinterName, ptrUnmanagedBytes, nLength, documentName );
 
-			// Free the unmanaged memory that you allocated earlier.
-			Marshal.FreeCoTaskMem( ptrUnmanagedBytes );
-			return success;
+				// Free the unmanaged memory that you allocated earlier.
+				Marshal.FreeCoTaskMem( ptrUnmanagedBytes );
+				return success;
+			}
+			finally
+			{
+				br.Close();
+			}
 		}
 
 		public static bool SendStringToPrinter( string szPrinterName, string szString )
@@ -125,18 +132,20 @@ namespace Lantaria.Pod.PreProcessor
 			IntPtr pBytes;
 			Int32 dwCount; 
 		
-			// How many characters are in the string?
-			dwCount = szString.Length;
-		
 			// Assume that the printer expects ANSI text, and then convert
 			// the string to ANSI text. 
 			pBytes = Marshal.StringToCoTaskMemAnsi(szString);
 
+			// How many bytes did the conversion give, up to its terminating zero?
+			dwCount = 0;
+			while (Marshal.ReadByte(pBytes, dwCount) != 0)
+				dwCount++;
+
 			// Send the converted ANSI string to the printer. 
- 			SendBytesToPrinter(szPrinterName, pBytes, dwCount);
+ 			bool success = SendBytesToPrinter(szPrinterName, pBytes, dwCount);
 			
 				Marshal.FreeCoTaskMem(pBytes);
-			return true;
+			return success;
 		}
 
 		public static bool SendChunkedFileToPrinter( string szPrinterName, string szFileName, string documentName )
@@ -161,48 +170,72 @@ namespace Lantaria.Pod.PreProcessor
 			di.pDocName = documentName;
 			di.pDataType = "RAW";
 			
-			// Open the printer.
-			if( OpenPrinter(szPrinterName.Normalize(), out hPrinter, IntPtr.Zero) )
+			try
 			{
-				// Start a document.
-				if( StartDocPrinter(hPrinter, 1, di) )
+				// Open the printer.
+				if( OpenPrinter(szPrinterName.Normalize(), out hPrinter, IntPtr.Zero) )
 				{
-					// Start a page.
-					if( StartPagePrinter(hPrinter) )
+					try
 					{
-						// Allocate some unmanaged memory for those bytes.
-						ptrUnmanagedBytes = Marshal.AllocCoTaskMem(chunkSize);
-
-
-						while ( (bytes = br.ReadBytes(chunkSize)).Length > 0)
+						// Start a document.
+						if( StartDocPrinter(hPrinter, 1, di) )
 						{
-							int bytesRead = bytes.Length;
-							System.Diagnostics.Trace.WriteLine("Read " + bytes.Length + " bytes");
-
-							// Copy the managed byte arry into the unmanaged array.
-							Marshal.Copy(bytes, 0, ptrUnmanagedBytes, bytesRead);
-
-							// Send the unmanaged bytes to the printer.
-							success = WritePrinter (hPrinter, ptrUnmanagedBytes, bytesRead, out dwWritten);
-
-							if (!success)
+							try
 							{
-								dwError = Marshal.GetLastWin32Error();
-								throw new Exception("Could not WritePrinter(): " + dwError); 
-							}
-							
-						}		
+								// Start a page.
+								if( StartPagePrinter(hPrinter) )
+								{
+									// Allocate some unmanaged memory for those bytes.
+									ptrUnmanagedBytes = Marshal.AllocCoTaskMem(chunkSize);
 
-						// Free the unmanaged memory that you allocated earlier.
-						Marshal.FreeCoTaskMem(ptrUnmanagedBytes);
-						EndPagePrinter(hPrinter);
+									try
+									{
+										// An empty file has nothing to write, and is sent all the same.
+										success = true;
+
+										while ( (bytes = br.ReadBytes(chunkSize)).Length > 0)
+										{
+											int bytesRead = bytes.Length;
+											System.Diagnostics.Trace.WriteLine("Read " + bytes.Length + " bytes");
+
+											// Copy the managed byte arry into the unmanaged array.
+											Marshal.Copy(bytes, 0, ptrUnmanagedBytes, bytesRead);
+
+											// Send the unmanaged bytes to the printer.
+											success = WritePrinter (hPrinter, ptrUnmanagedBytes, bytesRead, out dwWritten);
+
+											if (!success)
+											{
+												dwError = Marshal.GetLastWin32Error();
+												throw new Exception("Could not WritePrinter(): " + dwError); 
+											}
+											
+										}		
+									}
+									finally
+									{
+										// Free the unmanaged memory that you allocated earlier.
+										Marshal.FreeCoTaskMem(ptrUnmanagedBytes);
+										EndPagePrinter(hPrinter);
+									}
+								}
+							}
+							finally
+							{
+								EndDocPrinter(hPrinter);
+							}
+						}
 					}
-					EndDocPrinter(hPrinter);
-				}
-				ClosePrinter(hPrinter);
-			} 
-			
-			br.Close();
+					finally
+					{
+						ClosePrinter(hPrinter);
+					}
+				} 
+			}
+			finally
+			{
+				br.Close();
+			}
 			
 			
 			return success;

@@ -73,5 +73,32 @@ namespace PrintProcessing.Tests
 			Assert.False(job.IsPrinted);
 			Assert.Equal(ProcessingJob.JobStatus.RETRY_LATER, job.Status);
 		}
+
+		[Fact]
+		public void AStringForAnUnknownPrinterIsNotReportedSent()
+		{
+			Assert.False(RawPrinterHelper.SendStringToPrinter("NoSuchPrinter", "%!PS\nshowpage\n"));
+		}
+
+		/// <summary>A print system that goes away mid-document: its lp ends without reading.</summary>
+		[Fact]
+		public void APrinterLostMidDocumentLetsTheFileGo()
+		{
+			string bin = Path.Combine(dir, "bin"), path = Environment.GetEnvironmentVariable("PATH");
+			Directory.CreateDirectory(bin);
+			File.WriteAllText(Path.Combine(bin, "lp"), "#!/bin/sh\nexit 0\n");
+			Process.Start("chmod", "+x " + Path.Combine(bin, "lp")).WaitForExit();
+			Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+			try
+			{
+				ProcessingJob job = Print("OfficeLaser", "%!PS\n" + new string('%', 1 << 20) + "\nshowpage\n");
+				Assert.Equal(ProcessingJob.JobStatus.RETRY_LATER, job.Status);
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("PATH", path);
+			}
+			File.WriteAllText(Path.Combine(dir, "form.ps"), "%!PS\nshowpage\n");
+		}
 	}
 }
