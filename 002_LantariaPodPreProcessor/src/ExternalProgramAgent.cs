@@ -121,8 +121,10 @@ namespace Lantaria.Pod.PreProcessor
                     }
                 }
 
-                string output = outputRead.Result;
-                string errors = errorsRead.Result;
+                // A child the program started may keep its output open after it ended or was
+                // killed, so the reads too are waited for no longer than the timeout.
+                string output = outputRead.Wait(timeOut == 0 ? -1 : timeOut) ? outputRead.Result : "";
+                string errors = errorsRead.Wait(timeOut == 0 ? -1 : timeOut) ? errorsRead.Result : "";
                 if (output.Length > 0)
                 {
                     logger.Debug("ExternalProgramAgent::Execute(), standard ouput: " + output);
@@ -140,7 +142,9 @@ namespace Lantaria.Pod.PreProcessor
                 int retVal = -1;
                 if (p != null)
                 {
-                    retVal = p.ExitCode;
+                    // A killed process may not have exited yet, and has no exit code until it has.
+                    if (p.HasExited)
+                        retVal = p.ExitCode;
                     p.Close();
                 }
                 return retVal;
@@ -160,6 +164,10 @@ namespace Lantaria.Pod.PreProcessor
                     logger.Error("ExternalProgramAgent::Execute, " + e.Message);
                 }
                 return -1;
+            }
+            finally
+            {
+                p.Close();
             }
         }
     }

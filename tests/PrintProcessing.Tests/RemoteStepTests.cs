@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using Lantaria.Pod.PreProcessor;
 using Xunit;
 
@@ -86,6 +87,15 @@ namespace PrintProcessing.Tests
 		{
 			Assert.Equal(ProcessingJob.JobStatus.FAILURE, Run("missing.xml:Arguments", Program("/bin/cp", 0)).Status);
 			Assert.Equal(ProcessingJob.JobStatus.FAILURE, Run("JobDataFile:Arguments", Program("/no/such/program", 0)).Status);
+		}
+
+		/// <summary>A script whose hung command keeps the output open fails at the time-out too.</summary>
+		[Fact]
+		public async Task ExternalScriptPastItsTimeOutFailsTheJobInTime()
+		{
+			Task<ProcessingJob> run = Task.Run(() => Run("-c \"sleep 30; true\":Arguments", Program("/bin/sh", 500)));
+			Assert.True(run == await Task.WhenAny(run, Task.Delay(10000)), "the step outlasted its time-out");
+			Assert.Equal(ProcessingJob.JobStatus.FAILURE, (await run).Status);
 		}
 
 		[Fact]
