@@ -15,8 +15,10 @@ namespace Lantaria.Pod.PreProcessor
     class ZipUtils
     {
         public static void ZipExtract(string inputFileName, string outputDirectory) {
-            // The FileStream opened here is never closed by this overload.
-            ZipExtract(new FileStream(inputFileName, FileMode.Open), outputDirectory);
+            using (FileStream inputStream = new FileStream(inputFileName, FileMode.Open))
+            {
+                ZipExtract(inputStream, outputDirectory);
+            }
         }
 
         public static void ZipExtract(Stream inputStream, string outputDirectory)
@@ -56,23 +58,27 @@ namespace Lantaria.Pod.PreProcessor
                 // Each entry becomes a file. Directory entries or entries in subfolders that do
                 // not exist yet make File.Create fail.
                 FileStream streamWriter = File.Create(fileName);
-
-                int size = 2048;
-                byte[] data = new byte[2048];
-                while(true)
+                try
                 {
-                    size = s.Read(data, 0, data.Length);
-                    if (size > 0)
+                    int size = 2048;
+                    byte[] data = new byte[2048];
+                    while(true)
                     {
-                       streamWriter.Write(data, 0, size);
-                    }
-                    else
-                    {
-                       break;
+                        size = s.Read(data, 0, data.Length);
+                        if (size > 0)
+                        {
+                           streamWriter.Write(data, 0, size);
+                        }
+                        else
+                        {
+                           break;
+                        }
                     }
                 }
-
-                streamWriter.Close();
+                finally
+                {
+                    streamWriter.Close();
+                }
             }
         }
 
@@ -189,9 +195,10 @@ namespace Lantaria.Pod.PreProcessor
             TarInputStream tarinput = new TarInputStream(tarFile);
 
             TarArchive tarArchive = TarArchive.CreateInputTarArchive(tarFile);
-            // This extraction reads tarFile to its end before the loop below reads the same
-            // stream.
+            // This extraction reads tarFile to its end, so the loop below reads the names from
+            // its start again.
             tarArchive.ExtractContents(outputDirName);
+            tarFile.Seek(0, SeekOrigin.Begin);
 
             TarEntry entry;
             while ((entry = tarinput.GetNextEntry()) != null) {

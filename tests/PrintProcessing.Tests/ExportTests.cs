@@ -275,5 +275,26 @@ namespace PrintProcessing.Tests
 			Step("JobDataFile:FilesToZip|NotesFile:FilesToZip|job.xml:ZipFileNames", TarGzip()).Process(job);
 			Assert.Equal(ProcessingJob.JobStatus.RETRY_LATER, job.Status);
 		}
+
+		[Fact]
+		public void TarExtractionListsTheNamesItExtracted()
+		{
+			string tar = Path.Combine(dir, "files.tar"), into = Path.Combine(dir, "out");
+			Directory.CreateDirectory(into);
+			ZipUtils.TarCompressFile(new System.Collections.Hashtable { { Write("notes", "Notes"), "notes.txt" } }, tar);
+			Assert.Equal(new[] { "notes.txt" }, ZipUtils.TarExtractFile(tar, into).ToArray());
+			Assert.Equal("Notes", File.ReadAllText(Path.Combine(into, "notes.txt")));
+		}
+
+		/// <summary>An entry in a folder the output lacks stops the extraction, and the archive is let go.</summary>
+		[Fact]
+		public void ZipExtractionThatFailsLetsTheArchiveGo()
+		{
+			string zip = Path.Combine(dir, "files.zip"), into = Path.Combine(dir, "out");
+			Directory.CreateDirectory(into);
+			ZipUtils.ZipCompressFile(new System.Collections.Hashtable { { Write("notes", "Notes"), "docs/notes.txt" } }, zip);
+			Assert.ThrowsAny<IOException>(() => ZipUtils.ZipExtract(zip, into));
+			File.WriteAllText(zip, "");
+		}
 	}
 }
