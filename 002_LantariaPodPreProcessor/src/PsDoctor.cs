@@ -9,7 +9,8 @@ namespace Lantaria.Pod.PreProcessor
 {
 	/// <summary>
 	/// Rewrites PostScript text line by line. Numbers are parsed with the en-US culture so a
-	/// comma-decimal locale cannot misread them.
+	/// comma-decimal locale cannot misread them. Files are read and written in Latin-1, so every
+	/// other byte (Latin-1 text, binary data) stays as it was.
 	/// </summary>
 	public class PsDoctor
 	{
@@ -33,12 +34,12 @@ namespace Lantaria.Pod.PreProcessor
 			string pattern = @"\sshowpage\s";
 			string replacement = "\n% I removed s h o w p a g e \n";
 
-			StreamReader sr = new StreamReader(filePath);
+			StreamReader sr = new StreamReader(filePath, System.Text.Encoding.GetEncoding("ISO-8859-1"));
 			string input = sr.ReadToEnd();
 			sr.Close();
 
 			string result = Regex.Replace(input,pattern,replacement);
-			StreamWriter sw = new StreamWriter(filePath);
+			StreamWriter sw = new StreamWriter(filePath, false, System.Text.Encoding.GetEncoding("ISO-8859-1"));
 			sw.Write(result);
 			sw.Close();
 		}
@@ -50,32 +51,38 @@ namespace Lantaria.Pod.PreProcessor
 		/// <param name="outputPath"></param>
 		public void JoinOffsetFile(ArrayList psFiles, string outputPath)
 		{
-			StreamWriter output= new StreamWriter(outputPath);
+			StreamWriter output= new StreamWriter(outputPath, false, System.Text.Encoding.GetEncoding("ISO-8859-1"));
 
-			for (int i=0;i<psFiles.Count;i++)
-			{ 
-				String psFile = (String)psFiles[i];	
-				StreamReader input = new StreamReader(psFile);
-				String line = null;
+			try
+			{
+				for (int i=0;i<psFiles.Count;i++)
+				{ 
+					String psFile = (String)psFiles[i];	
+					StreamReader input = new StreamReader(psFile, System.Text.Encoding.GetEncoding("ISO-8859-1"));
+					String line = null;
 				
-				while ((line = input.ReadLine()) != null)
-				{
-					// Lines are always rejoined with "\n", which turns CRLF input into LF output.
-					output.Write(line + "\n");
+					while ((line = input.ReadLine()) != null)
+					{
+						// Lines are always rejoined with "\n", which turns CRLF input into LF output.
+						output.Write(line + "\n");
+					}
+				
+					input.Close();
 				}
-				
-				input.Close();
 			}
-			output.Close();
+			finally
+			{
+				output.Close();
+			}
 		}
 		
 		public void AddComment(string psFile, string outputPath, string comment)
 		{
 			bool need_add_comment = false;
 
-			using (StreamReader br = new StreamReader(psFile))
+			using (StreamReader br = new StreamReader(psFile, System.Text.Encoding.GetEncoding("ISO-8859-1")))
 			{
-				using (StreamWriter bw = new StreamWriter(outputPath))
+				using (StreamWriter bw = new StreamWriter(outputPath, false, System.Text.Encoding.GetEncoding("ISO-8859-1")))
 				{
 					string rdString;
 					while ((rdString = br.ReadLine()) != null)
@@ -95,89 +102,95 @@ namespace Lantaria.Pod.PreProcessor
 		
 		public void Rotate(string psFile, string outputPath)
 		{
-			StreamWriter output = new StreamWriter(outputPath);
+			StreamWriter output = new StreamWriter(outputPath, false, System.Text.Encoding.GetEncoding("ISO-8859-1"));
 			
 			bool trailerFound = false;
 			bool pagesetupFound = false;
 			string boundingBox = "";
 			
-			StreamReader input = new StreamReader(psFile);
-			String line = null;
-			while ((line = input.ReadLine()) != null)
+			StreamReader input = new StreamReader(psFile, System.Text.Encoding.GetEncoding("ISO-8859-1"));
+			try
 			{
-				// Rotation is page-level: from %%Page: up to %%EndPageSetup, bounding boxes and
-				// /PageSize are swapped. After %%Trailer, only document-level boxes are swapped.
-				if (line.StartsWith("%%Page:"))
+				String line = null;
+				while ((line = input.ReadLine()) != null)
 				{
-					pagesetupFound = true;
-				}
-
-				if (pagesetupFound)
-				{					
-					if (line.StartsWith("%%PageHiResBoundingBox") || line.StartsWith("%%PageBoundingBox"))
+					// Rotation is page-level: from %%Page: up to %%EndPageSetup, bounding boxes and
+					// /PageSize are swapped. After %%Trailer, only document-level boxes are swapped.
+					if (line.StartsWith("%%Page:"))
 					{
-						boundingBox = line;
-						output.Write(rotateBoundingBoxString(line) + "\n");
+						pagesetupFound = true;
 					}
-					else if (line.Trim().StartsWith("/PageSize"))
-					{
-						output.Write(rotatePageSize(line) + "\n");
-					}
-					else if(line == "%%EndPageSetup")
-					{
-						pagesetupFound = false;
 
-						output.Write(line + "\n");
+					if (pagesetupFound)
+					{					
+						if (line.StartsWith("%%PageHiResBoundingBox") || line.StartsWith("%%PageBoundingBox"))
+						{
+							boundingBox = line;
+							output.Write(rotateBoundingBoxString(line) + "\n");
+						}
+						else if (line.Trim().StartsWith("/PageSize"))
+						{
+							output.Write(rotatePageSize(line) + "\n");
+						}
+						else if(line == "%%EndPageSetup")
+						{
+							pagesetupFound = false;
+
+							output.Write(line + "\n");
 						
-						int tries = 0;
-						// Copies up to 11 lines after %%EndPageSetup while looking for the line
-						// ending in "translate". That line is replaced, not copied. Reaching end
-						// of file here throws a NullReferenceException.
-						while (!(line = input.ReadLine()).EndsWith("translate") && (tries <= 10))
+							int tries = 0;
+							// Copies up to 11 lines after %%EndPageSetup while looking for the line
+							// ending in "translate". That line is replaced, not copied. Reaching end
+							// of file here throws a NullReferenceException.
+							while (!(line = input.ReadLine()).EndsWith("translate") && (tries <= 10))
+							{
+								output.Write(line + "\n");
+								tries++;
+							}
+						
+							if (tries > 10)
+								throw new Exception("Unable to find translate command - unable to rotate");
+						
+							if (boundingBox == "")
+								throw new Exception("PageHiresBoundingBox was not set - unable to rotate");
+							
+							// Uses the most recent page bounding box. For "%%PageBoundingBox: 0 0 595
+							// 842" this produces "0 595 translate -90 rotate".
+							string translation = createRotatedTranslation(boundingBox);
+							output.Write (translation + "\n");
+						}
+						else
 						{
 							output.Write(line + "\n");
-							tries++;
 						}
-						
-						if (tries > 10)
-							throw new Exception("Unable to find translate command - unable to rotate");
-						
-						if (boundingBox == "")
-							throw new Exception("PageHiresBoundingBox was not set - unable to rotate");
-							
-						// Uses the most recent page bounding box. For "%%PageBoundingBox: 0 0 595
-						// 842" this produces "0 595 translate -90 rotate".
-						string translation = createRotatedTranslation(boundingBox);
-						output.Write (translation + "\n");
+					
+						continue;
+					}
+
+					if (trailerFound)
+					{
+						if (line.StartsWith("%%HiResBoundingBox") || line.StartsWith("%%BoundingBox"))
+						{
+							output.Write(rotateBoundingBoxString(line) + "\n");
+							continue;
+						}
 					}
 					else
 					{
-						output.Write(line + "\n");
+						if (line.Equals("%%Trailer"))
+							trailerFound = true;					
 					}
-					
-					continue;
-				}
-
-				if (trailerFound)
-				{
-					if (line.StartsWith("%%HiResBoundingBox") || line.StartsWith("%%BoundingBox"))
-					{
-						output.Write(rotateBoundingBoxString(line) + "\n");
-						continue;
-					}
-				}
-				else
-				{
-					if (line.Equals("%%Trailer"))
-						trailerFound = true;					
-				}
 				
-				output.Write(line + "\n");
+					output.Write(line + "\n");
+				}
+			
 			}
-			
-			input.Close();
-			
-			output.Close();
+			finally
+			{
+				input.Close();
+				
+				output.Close();
+			}
 		}
 		
 		private string patchBoundingBoxString(string boundingBox, bool rotate)
@@ -240,12 +253,12 @@ namespace Lantaria.Pod.PreProcessor
 		private string rotatePageSize(string pageSize)
 		{
 			// Expects "/PageSize [w h]" with one space inside the brackets. Any text after "]" is
-			// dropped.
+			// kept.
 			string[] splits = pageSize.Split(new char[] {'[', ']'},3);
 
 			string[] wxh = splits[1].Split(new char[] {' '},2);
 			
-			return splits[0] + "[" + wxh[1] + " " + wxh[0] + "]";
+			return splits[0] + "[" + wxh[1] + " " + wxh[0] + "]" + (splits.Length > 2 ? splits[2] : "");
 
 		}
 

@@ -83,6 +83,28 @@ namespace PrintProcessing.Tests
 			Assert.Contains("/Times-Roman /FontName def", patched);
 		}
 
+		/// <summary>Latin-1 text in a form's PostScript keeps its bytes through the comment and the showpage strip.</summary>
+		[Fact]
+		public void PsDoctorKeepsLatin1Bytes()
+		{
+			string file = Path.Combine(dir, "form.ps"), commented = Path.Combine(dir, "commented.ps");
+			File.WriteAllBytes(file, Latin1.GetBytes("%!PS-Adobe-3.0\n%%EndComments\n(Gr\u00fc\u00dfe) show\nshowpage\n"));
+			new PsDoctor().AddComment(file, commented, "% Comment");
+			new PsDoctor().StripShowPage(commented);
+			Assert.Equal(Latin1.GetBytes("%!PS-Adobe-3.0\n% Comment\n%%EndComments\n(Gr\u00fc\u00dfe) show\n% I removed s h o w p a g e \n"), File.ReadAllBytes(commented));
+		}
+
+		/// <summary>A page with no translate line after its setup cannot be rotated, and both files are let go.</summary>
+		[Fact]
+		public void RotationThatFailsLetsItsFilesGo()
+		{
+			string file = Path.Combine(dir, "page.ps"), rotated = Path.Combine(dir, "rotated.ps");
+			File.WriteAllText(file, "%!PS-Adobe-3.0\n%%Page: 1 1\n%%PageBoundingBox: 0 0 595 842\n%%EndPageSetup\nshowpage\n%%EOF\n");
+			Assert.ThrowsAny<System.Exception>(() => new PsDoctor().Rotate(file, rotated));
+			File.WriteAllText(file, "");
+			File.WriteAllText(rotated, "");
+		}
+
 		[Fact]
 		public void AMissingInputFailsEachStep()
 		{
