@@ -14,6 +14,7 @@ namespace Lantaria.Pod.PreProcessor
 	/// </summary>
 	public class PsDoctor
 	{
+		private static readonly System.Text.Encoding Latin1 = System.Text.Encoding.GetEncoding("ISO-8859-1");
 		private bool force_save = false;
 		private bool dont_strip = false;
 
@@ -34,12 +35,12 @@ namespace Lantaria.Pod.PreProcessor
 			string pattern = @"\sshowpage\s";
 			string replacement = "\n% I removed s h o w p a g e \n";
 
-			StreamReader sr = new StreamReader(filePath, System.Text.Encoding.GetEncoding("ISO-8859-1"));
+			StreamReader sr = new StreamReader(filePath, Latin1);
 			string input = sr.ReadToEnd();
 			sr.Close();
 
 			string result = Regex.Replace(input,pattern,replacement);
-			StreamWriter sw = new StreamWriter(filePath, false, System.Text.Encoding.GetEncoding("ISO-8859-1"));
+			StreamWriter sw = new StreamWriter(filePath, false, Latin1);
 			sw.Write(result);
 			sw.Close();
 		}
@@ -51,14 +52,14 @@ namespace Lantaria.Pod.PreProcessor
 		/// <param name="outputPath"></param>
 		public void JoinOffsetFile(ArrayList psFiles, string outputPath)
 		{
-			StreamWriter output= new StreamWriter(outputPath, false, System.Text.Encoding.GetEncoding("ISO-8859-1"));
+			StreamWriter output= new StreamWriter(outputPath, false, Latin1);
 
 			try
 			{
 				for (int i=0;i<psFiles.Count;i++)
 				{ 
 					String psFile = (String)psFiles[i];	
-					StreamReader input = new StreamReader(psFile, System.Text.Encoding.GetEncoding("ISO-8859-1"));
+					StreamReader input = new StreamReader(psFile, Latin1);
 					String line = null;
 				
 					while ((line = input.ReadLine()) != null)
@@ -80,9 +81,9 @@ namespace Lantaria.Pod.PreProcessor
 		{
 			bool need_add_comment = false;
 
-			using (StreamReader br = new StreamReader(psFile, System.Text.Encoding.GetEncoding("ISO-8859-1")))
+			using (StreamReader br = new StreamReader(psFile, Latin1))
 			{
-				using (StreamWriter bw = new StreamWriter(outputPath, false, System.Text.Encoding.GetEncoding("ISO-8859-1")))
+				using (StreamWriter bw = new StreamWriter(outputPath, false, Latin1))
 				{
 					string rdString;
 					while ((rdString = br.ReadLine()) != null)
@@ -102,13 +103,13 @@ namespace Lantaria.Pod.PreProcessor
 		
 		public void Rotate(string psFile, string outputPath)
 		{
-			StreamWriter output = new StreamWriter(outputPath, false, System.Text.Encoding.GetEncoding("ISO-8859-1"));
+			StreamWriter output = new StreamWriter(outputPath, false, Latin1);
 			
 			bool trailerFound = false;
 			bool pagesetupFound = false;
 			string boundingBox = "";
 			
-			StreamReader input = new StreamReader(psFile, System.Text.Encoding.GetEncoding("ISO-8859-1"));
+			StreamReader input = new StreamReader(psFile, Latin1);
 			try
 			{
 				String line = null;
