@@ -65,9 +65,10 @@ namespace PrintProcessing.Tests
 			Assert.Equal("secret", settings["password"]);
 			Assert.Equal("CUSTOM", settings["proxyMode"]);
 			Assert.Equal("puser", settings["proxyUsername"]);
-			// A restart keeps the proxy user just saved.
+			// A restart keeps the proxy user just saved; the restarted listener is reached over a new connection.
 			listener.Shutdown();
 			listener.StartUp();
+			transfer = (cTransfer)Activator.GetObject(typeof(cTransfer), "tcp://127.0.0.1:" + port + "/PrintProcessorService");
 			Assert.Equal("puser", transfer.GetRegistrySettings().hashTable["proxyUsername"]);
 			Assert.Equal("OfficeLaser", settings["defaultPrinter"]);
 			Assert.Equal("https://registry.example:8443/formidable/registry/rpc.php",
