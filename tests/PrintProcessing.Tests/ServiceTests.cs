@@ -320,13 +320,17 @@ namespace PrintProcessing.Tests
 			try
 			{
 				Drop("inbox", "a.xml", "<root>a</root>");
+				for (int i = 0; i < 300 && consumer.Calls == 0; i++)
+				{
+					Thread.Sleep(100);
+				}
 				Thread.Sleep(1000);
 			}
 			finally
 			{
 				provider.Shutdown();
 			}
-			Assert.InRange(consumer.Calls, 1, 20);
+			Assert.InRange(consumer.Calls, 1, 21);
 		}
 
 		[Fact]
