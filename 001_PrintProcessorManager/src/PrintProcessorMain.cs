@@ -809,7 +809,7 @@ namespace PrintProcessorManager
             this.checkForErrorMessages = true;
         }
 
-        private void timer1_Tick(object sender, EventArgs e)
+        private void serviceControllerTimer_Tick(object sender, EventArgs e)
         {
             updateStatusLabel();
         }
@@ -1524,7 +1524,7 @@ namespace PrintProcessorManager
             this.tmrStatusSaved.Tick += this.tmrStatusSaved_Tick;
             this.serviceControllerTimer.Enabled = true;
             this.serviceControllerTimer.Interval = 5000;
-            this.serviceControllerTimer.Tick += this.timer1_Tick;
+            this.serviceControllerTimer.Tick += this.serviceControllerTimer_Tick;
             this.backgroundWorkerSaveSettings.DoWork += this.backgroundWorkerSaveSettings_DoWork;
             this.backgroundWorkerSaveSettings.ProgressChanged += this.backgroundWorkerSaveSettings_ProgressChanged;
             this.backgroundWorkerSaveSettings.RunWorkerCompleted += this.backgroundWorkerSaveSettings_RunWorkerCompleted;
