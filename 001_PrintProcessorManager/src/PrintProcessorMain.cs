@@ -283,10 +283,10 @@ namespace PrintProcessorManager
 				// to match them.
 				mgr.AddNamespace("mh", xmlns);
 
-				var multiNode = (XmlElement) doc.SelectSingleNode(
+				var portNode = (XmlElement) doc.SelectSingleNode(
 				                             	"//spring/mh:objects/mh:object[@id='remoteListener']/mh:property[@name='ListeningPort']",
 				                             	mgr);
-				port = int.Parse(multiNode.Attributes["value"].Value);
+				port = int.Parse(portNode.Attributes["value"].Value);
 			}
 			return port;
 		}
@@ -301,8 +301,8 @@ namespace PrintProcessorManager
 					// MultiSelect is off, so the first selected item is the only one.
 					var selectedItem = (AppListViewItem) appListBox.SelectedItems[0];
 
-					var f = new PrintForm(selectedItem.FormApp, this.getDefaultPrinter(), mi_Transfer);
-					f.ShowDialog();
+					var printForm = new PrintForm(selectedItem.FormApp, this.getDefaultPrinter(), mi_Transfer);
+					printForm.ShowDialog();
 				}
 			}
 			catch (Exception ex)
@@ -332,17 +332,17 @@ namespace PrintProcessorManager
             this.Cursor = Cursors.WaitCursor;
 
             kAppList myAppList = mi_Transfer.GetAppList();
-            ArrayList myArrayList = myAppList.appList;
+            ArrayList apps = myAppList.appList;
             
             this.appListBox.BeginUpdate();
             appListBox.Items.Clear();
-            Font boldItaticFont = new Font(this.appListBox.Font.Name, this.appListBox.Font.Size, FontStyle.Bold | FontStyle.Italic);
+            Font boldItalicFont = new Font(this.appListBox.Font.Name, this.appListBox.Font.Size, FontStyle.Bold | FontStyle.Italic);
 
-            foreach (FormApp fa in myArrayList)
+            foreach (FormApp fa in apps)
             {
                 AppListViewItem item = new AppListViewItem(fa);
                 if (this.isUpdated(fa))
-                    item.Font = boldItaticFont; 
+                    item.Font = boldItalicFont; 
                 appListBox.Items.Add(item);
             }
             this.appListBox.EndUpdate();
@@ -354,7 +354,7 @@ namespace PrintProcessorManager
             appListBox.Sort();
             
             // Stored after the loop so that the next listing compares against this one.
-            this.lastApps = myArrayList;
+            this.lastApps = apps;
         }
 
         /// <summary>
@@ -588,8 +588,8 @@ namespace PrintProcessorManager
 
 		private void selectedTabChanged(object sender, EventArgs e)
 		{
-			var t = (TabControl) sender;
-			string strSelectedTab = t.SelectedTab.Name;
+			var tabControl = (TabControl) sender;
+			string strSelectedTab = tabControl.SelectedTab.Name;
 			// Opening Settings reloads every field from the service, which replaces any unsaved
 			// edits.
 			if (strSelectedTab == "settingsTab")
@@ -636,16 +636,16 @@ namespace PrintProcessorManager
 
             if (this.checkForErrorMessages)
             {
-                var newDataTmp = newData.Trim();
+                var trimmedData = newData.Trim();
                 // After Trim the text can't start with '\n', so a positive index means there are
                 // at least two lines. The substring then keeps the leading '\n' of the last line.
                 // A single-line chunk is shown whole.
-                var lastLinebreak = newDataTmp.LastIndexOf('\n');
+                var lastLinebreak = trimmedData.LastIndexOf('\n');
                 string lastMessages;
                 if (lastLinebreak > 0)
-                    lastMessages = newDataTmp.Substring(lastLinebreak);
+                    lastMessages = trimmedData.Substring(lastLinebreak);
                 else
-                    lastMessages = newDataTmp;
+                    lastMessages = trimmedData;
 
                 textAreaLastLogError.Text = lastMessages;
                 
