@@ -669,8 +669,8 @@ namespace PrintProcessorManager
             var logLines = logData.Split(delimiters, StringSplitOptions.RemoveEmptyEntries);
             string errorStrings = string.Empty;
             
-            string logMessageText = "";
-            int logMessageTextStartIndex;
+            string level = "";
+            int levelLength;
 
             foreach (var logLine in logLines)
             {
@@ -683,12 +683,12 @@ namespace PrintProcessorManager
                     // "ERROR [job] failed" has its space at index 25, so the length is 25 - 20 = 5
                     // and the token is "ERROR". If no space follows, IndexOf returns -1, the
                     // result is negative and the line is skipped.
-                    logMessageTextStartIndex = logLine.IndexOf(' ', 20) - 20;
+                    levelLength = logLine.IndexOf(' ', 20) - 20;
 
-                    if (logMessageTextStartIndex >= 0)
+                    if (levelLength >= 0)
                     {
-                        logMessageText = logLine.Substring(20, logMessageTextStartIndex);
-                        if (logMessageText.Equals(LOG_ERROR) || logMessageText.Equals(LOG_FATAL))
+                        level = logLine.Substring(20, levelLength);
+                        if (level.Equals(LOG_ERROR) || level.Equals(LOG_FATAL))
                             errorStrings += logLine;
                     }
                 }
