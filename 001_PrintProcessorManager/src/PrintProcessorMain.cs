@@ -331,8 +331,7 @@ namespace PrintProcessorManager
 		{
             this.Cursor = Cursors.WaitCursor;
 
-            kAppList myAppList = mi_Transfer.GetAppList();
-            ArrayList apps = myAppList.appList;
+            ArrayList apps = mi_Transfer.GetAppList().appList;
             
             this.appListBox.BeginUpdate();
             appListBox.Items.Clear();
@@ -505,8 +504,7 @@ namespace PrintProcessorManager
 				// Any failure yields "", which selectPrinter ignores because it never matches an
 				// item.
 				var resp = mi_Transfer.GetRegistrySettings();
-				var printerName = (string)resp.hashTable["defaultPrinter"];
-				return printerName;
+				return (string)resp.hashTable["defaultPrinter"];
 			}
 			catch (Exception)
 			{
