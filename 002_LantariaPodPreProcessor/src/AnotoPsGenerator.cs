@@ -273,7 +273,6 @@ namespace Lantaria.Pod.PreProcessor
                         string type = w.Type;
                         float top = w.Top;
                         float left = w.Left;
-                        int totPages = formConfig.Pages;
 
                         if (type == "hidepattern")
                         {
