@@ -389,8 +389,8 @@ namespace Lantaria.Pod.PreProcessor
                 if (job.Duplex && formConfig.Pages > 1 && (formConfig.Pages % 2) != 0)
                 {
                     logger.Debug("PsGenerator::CreateAnotoDoc, adding blank page to odd number of pages duplex form");
-                    PageNode page3 = new PageNode(anotoDoc, new NPapgen.Anoto.Common.PageAddress("*.*.*.*"), "blank", drawingAreaSize);
-                    page3.SetPaperPrintcode(" ");
+                    PageNode blankPage = new PageNode(anotoDoc, new NPapgen.Anoto.Common.PageAddress("*.*.*.*"), "blank", drawingAreaSize);
+                    blankPage.SetPaperPrintcode(" ");
                 }
             }
 
