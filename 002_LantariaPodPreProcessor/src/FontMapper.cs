@@ -62,8 +62,7 @@ namespace Lantaria.Pod.PreProcessor
                     break;
             }          
 
-            string psFont = name + (psStyle.Length > 0 ? "-" + psStyle : "");
-            return psFont;
+            return name + (psStyle.Length > 0 ? "-" + psStyle : "");
         }
 
         public static String MapPSToItextFontName(String psFont)

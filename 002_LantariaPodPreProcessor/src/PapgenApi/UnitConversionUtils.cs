@@ -57,9 +57,7 @@ namespace Lantaria.Pod.PreProcessor.PapgenApi
 
         public static float InchToPixels(float inches)
         {
-            float pixels = dpiX * inches;
-
-            return pixels;
+            return dpiX * inches;
         }
 
         public static float ADToMM(float ad)
@@ -71,9 +69,8 @@ namespace Lantaria.Pod.PreProcessor.PapgenApi
         {
             float mm = ADToMM(ad);
             float inch = MMToInch(mm);
-            float pt = InchToPT(inch);
 
-            return pt;
+            return InchToPT(inch);
         }
 
         public static float InchToPT(float inch) { return inch * 72f; }
