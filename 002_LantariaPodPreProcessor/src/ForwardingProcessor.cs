@@ -52,8 +52,7 @@ namespace Lantaria.Pod.PreProcessor
 		{
 			set
 			{
-				string valueStr = value;
-				string[] pairs = valueStr.Split('|');
+				string[] pairs = value.Split('|');
 				foreach (string pair in pairs) 
 				{
 					// Each pair must contain a ":". Anything after a second ":" is dropped.
@@ -155,9 +154,9 @@ namespace Lantaria.Pod.PreProcessor
 						string value = (string) kvp.Value;
 
 						// Remove property, if it is already set
-						if (job.HasProperty((string) key)) 
+						if (job.HasProperty(key)) 
 						{
-							job.RemoveProperty((string) key);
+							job.RemoveProperty(key);
 						}
 
 						// set it
