@@ -163,8 +163,7 @@ namespace Lantaria.Pod.PreProcessor
 			}
 
 			// Work is done on the worker thread so the watcher callback returns quickly.
-			string fileName = (string)fsea.FullPath.Clone();
-			eventQueue.Enqueue(fileName);
+			eventQueue.Enqueue(fsea.FullPath);
 			
 		}
 
