@@ -63,11 +63,11 @@ namespace Lantaria.Pod.PreProcessor
             }
 
             Encoding utf8 = new UTF8Encoding();
-            string base64 = utf8.GetString(applicationData);
-            XmlDocument res = new XmlDocument();
-            res.XmlResolver = null;
-            res.LoadXml(base64);
-            XmlNodeList nodes = res.SelectNodes("//File");
+            string appXml = utf8.GetString(applicationData);
+            XmlDocument appDoc = new XmlDocument();
+            appDoc.XmlResolver = null;
+            appDoc.LoadXml(appXml);
+            XmlNodeList nodes = appDoc.SelectNodes("//File");
             foreach (XmlNode node in nodes)
             {
                 string name = node.Attributes["name"].Value;
@@ -111,8 +111,8 @@ namespace Lantaria.Pod.PreProcessor
             XmlElement descriptionProp = (XmlElement) configDoc.SelectSingleNode("//mh:property[@name='Description']", configNsmgr);
             descriptionProp.SetAttribute("value", appFormName);
 
-            XmlElement appName = (XmlElement)configDoc.SelectSingleNode("//mh:object[@id='default']", configNsmgr);
-            appName.SetAttribute("id", "app_" + appId);
+            XmlElement appObject = (XmlElement)configDoc.SelectSingleNode("//mh:object[@id='default']", configNsmgr);
+            appObject.SetAttribute("id", "app_" + appId);
 
             XmlElement propertiesDict = (XmlElement)configDoc.SelectSingleNode( "//mh:property[@name='Properties']/mh:dictionary", configNsmgr);
             XmlElement versionNode = configDoc.CreateElement("entry", "http://www.springframework.net");
@@ -146,19 +146,19 @@ namespace Lantaria.Pod.PreProcessor
             formHeight.SetAttribute("value", formConfig.Height.ToString(System.Globalization.CultureInfo.InvariantCulture));
             propertiesDict.AppendChild(formHeight);
 
-            XmlElement urlProp = (XmlElement)configDoc.SelectSingleNode( "//mh:property[@name='Name']", configNsmgr);
-            urlProp.SetAttribute("value", appId);
+            XmlElement nameProp = (XmlElement)configDoc.SelectSingleNode( "//mh:property[@name='Name']", configNsmgr);
+            nameProp.SetAttribute("value", appId);
 
             XmlElement licenseFolderProp = (XmlElement)configDoc.SelectSingleNode("//mh:entry[@key='LicenseFolder']", configNsmgr);
             licenseFolderProp.SetAttribute("value", appFormConfigDir);
 
-            XmlElement eepFilesProp = (XmlElement)configDoc.SelectSingleNode("//mh:entry[@key='BackgroundEpsFiles']", configNsmgr);
+            XmlElement epsFilesProp = (XmlElement)configDoc.SelectSingleNode("//mh:entry[@key='BackgroundEpsFiles']", configNsmgr);
             string[] epsFiles = new string[appFormPages];;
             for (int i = 1; i <= appFormPages; i++)
             {
                 epsFiles[i-1] = appFormConfigDir + Path.DirectorySeparatorChar + "background." + i + ".eps";
             }
-            eepFilesProp.SetAttribute("value", string.Join("|",epsFiles));
+            epsFilesProp.SetAttribute("value", string.Join("|",epsFiles));
 
             XmlElement formConfigProp = (XmlElement)configDoc.SelectSingleNode("//mh:entry[@key='FormConfigFile']", configNsmgr);
             formConfigProp.SetAttribute("value", appFormConfigDir + Path.DirectorySeparatorChar + "config.xml");
@@ -177,26 +177,26 @@ namespace Lantaria.Pod.PreProcessor
 
                 XmlElement processorsPropList = (XmlElement)configDoc.SelectSingleNode("//mh:property[@name='Processors']/mh:list", configNsmgr);
 
-                XmlElement TarGzipEncoder = configDoc.CreateElement("object", springNamespace);
+                XmlElement zipGenerator = configDoc.CreateElement("object", springNamespace);
                 {
-                    TarGzipEncoder.SetAttribute("type", "Lantaria.Pod.PreProcessor.ForwardingProcessor, PreProcessor");
-                    TarGzipEncoder.SetAttribute("parent", "loggable");
+                    zipGenerator.SetAttribute("type", "Lantaria.Pod.PreProcessor.ForwardingProcessor, PreProcessor");
+                    zipGenerator.SetAttribute("parent", "loggable");
 
-                    XmlElement productIdProp = configDoc.CreateElement("property", springNamespace);
-                    TarGzipEncoder.AppendChild(productIdProp);
+                    XmlElement idProp = configDoc.CreateElement("property", springNamespace);
+                    zipGenerator.AppendChild(idProp);
                     {
-                        productIdProp.SetAttribute("name", "Id");
-                        productIdProp.SetAttribute("value", "zipGenerator");
+                        idProp.SetAttribute("name", "Id");
+                        idProp.SetAttribute("value", "zipGenerator");
 
                         XmlElement propMappingProp = configDoc.CreateElement("property", springNamespace);
                         {
-                            TarGzipEncoder.AppendChild(propMappingProp);
+                            zipGenerator.AppendChild(propMappingProp);
                             propMappingProp.SetAttribute("name", "PropertyMapping");
                             propMappingProp.SetAttribute("value", "OverlayPsFile:FilesToZip|JobDataFile:FilesToZip|overlay.tar:ZipFileNames|prepop.xml:ZipFileNames");
 
                             XmlElement procRefProp = configDoc.CreateElement("property", springNamespace);
                             {
-                                TarGzipEncoder.AppendChild(procRefProp);
+                                zipGenerator.AppendChild(procRefProp);
                                 procRefProp.SetAttribute("name", "Processor");
                                 procRefProp.SetAttribute("ref", "zipFileGenerator");
                             }
@@ -204,26 +204,26 @@ namespace Lantaria.Pod.PreProcessor
                     }
                 }
 
-                XmlElement HttpForwarding = configDoc.CreateElement("object", springNamespace);
+                XmlElement overlayExporter = configDoc.CreateElement("object", springNamespace);
                 {
-                    HttpForwarding.SetAttribute("type", "Lantaria.Pod.PreProcessor.ForwardingProcessor, PreProcessor");
-                    HttpForwarding.SetAttribute("parent", "loggable");
+                    overlayExporter.SetAttribute("type", "Lantaria.Pod.PreProcessor.ForwardingProcessor, PreProcessor");
+                    overlayExporter.SetAttribute("parent", "loggable");
 
-                    XmlElement propIdProp = configDoc.CreateElement("property", springNamespace);
-                    HttpForwarding.AppendChild(propIdProp);
+                    XmlElement idProp = configDoc.CreateElement("property", springNamespace);
+                    overlayExporter.AppendChild(idProp);
                     {
-                        propIdProp.SetAttribute("name", "Id");
-                        propIdProp.SetAttribute("value", "overlayExporter");
+                        idProp.SetAttribute("name", "Id");
+                        idProp.SetAttribute("value", "overlayExporter");
 
                         XmlElement propMappingProp = configDoc.CreateElement("property", springNamespace);
                         {
-                            HttpForwarding.AppendChild(propMappingProp);
+                            overlayExporter.AppendChild(propMappingProp);
                             propMappingProp.SetAttribute("name", "PropertyMapping");
                             propMappingProp.SetAttribute("value", "ZippedFilePath:FileToForward");
 
                             XmlElement procRefProp = configDoc.CreateElement("property", springNamespace);
                             {
-                                HttpForwarding.AppendChild(procRefProp);
+                                overlayExporter.AppendChild(procRefProp);
                                 procRefProp.SetAttribute("name", "Processor");
                                 procRefProp.SetAttribute("ref", "registryHttpExporter");
                             }
@@ -231,8 +231,8 @@ namespace Lantaria.Pod.PreProcessor
                     }
                 }
 
-                processorsPropList.AppendChild(TarGzipEncoder);
-                processorsPropList.AppendChild(HttpForwarding);
+                processorsPropList.AppendChild(zipGenerator);
+                processorsPropList.AppendChild(overlayExporter);
             }
                       
             if (!Directory.Exists(watchedFolder))
@@ -383,9 +383,9 @@ namespace Lantaria.Pod.PreProcessor
 
             // first remove all applications that will no longer be installed..
             string[] applicationsToRemove = FilterApps(apps, false);                        
-            foreach (string removeThis in applicationsToRemove)
+            foreach (string appId in applicationsToRemove)
             {
-                DeleteApp(removeThis);
+                DeleteApp(appId);
             }
 
             //... and fetch all new apps           
