@@ -379,7 +379,6 @@ namespace Lantaria.Pod.PreProcessor
         public void FetchApplications()
         {
             string[] apps = registry.ListApps();
-            string[] newApps = apps;
 
             // first remove all applications that will no longer be installed..
             string[] applicationsToRemove = FilterApps(apps, false);                        
@@ -389,7 +388,7 @@ namespace Lantaria.Pod.PreProcessor
             }
 
             //... and fetch all new apps           
-            FetchApplications(newApps);            
+            FetchApplications(apps);            
         }
 
         public void FetchApplications(string[] apps)
