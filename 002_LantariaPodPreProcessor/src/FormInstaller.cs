@@ -153,7 +153,7 @@ namespace Lantaria.Pod.PreProcessor
             licenseFolderProp.SetAttribute("value", appFormConfigDir);
 
             XmlElement epsFilesProp = (XmlElement)configDoc.SelectSingleNode("//mh:entry[@key='BackgroundEpsFiles']", configNsmgr);
-            string[] epsFiles = new string[appFormPages];;
+            string[] epsFiles = new string[appFormPages];
             for (int i = 1; i <= appFormPages; i++)
             {
                 epsFiles[i-1] = appFormConfigDir + Path.DirectorySeparatorChar + "background." + i + ".eps";
