@@ -11,7 +11,7 @@ namespace Lantaria.Pod.PreProcessor
     /// </summary>
     internal class FormConfig
     {
-        private XmlDocument appserverConfig;
+        private XmlDocument formXml;
 
         private double width;
         private double height;
@@ -26,13 +26,13 @@ namespace Lantaria.Pod.PreProcessor
 
         public FormConfig(string dtConfigFile)
         {
-            appserverConfig = new XmlDocument();
+            formXml = new XmlDocument();
             // With no resolver, external entities and DTDs named in the file are not fetched while
             // loading.
-            appserverConfig.XmlResolver = null;
-            appserverConfig.Load(dtConfigFile);
+            formXml.XmlResolver = null;
+            formXml.Load(dtConfigFile);
 
-            ParseConfig(appserverConfig);
+            ParseConfig(formXml);
         }
 
         void ParseConfig(XmlDocument configNode)
@@ -111,8 +111,8 @@ namespace Lantaria.Pod.PreProcessor
             if (devSupportNode != null)
             {
                 // Pen/Tablet
-                XmlElement tabletNode = (XmlElement)devSupportNode.SelectSingleNode(".//Neopen");
-                if (tabletNode != null && tabletNode.GetAttribute("enabled") == "true")
+                XmlElement neopenNode = (XmlElement)devSupportNode.SelectSingleNode(".//Neopen");
+                if (neopenNode != null && neopenNode.GetAttribute("enabled") == "true")
                 {
                     appType = appTypeEnum.Neopen;
                 }
@@ -128,7 +128,7 @@ namespace Lantaria.Pod.PreProcessor
 
         public XmlDocument FormXML
         {
-            get { return appserverConfig; }
+            get { return formXml; }
         }
 
         public appTypeEnum AppType
