@@ -70,9 +70,9 @@ namespace Lantaria.Pod.PreProcessor
         }
 
         private void AssertHasRequiredAttributes(XmlNode widgetNode) {
-            foreach (string a in requiredAttributes) {
-                if (widgetNode.Attributes.GetNamedItem(a) == null) {
-                    throw new Exception("Missing required attribute:" + a);
+            foreach (string attributeName in requiredAttributes) {
+                if (widgetNode.Attributes.GetNamedItem(attributeName) == null) {
+                    throw new Exception("Missing required attribute:" + attributeName);
                 }
             }
         }
