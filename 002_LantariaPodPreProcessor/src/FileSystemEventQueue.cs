@@ -72,11 +72,11 @@ namespace Lantaria.Pod.PreProcessor
 									return job;
 								}
 							}
-							int waiter = 100;
-							logger.Debug("FileSystemEventQueue::Dequeue(), No processable job at the moment. Will wait "+waiter+" millis!");
+							int waitMillis = 100;
+							logger.Debug("FileSystemEventQueue::Dequeue(), No processable job at the moment. Will wait "+waitMillis+" millis!");
 							// The timed wait releases the lock, so Enqueue can add files while
 							// this caller polls.
-							Monitor.Wait(theQueue,waiter);
+							Monitor.Wait(theQueue,waitMillis);
 						}
 						else
 						{
