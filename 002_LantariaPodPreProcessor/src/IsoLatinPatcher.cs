@@ -57,11 +57,11 @@ namespace Lantaria.Pod.PreProcessor
             if (fontList == null)
                 fontList = new ArrayList();
 
-            int patchedFonts = InsertPatch(fileToPatch, fontList);
+            int patchResult = InsertPatch(fileToPatch, fontList);
 
             // Only -1 signals failure; 0 is returned both when patched and when no %%EndProlog
             // exists.
-            if (patchedFonts == -1)
+            if (patchResult == -1)
             {
                 job.Status = ProcessingJob.JobStatus.FAILURE;
                 return;
