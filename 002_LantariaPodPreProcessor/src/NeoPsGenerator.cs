@@ -34,7 +34,7 @@ namespace Lantaria.Pod.PreProcessor
 
 		public void CreatePs(ProcessingJob job, string outputPostScriptFile)
 		{
-			string[] pattern_ids = job.PatternIds;
+			string[] patternIds = job.PatternIds;
 			string appFolder = job.GetStringProperty("ApplicationDirectory");
 
 			// Merge backgroundEps to PDf
@@ -49,9 +49,9 @@ namespace Lantaria.Pod.PreProcessor
 
 			List<string> finalPatternFiles = new List<string>();
 			// Add license to Background PDF to produce page of the final pattern PDF.
-			for (int i = 0; i < pattern_ids.Length; i++)
+			for (int i = 0; i < patternIds.Length; i++)
 			{
-				string pId = pattern_ids[i];
+				string pId = patternIds[i];
 				logger.Debug("patternId: " + pId);
 				string finalPatternFile = tempFileService.AllocateFile(job.JobId, job.ConfigName, "_form_" + i + "_with_pattern.pdf");
 
