@@ -258,13 +258,13 @@ namespace Lantaria.Pod.PreProcessor
             wr.KeepAlive = true;
             wr.ContentType = "application/x-www-form-urlencoded";
 
-            String PostData = "";
+            String postData = "";
             for (int i = 0; i < labels.Length; i++)
             {
-                PostData += ("label[]=" + System.Web.HttpUtility.UrlEncode(labels[i]) + "&");
+                postData += ("label[]=" + System.Web.HttpUtility.UrlEncode(labels[i]) + "&");
             }
 
-            Byte[] bytData = System.Text.Encoding.UTF8.GetBytes(PostData);
+            Byte[] bytData = System.Text.Encoding.UTF8.GetBytes(postData);
 
 
             // Prepare web request... 
@@ -632,18 +632,18 @@ namespace Lantaria.Pod.PreProcessor
 
 
                 string formdataTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\nContent-Type: application/octet-stream\r\n\r\n";
-                int startPos = 1;
+                int fileNumber = 1;
 
                 foreach (string filePath in filePaths)
                 {
-                    string formitem = string.Format(formdataTemplate, "file" + startPos++, filePath);
+                    string formitem = string.Format(formdataTemplate, "file" + fileNumber++, filePath);
                     byte[] formitembytes = System.Text.Encoding.UTF8.GetBytes(formitem);
                     mem.Write(formitembytes, 0, formitembytes.Length);
 
                     byte[] buffer = File.ReadAllBytes(filePath);
                     mem.Write(buffer, 0, buffer.Length);
 
-                    byte[] delimiterbytes = startPos <= filePaths.Length ? boundarybytes : closingbytes;
+                    byte[] delimiterbytes = fileNumber <= filePaths.Length ? boundarybytes : closingbytes;
                     mem.Write(delimiterbytes, 0, delimiterbytes.Length);
                 }
 
