@@ -50,63 +50,63 @@ namespace Lantaria.Pod.PreProcessor.Norravik
 				}
 				else if (Regex.Match(key1, "^AddressName_(\\d+)$").Success)
 				{
-					String addrname = GetValue(key1);
+					String addressName = GetValue(key1);
 					// Repeated address names come back empty, so only the first row of a group
 					// shows the name.
-					if (addrname == lastAddressName)
+					if (addressName == lastAddressName)
 						return "";
 					else
 					{
-						lastAddressName = addrname;
+						lastAddressName = addressName;
 						printDateNextTime = true;
-						return addrname;
+						return addressName;
 					}
 				}
 				else if (Regex.Match(key1, "^LastReading_(\\d+)$").Success)
 				{
-					String lr = "";
+					String reading = "";
 					String lastreading = GetValue(key1);
 					String[] parts = lastreading.Split(',');
-					lr += parts[0];
+					reading += parts[0];
 					if (parts.Length > 1)
 					{
 						// Keeps at most two decimals, e.g. "123,456" becomes "123,45" and "7,5"
 						// stays "7,5".
-						lr += ","+parts[1].Substring(0, Math.Min(parts[1].Length, 2));
+						reading += ","+parts[1].Substring(0, Math.Min(parts[1].Length, 2));
 					}
-					return lr;
+					return reading;
 				}
 				else if (Regex.Match(key1, "^Estate_(\\d+)$").Success)
 				{
 					String estateIdNumber  = key1.Substring("Estate_".Length);
-					string es = GetValue("EstateName_"+estateIdNumber) + GetValue("EstateComment1_"+estateIdNumber);
+					string estate = GetValue("EstateName_"+estateIdNumber) + GetValue("EstateComment1_"+estateIdNumber);
 					// A row that starts a new address always shows its estate, even if the estate
 					// matches the previous row.
 					if (base.Contains("AddressName_"+estateIdNumber) && GetValue("AddressName_"+estateIdNumber) != lastAddressName)
 					{
-						lastEstate = es;
-						return es;
+						lastEstate = estate;
+						return estate;
 					}
-					else if (es == lastEstate)
+					else if (estate == lastEstate)
 					{
 						return "";
 					}
 					else
 					{
-						lastEstate = es;
-						return es;
+						lastEstate = estate;
+						return estate;
 					}
 				}
 				else if (Regex.Match(key1, "^counter_(\\d+)$").Success)
 				{
-					String estateIdNumber  = key1.Substring("counter_".Length);
-					return GetValue("CounterGroupOrder_"+estateIdNumber) + ": " + GetValue("CounterName_"+estateIdNumber) + " " + GetValue("CounterNumber_"+estateIdNumber) + " " + GetValue("CounterComment_"+estateIdNumber);
+					String counterIdNumber  = key1.Substring("counter_".Length);
+					return GetValue("CounterGroupOrder_"+counterIdNumber) + ": " + GetValue("CounterName_"+counterIdNumber) + " " + GetValue("CounterNumber_"+counterIdNumber) + " " + GetValue("CounterComment_"+counterIdNumber);
 				}
 				else if (Regex.Match(key1, "^ConsumptionPoint_(\\d+)$").Success)
 				{
-					String estateIdNumber  = key1.Substring("ConsumptionPoint_".Length);
-					String cpt1 = GetValue("ConsumptionPointTypeName_"+estateIdNumber) + "(" + GetValue("ConsumptionPointTypeUnitName_"+estateIdNumber) + ") " +
-						GetValue("ConsumptionPointName_"+estateIdNumber) + "/" + GetValue("ConsumptionPointNumber_"+estateIdNumber);
+					String pointIdNumber  = key1.Substring("ConsumptionPoint_".Length);
+					String cpt1 = GetValue("ConsumptionPointTypeName_"+pointIdNumber) + "(" + GetValue("ConsumptionPointTypeUnitName_"+pointIdNumber) + ") " +
+						GetValue("ConsumptionPointName_"+pointIdNumber) + "/" + GetValue("ConsumptionPointNumber_"+pointIdNumber);
 					return cpt1;
 				}
 				return base.GetValue(key1, key2);
@@ -137,13 +137,13 @@ namespace Lantaria.Pod.PreProcessor.Norravik
 			}
 			else if (Regex.Match(key, "^counter_(\\d+)$").Success)
 			{
-				String estateIdNumber  = key.Substring("counter_".Length);
-				return base.Contains("CounterGroupOrder_"+estateIdNumber);
+				String counterIdNumber  = key.Substring("counter_".Length);
+				return base.Contains("CounterGroupOrder_"+counterIdNumber);
 			}
 			else if (Regex.Match(key, "^ConsumptionPoint_(\\d+)$").Success)
 			{
-				String estateIdNumber  = key.Substring("ConsumptionPoint_".Length);
-				return base.Contains("ConsumptionPointTypeName_"+estateIdNumber);
+				String pointIdNumber  = key.Substring("ConsumptionPoint_".Length);
+				return base.Contains("ConsumptionPointTypeName_"+pointIdNumber);
 			}
 			return base.Contains(key);
 		}
