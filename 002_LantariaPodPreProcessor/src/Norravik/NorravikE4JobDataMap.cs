@@ -105,9 +105,8 @@ namespace Lantaria.Pod.PreProcessor.Norravik
 				else if (Regex.Match(key1, "^ConsumptionPoint_(\\d+)$").Success)
 				{
 					String pointIdNumber  = key1.Substring("ConsumptionPoint_".Length);
-					String cpt1 = GetValue("ConsumptionPointTypeName_"+pointIdNumber) + "(" + GetValue("ConsumptionPointTypeUnitName_"+pointIdNumber) + ") " +
+					return GetValue("ConsumptionPointTypeName_"+pointIdNumber) + "(" + GetValue("ConsumptionPointTypeUnitName_"+pointIdNumber) + ") " +
 						GetValue("ConsumptionPointName_"+pointIdNumber) + "/" + GetValue("ConsumptionPointNumber_"+pointIdNumber);
-					return cpt1;
 				}
 				return base.GetValue(key1, key2);
 			}
