@@ -309,8 +309,7 @@ namespace Lantaria.Pod.PreProcessor
             WebHeaderCollection responseHeaders = hwr.Headers;
             for (int i = 0; i < responseHeaders.Count; i++)
             {
-                string debugStr = "Response header: " + responseHeaders.GetKey(i) + ": " + responseHeaders[i];
-                logger.Debug(debugStr);
+                logger.Debug("Response header: " + responseHeaders.GetKey(i) + ": " + responseHeaders[i]);
             }
 
             // Only read data if there is any...
@@ -414,9 +413,7 @@ namespace Lantaria.Pod.PreProcessor
 			WebClient wc = GetWebClient(requestUrl);
 
 			string res = wc.DownloadString(requestUrl);
-			string[] apps = res.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
-
-			return apps;
+			return res.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
 		}
 
@@ -460,9 +457,7 @@ namespace Lantaria.Pod.PreProcessor
             {
 				fileName = "unknown.dpp";
 			}
-			Hashtable rpcRes = new Hashtable() {  { "filename", fileName }, {"filedata", res}, {"version", wc.ResponseHeaders["X-LANTARIA-version"]}, {"modified", wc.ResponseHeaders["X-LANTARIA-modified"]} };
-
-			return rpcRes;
+			return new Hashtable() {  { "filename", fileName }, {"filedata", res}, {"version", wc.ResponseHeaders["X-LANTARIA-version"]}, {"modified", wc.ResponseHeaders["X-LANTARIA-modified"]} };
 		}
        
         private static bool hasRegistered = false;
