@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Threading;
 using log4net;
 using Lantaria.Pod.PreProcessor;
 
@@ -123,8 +124,8 @@ namespace Lantaria.Pod.PreProcessor
 
                 // A child the program started may keep its output open after it ended or was
                 // killed, so the reads too are waited for no longer than the timeout.
-                string output = outputRead.Wait(timeOut == 0 ? -1 : timeOut) ? outputRead.Result : "";
-                string errors = errorsRead.Wait(timeOut == 0 ? -1 : timeOut) ? errorsRead.Result : "";
+                string output = outputRead.Wait(timeOut == 0 ? Timeout.Infinite : timeOut) ? outputRead.Result : "";
+                string errors = errorsRead.Wait(timeOut == 0 ? Timeout.Infinite : timeOut) ? errorsRead.Result : "";
                 if (output.Length > 0)
                 {
                     logger.Debug("ExternalProgramAgent::Execute(), standard ouput: " + output);
