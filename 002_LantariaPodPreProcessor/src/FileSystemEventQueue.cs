@@ -107,7 +107,6 @@ namespace Lantaria.Pod.PreProcessor
 		/// <returns>True if file is processable</returns>
 		private bool isProcessable(string  filePath)
 		{			
-			long currentTicks = DateTime.Now.Ticks;			
 			if(!File.Exists(filePath))
 			{
 				logger.Warn("FileSystemEventQueue::isProcessable, File does not exist: " + filePath);
