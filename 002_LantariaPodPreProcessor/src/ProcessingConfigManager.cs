@@ -105,7 +105,7 @@ namespace Lantaria.Pod.PreProcessor
 		{
 			// ArrayList.Adapter wraps any IList so ToArray can build a typed ProcessingConfig
 			// array.
-			System.Collections.ArrayList list = (System.Collections.ArrayList) System.Collections.ArrayList.Adapter(this.configList);
+			System.Collections.ArrayList list = System.Collections.ArrayList.Adapter(this.configList);
 			return (ProcessingConfig[])list.ToArray(typeof(ProcessingConfig));
 		}
 		

@@ -131,7 +131,7 @@ namespace Lantaria.Pod.PreProcessor
                     copies = Math.Max(prepopulationValues.Length, copies);
                     int pages = numPages;
 
-                    if ((ProcessingConfig.PatternType)(fc.PatternType) == ProcessingConfig.PatternType.Copied)
+                    if (fc.PatternType == ProcessingConfig.PatternType.Copied)
                     {
                         copies = 1;
                     }

@@ -313,8 +313,8 @@ namespace Lantaria.Pod.PreProcessor
 		private void AddWidgetToOverlayPDF( JobDataMap xmlData, float pageHeight, Document pdfDoc, PdfContentByte pdfCb, FormWidget widget )
 		{
 			string fieldName = widget.Name;
-			float leftOffset = (float)widget.LeftOffset;
-			float topOffset = (float)widget.TopOffset;
+			float leftOffset = widget.LeftOffset;
+			float topOffset = widget.TopOffset;
 			
 			//para dibujar el texto iText lo hace desde abajo, asi que calculo las coordenadas
 			float iTextTop2 = pageHeight - UnitConversionUtils.ADToPT( widget.Top );
@@ -328,7 +328,7 @@ namespace Lantaria.Pod.PreProcessor
 			}
 			
 			//el texto del campo
-			string fieldValue = (string) xmlData.GetValue(fieldName, null);
+			string fieldValue = xmlData.GetValue(fieldName, null);
 			// Line height is the converted line spacing rounded to one decimal, e.g. 13.46 pt
 			// becomes 13.5.
 			float lineHeight = System.Convert.ToSingle( decimal.Round(((decimal)UnitConversionUtils.ADToPT(widget.LineSpacing)), 1) );
@@ -418,7 +418,7 @@ namespace Lantaria.Pod.PreProcessor
 					return;
 				}
 				//al principio el valor es el nombre del archivo de la imagen, luego el papgen le cambia el valor
-				string imageData = (string)xmlData.GetValue(fieldName);
+				string imageData = xmlData.GetValue(fieldName);
 				
 				// Image values are expected to be base64 and may also be gzip-compressed,
 				// depending on the widget's Compression setting.

@@ -204,7 +204,7 @@ namespace Lantaria.Pod.PreProcessor
       proxyCredential.Load();
 
       response.hashTable.Add("hostname", uri.Authority);
-      response.hashTable.Add("username", string.IsNullOrWhiteSpace(serverCredential.Username) ? "" : serverCredential.Username.ToString());
+      response.hashTable.Add("username", string.IsNullOrWhiteSpace(serverCredential.Username) ? "" : serverCredential.Username);
       response.hashTable.Add("password", serverCredential.Password ?? "");
       response.hashTable.Add("defaultPrinter", printAgent.PrinterName);
       response.hashTable.Add("logfile", GetLogFilePath());
