@@ -67,8 +67,7 @@ namespace Lantaria.Pod.PreProcessor
 			Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
 			XmlConfigurator.Configure();
 			IApplicationContext ctx = ContextRegistry.GetContext();
-			ProcessingDirector self = (ProcessingDirector) ctx.GetObject("director");
-			return self;
+			return (ProcessingDirector) ctx.GetObject("director");
 		}
 
 

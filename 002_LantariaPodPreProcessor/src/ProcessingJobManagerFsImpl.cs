@@ -189,8 +189,7 @@ namespace Lantaria.Pod.PreProcessor
 						") . Moved to failed folder!");
 					return;
 				}
-				DateTime timeNow = DateTime.Now;
-				DateTime retryTime = timeNow.AddSeconds(retrySeconds);
+				DateTime retryTime = DateTime.Now.AddSeconds(retrySeconds);
 				// Dequeue holds the job until this tick value is reached, e.g. 300 seconds after
 				// now with the default interval.
 				job.RetryTicksTimestamp = retryTime.Ticks;	
@@ -226,8 +225,7 @@ namespace Lantaria.Pod.PreProcessor
 			// The config's properties are copied into a new table so that per-job changes leave
 			// the shared config untouched.
 			job.Properties = new Hashtable(config.Properties);
-			String strJobDataFile = CreateJobDataFile(jobId, configName, br);
-			job.JobDataFile = strJobDataFile;
+			job.JobDataFile = CreateJobDataFile(jobId, configName, br);
 			job.InputFilePath = originalFileName;
 			PersistJob(job);
 			// Persisting before enqueuing means a job that is queued always has an info file on
@@ -804,8 +802,7 @@ namespace Lantaria.Pod.PreProcessor
 		/// </summary>
 		public void ParseResponse(string responseData)
 		{
-			String strResponse = responseData;
-			String[] keyValuePairs = strResponse.Split('\n');
+			String[] keyValuePairs = responseData.Split('\n');
 			foreach (String keyValuePair in keyValuePairs)
 			{
 				String[] keyValue = keyValuePair.Split(new char[] {':'}, 2);

@@ -129,7 +129,6 @@ namespace Lantaria.Pod.PreProcessor
                     }
 
                     copies = Math.Max(prepopulationValues.Length, copies);
-                    int pages = numPages;
 
                     if (fc.PatternType == ProcessingConfig.PatternType.Copied)
                     {
@@ -138,7 +137,7 @@ namespace Lantaria.Pod.PreProcessor
 
                     logger.Info("PsGenPreProcessor::Process, allocating pattern for job: " + job.JobId);
                     // // // The order in which preprocessing is done is important, pattern must be allocated after number of pages is known!
-                    PatternManagerResponse patRes = patMgr.AllocatePattern(job.ConfigName, job.Labels, strDppAddress, copies, pages, job.GetIntProperty("version"));
+                    PatternManagerResponse patRes = patMgr.AllocatePattern(job.ConfigName, job.Labels, strDppAddress, copies, numPages, job.GetIntProperty("version"));
                     if (patRes == null)
                     {
                         logger.Error("PsGenPreProcessor::Process, Unable to get response from PAM.");

@@ -70,8 +70,7 @@ namespace Lantaria.Pod.PreProcessor
 		/// <param name="extension">the extension to be used.</param>
 		/// <returns>The path of file</returns>
 		public string AllocateFile(int jobId, string cfgName, string extension) {
-			DateTime now = DateTime.Now;
-			long nowTicks = now.Ticks;
+			long nowTicks = DateTime.Now.Ticks;
 
 			string filename = CreateBaseFilePath(jobId, cfgName) + nowTicks;
 			string fullFilename;
