@@ -146,8 +146,8 @@ namespace Lantaria.Pod.PreProcessor
 				{
 					for (int i = 0; i < postProcessList.Count; i++)
 					{
-						IProcessor job2 = (IProcessor)postProcessList[i];
-						job2.Process(job);
+						IProcessor postProcessor = (IProcessor)postProcessList[i];
+						postProcessor.Process(job);
 					}
 				}
 				catch (Exception e)
