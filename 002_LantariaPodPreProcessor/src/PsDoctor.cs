@@ -79,7 +79,7 @@ namespace Lantaria.Pod.PreProcessor
 		
 		public void AddComment(string psFile, string outputPath, string comment)
 		{
-			bool need_add_comment = false;
+			bool commentAdded = false;
 
 			using (StreamReader br = new StreamReader(psFile, Latin1))
 			{
@@ -90,10 +90,10 @@ namespace Lantaria.Pod.PreProcessor
 					{
 						// The comment is written before the first %%EndComments line only. With no
 						// such line, the output is an unchanged copy.
-						if (need_add_comment == false && rdString.Equals("%%EndComments"))
+						if (commentAdded == false && rdString.Equals("%%EndComments"))
 						{
 							bw.WriteLine(comment);
-							need_add_comment = true;
+							commentAdded = true;
 						}
 						bw.WriteLine(rdString);
 					}
