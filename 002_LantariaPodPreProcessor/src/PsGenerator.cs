@@ -317,14 +317,14 @@ namespace Lantaria.Pod.PreProcessor
 			float topOffset = widget.TopOffset;
 			
 			//para dibujar el texto iText lo hace desde abajo, asi que calculo las coordenadas
-			float iTextTop2 = pageHeight - UnitConversionUtils.ADToPT( widget.Top );
+			float iTextTop = pageHeight - UnitConversionUtils.ADToPT( widget.Top );
 			float iTextLeft = UnitConversionUtils.ADToPT(widget.Left );
-			float iTextBottom = iTextTop2 - UnitConversionUtils.ADToPT(widget.Height );
+			float iTextBottom = iTextTop - UnitConversionUtils.ADToPT(widget.Height );
 			float iTextRight = iTextLeft + UnitConversionUtils.ADToPT(widget.Width );
 			
 			if(debugMode)
 			{
-				DrawBoxOutlines( pdfCb, iTextLeft, iTextBottom, iTextRight, iTextTop2 );
+				DrawBoxOutlines( pdfCb, iTextLeft, iTextBottom, iTextRight, iTextTop );
 			}
 			
 			//el texto del campo
@@ -365,7 +365,7 @@ namespace Lantaria.Pod.PreProcessor
 					Phrase text = new Phrase(fieldValue, f);
 					
 					// Bug 1180: added lineHeight - probably not the correct solution?
-					ct.SetSimpleColumn(iTextLeft+leftOffset, iTextBottom, iTextRight, iTextTop2-topOffset, lineHeight, Element.ALIGN_LEFT);
+					ct.SetSimpleColumn(iTextLeft+leftOffset, iTextBottom, iTextRight, iTextTop-topOffset, lineHeight, Element.ALIGN_LEFT);
 					ct.AddText(text);
 
 					ct.Go();
@@ -392,12 +392,12 @@ namespace Lantaria.Pod.PreProcessor
 						{
 							pdfCb.SetLineWidth(1);
 							pdfCb.SetColorStroke(BaseColor.Cyan);
-							pdfCb.MoveTo(iTextLeft+i*box_size, iTextTop2);
+							pdfCb.MoveTo(iTextLeft+i*box_size, iTextTop);
 							pdfCb.LineTo(iTextLeft+i*box_size, iTextBottom);
 							pdfCb.Stroke();
 						}
 						
-						ct.SetSimpleColumn(iTextLeft+i*box_size, iTextBottom, iTextLeft+(i+1)*box_size, iTextTop2-topOffset, lineHeight, Element.ALIGN_CENTER );
+						ct.SetSimpleColumn(iTextLeft+i*box_size, iTextBottom, iTextLeft+(i+1)*box_size, iTextTop-topOffset, lineHeight, Element.ALIGN_CENTER );
 						
 						ct.AddText(ck);
 						ct.Go();
@@ -407,7 +407,7 @@ namespace Lantaria.Pod.PreProcessor
 			}
 			if( widgetType == "checkbox" )
 			{
-				CheckCheckbox(pdfCb, widget, xmlData, iTextLeft, iTextBottom, iTextRight, iTextTop2-topOffset, lineHeight);
+				CheckCheckbox(pdfCb, widget, xmlData, iTextLeft, iTextBottom, iTextRight, iTextTop-topOffset, lineHeight);
 				return;
 			}
 			if( widgetType == "image" )
@@ -422,20 +422,20 @@ namespace Lantaria.Pod.PreProcessor
 				
 				// Image values are expected to be base64 and may also be gzip-compressed,
 				// depending on the widget's Compression setting.
-				byte[] compressedXmlFile = System.Convert.FromBase64String(imageData);
+				byte[] imageBytes = System.Convert.FromBase64String(imageData);
 				
 				// Bug 6879: check the compression property of the image, and
 				// decompress the image if required.
 				if ( widget.Compression == "gzip" )
 				{
-					compressedXmlFile = ZipUtils.GZipExtractBytes(compressedXmlFile);
+					imageBytes = ZipUtils.GZipExtractBytes(imageBytes);
 				}
 				
-				Image im = Image.GetInstance( compressedXmlFile );
+				Image im = Image.GetInstance( imageBytes );
 				im.SetAbsolutePosition(iTextLeft, iTextBottom);
 				// Scales the image to fit the widget box while keeping its aspect ratio, anchored
 				// at the lower-left corner.
-				im.ScaleToFit(iTextRight - iTextLeft, iTextTop2 - iTextBottom);
+				im.ScaleToFit(iTextRight - iTextLeft, iTextTop - iTextBottom);
 				
 				//put the image at its right place, which is not specified at widget np,
 				//the widget only specifies width and height, the position is actually the same than the
