@@ -569,12 +569,12 @@ namespace Lantaria.Pod.PreProcessor
         }
         printDoc.AppendChild(root);
         // Save xml file to inbox
-        string filename2 = contextRoot + Path.DirectorySeparatorChar + "printjob_" + DateTime.Now.Ticks + ".xml";
+        string inboxFile = contextRoot + Path.DirectorySeparatorChar + "printjob_" + DateTime.Now.Ticks + ".xml";
         // Written beside the inbox and moved in whole, so its watcher never takes a half-written file.
-        string written = Path.GetDirectoryName(Path.GetFullPath(contextRoot)) + Path.DirectorySeparatorChar + Path.GetFileName(filename2);
+        string written = Path.GetDirectoryName(Path.GetFullPath(contextRoot)) + Path.DirectorySeparatorChar + Path.GetFileName(inboxFile);
         printDoc.Save(written);
-        File.Move(written, filename2);
-        logger.Debug("RemoteListener::OnPrintFormEvent(), Saved file to '" + filename2 + "'");
+        File.Move(written, inboxFile);
+        logger.Debug("RemoteListener::OnPrintFormEvent(), Saved file to '" + inboxFile + "'");
       }
       catch (Exception ex)
       {
