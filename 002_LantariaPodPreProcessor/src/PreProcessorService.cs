@@ -12,7 +12,7 @@ namespace Lantaria.Pod.PreProcessor
     /// </summary>
     class PreProcessorService : ServiceBase
     {
-        ProcessingDirector pd;
+        ProcessingDirector director;
         public PreProcessorService()
         {
             InitializeComponent();
@@ -41,8 +41,8 @@ namespace Lantaria.Pod.PreProcessor
                         EnvironmentVariableTarget.Process);
                 }
 
-                pd = ProcessingDirector.InitApplication();
-                ProcessingDirector.Startup(pd);
+                director = ProcessingDirector.InitApplication();
+                ProcessingDirector.Startup(director);
                 LogInfo("PreProcessorService::OnStart(), PreProcessorService has started successfully!");
             }
             catch (Exception e)
@@ -59,7 +59,7 @@ namespace Lantaria.Pod.PreProcessor
         {
             try
             {
-                pd.Shutdown();
+                director.Shutdown();
                 LogInfo("PreProcessorService::OnStop(), PreProcessorService has been shut down!");
             }
             catch (Exception e)
