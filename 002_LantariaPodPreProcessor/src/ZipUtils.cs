@@ -40,19 +40,19 @@ namespace Lantaria.Pod.PreProcessor
             }
 
             ZipEntry theEntry;
-            string tmpEntry = string.Empty;
+            string entryName = string.Empty;
 
             while((theEntry = s.GetNextEntry()) != null)
             {
 
-                tmpEntry = theEntry.Name;
+                entryName = theEntry.Name;
                 // The entry name is resolved against the output directory, so names with ".." or
                 // rooted paths are caught by the check that follows.
-                string fileName = Path.GetFullPath(outputDirectory + Path.DirectorySeparatorChar + tmpEntry);
+                string fileName = Path.GetFullPath(outputDirectory + Path.DirectorySeparatorChar + entryName);
                 // Case is ignored because Windows paths are case-insensitive.
                 if (!fileName.StartsWith(baseDirectory, StringComparison.OrdinalIgnoreCase))
                 {
-                    throw new IOException("Zip entry is outside of the output directory: " + tmpEntry);
+                    throw new IOException("Zip entry is outside of the output directory: " + entryName);
                 }
 
                 // Each entry becomes a file. Directory entries or entries in subfolders that do
