@@ -76,14 +76,14 @@ namespace Lantaria.Pod.PreProcessor
 			ArrayList result = new ArrayList();
 
 			// get all the split words
-			String[] strSplitString = textToAdd.Split("\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+			String[] lines = textToAdd.Split("\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
 
 			Trace.WriteLine("WrapText called with text '" + textToAdd + "' and font " + font.ToString());
 			// For each line
-			for (int lineCount = 0 ; lineCount < strSplitString.Length ; lineCount++)    {
+			for (int lineCount = 0 ; lineCount < lines.Length ; lineCount++)    {
 
-				string strLine = strSplitString[lineCount].Trim();
-				Trace.WriteLine("Processing line " + lineCount + " of " + strSplitString.Length + ": '" + strLine + "'");
+				string strLine = lines[lineCount].Trim();
+				Trace.WriteLine("Processing line " + lineCount + " of " + lines.Length + ": '" + strLine + "'");
 
 				// MeasureText returns display logical units; PTToAD converts them to the units
 				// used for boxWidth.
