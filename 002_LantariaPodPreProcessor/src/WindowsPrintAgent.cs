@@ -115,10 +115,10 @@ namespace Lantaria.Pod.PreProcessor
 			}
 			else
 			{
-				string str = "WindowsPrintAgent::Process, printed form named '" + printDocName + "' on '" + selectedPrinter + "'";
+				string message = "WindowsPrintAgent::Process, printed form named '" + printDocName + "' on '" + selectedPrinter + "'";
 				if (numCopies > 1)
-					str += " (" + numPrints + " of " + numCopies + " successfully)";
-				logger.Info(str);		
+					message += " (" + numPrints + " of " + numCopies + " successfully)";
+				logger.Info(message);		
 				// Set when at least one copy succeeded, even if some copies returned false.
 				job.IsPrinted = true;
 			}
