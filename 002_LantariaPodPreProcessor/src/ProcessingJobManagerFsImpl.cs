@@ -637,7 +637,7 @@ namespace Lantaria.Pod.PreProcessor
 		int TicksToMillis(long ticks)
 		{
 			// One millisecond is 10000 ticks.
-			return (int)(ticks/10000);
+			return (int)(ticks/TimeSpan.TicksPerMillisecond);
 		}
 	}
 	class PatternManagerResponse
