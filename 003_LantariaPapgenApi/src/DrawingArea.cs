@@ -61,13 +61,13 @@ namespace Lantaria.PapgenApi
 		/// constructor of drawing area
 		/// </summary>
 		///
-		/// <param name="hpidPtr">drawing area handle</param>
-		public DrawingArea(IntPtr hpidPtr)
+		/// <param name="drawingAreaPtr">drawing area handle</param>
+		public DrawingArea(IntPtr drawingAreaPtr)
 		{
 			// The pointer is wrapped without a zero check, so callers must pass a valid area
 			// pointer.
-			_handle = new HandleRef(this, hpidPtr);
-		}//public DrawingArea(IntPtr hpidPtr)
+			_handle = new HandleRef(this, drawingAreaPtr);
+		}//public DrawingArea(IntPtr drawingAreaPtr)
 
 		///
 		/// <summary>

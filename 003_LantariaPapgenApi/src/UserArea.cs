@@ -13,9 +13,9 @@ namespace Lantaria.PapgenApi
 	{
 		private HandleRef userArea;
 		
-		public UserArea(IntPtr hpidPtr)
+		public UserArea(IntPtr userAreaPtr)
 		{
-			userArea = new HandleRef(this, hpidPtr);
+			userArea = new HandleRef(this, userAreaPtr);
 		}
 
 		public string GetName()
