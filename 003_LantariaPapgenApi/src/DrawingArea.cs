@@ -109,8 +109,7 @@ namespace Lantaria.PapgenApi
 			// inside this drawing area.
 			if (userAreaPtr != IntPtr.Zero)
 			{
-				UserArea useService = new UserArea(userAreaPtr);
-				return (useService);
+				return new UserArea(userAreaPtr);
 			}
 			else
 			{
@@ -141,8 +140,7 @@ namespace Lantaria.PapgenApi
 			IntPtr userAreaPtr = DrawingArea_CreateUserAreaW(_handle, name, top, left, width, height);
 			if (userAreaPtr != IntPtr.Zero)
 			{
-				UserArea useService = new UserArea(userAreaPtr);
-				return (useService);
+				return new UserArea(userAreaPtr);
 			}
 			else
 			{
