@@ -68,12 +68,12 @@ namespace Lantaria.PapgenApi
 			return Pidget_GetHeight(_handle);
 		}
 
-		public void UseBuiltInGraphics(bool flag)
+		public void UseBuiltInGraphics(bool generateGraphics)
 		{
-			int rc = Pidget_UseBuiltInGraphics(_handle, flag);
+			int rc = Pidget_UseBuiltInGraphics(_handle, generateGraphics);
 			// Only -1 is treated as failure; any other return code is accepted.
 			if (rc == -1) {
-				throw new PaperGeneratorException("Error calling dll function Pidget_UseBuiltInGraphics(" + flag + ")");
+				throw new PaperGeneratorException("Error calling dll function Pidget_UseBuiltInGraphics(" + generateGraphics + ")");
 			}
 		}
 		
