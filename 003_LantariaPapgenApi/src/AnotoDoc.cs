@@ -288,21 +288,21 @@ namespace Lantaria.PapgenApi
 					}
 
 					// drawing areas
-					DrawingArea[] dracs = p.GetDrawingAreas();
-					foreach (DrawingArea drac in dracs)
+					DrawingArea[] drawingAreas = p.GetDrawingAreas();
+					foreach (DrawingArea drawingArea in drawingAreas)
 					{
 						// Each drawing area is recreated with the same geometry, then its user
 						// areas are copied into it, so the copies must still fit inside it.
-						DrawingArea draccopy = pageCopy.CreateDrawingArea(drac.GetName(), drac.GetTop(), drac.GetLeft(), drac.GetWidth(), drac.GetHeight());
-						UserArea[] usrac = drac.GetUserAreas();
-						foreach (UserArea urac in usrac)
+						DrawingArea drawingAreaCopy = pageCopy.CreateDrawingArea(drawingArea.GetName(), drawingArea.GetTop(), drawingArea.GetLeft(), drawingArea.GetWidth(), drawingArea.GetHeight());
+						UserArea[] userAreas = drawingArea.GetUserAreas();
+						foreach (UserArea userArea in userAreas)
 						{
-							UserArea urac_copy = draccopy.CreateUserArea(urac.GetName(), urac.GetTop(), urac.GetLeft(), urac.GetWidth(), urac.GetHeight());
+							UserArea userAreaCopy = drawingAreaCopy.CreateUserArea(userArea.GetName(), userArea.GetTop(), userArea.GetLeft(), userArea.GetWidth(), userArea.GetHeight());
 
-							for (int j = 0; j < urac.GetAppInfoCount(); j++)
+							for (int j = 0; j < userArea.GetAppInfoCount(); j++)
 							{
-								String appInfoName = urac.GetAppInfoName(j);
-								urac_copy.SetAppInfo(appInfoName, urac.GetAppInfo(appInfoName));
+								String appInfoName = userArea.GetAppInfoName(j);
+								userAreaCopy.SetAppInfo(appInfoName, userArea.GetAppInfo(appInfoName));
 							}
 						}
 					}
