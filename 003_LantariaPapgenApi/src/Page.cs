@@ -257,35 +257,35 @@ namespace Lantaria.PapgenApi {
      * getAppInfoAsFloat
      */
     public float GetAppInfoAsFloat(string name) {
-      string f = GetAppInfo(name);
+      string text = GetAppInfo(name);
       // A missing key and an unparsable value both read as 0, so callers cannot tell them from a
       // stored zero.
-      if(f == null) {
+      if(text == null) {
         return 0f;
       }
-      float fl;
+      float value;
       try {
         // Only sign and decimal point are accepted, so thousands separators or exponents fall back
         // to 0; the decimal separator is always '.'.
-        fl = float.Parse(f, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture);
+        value = float.Parse(text, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture);
       } catch (Exception e) {
         Trace.Write(e.ToString());
         return 0f;
       }
-      return fl;
+      return value;
     }
 
     /**
      * getAppInfoAsInt
      */
     public int GetAppInfoAsInt(string name) {
-      string f = GetAppInfo(name);
-      if(f == null) {
+      string text = GetAppInfo(name);
+      if(text == null) {
         return 0;
       }
       int i;
       try {
-        i = int.Parse(f);
+        i = int.Parse(text);
       }
       catch (Exception) {
         return 0;
