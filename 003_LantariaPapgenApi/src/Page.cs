@@ -113,8 +113,8 @@ namespace Lantaria.PapgenApi {
       if (!epsImageFile.EndsWith(".eps")) {
         throw new PaperGeneratorException("File name does not end with '.eps'. Other extensions are not allowed. [" + epsImageFile + "]");
       }
-      int j_retVal = (Page_AddImage(page, epsImageFile, bottom, left, width, height, angle));
-      if (j_retVal == -1) {
+      int retVal = Page_AddImage(page, epsImageFile, bottom, left, width, height, angle);
+      if (retVal == -1) {
         throw new PaperGeneratorException("Unknown error adding image from file [" + epsImageFile + "]!");
       }
     }
@@ -698,9 +698,9 @@ namespace Lantaria.PapgenApi {
         throw new FileNotFoundException("Attempted to add background file " + backgroundEps + ", but the file does not exist.");
       }
 
-      int j_retVal = Page_SetPaperLayout(page, backgroundEps);
-      if (j_retVal == -1) {
-        throw new PaperGeneratorException(j_retVal);
+      int retVal = Page_SetPaperLayout(page, backgroundEps);
+      if (retVal == -1) {
+        throw new PaperGeneratorException(retVal);
       }
     }
 
