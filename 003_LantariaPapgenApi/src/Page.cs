@@ -342,8 +342,7 @@ namespace Lantaria.PapgenApi {
       AddText(top, left, angle, textChar, size, font, "Unicode");
     }
     public void AddText(float top, float left, float angle, char textChar, float size, string font, string encoding) {
-      string text = textChar.ToString();
-      AddText(top, left, angle, text, size, font, encoding);
+      AddText(top, left, angle, textChar.ToString(), size, font, encoding);
     }
 
     /**

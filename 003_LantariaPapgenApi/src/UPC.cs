@@ -83,14 +83,12 @@ namespace Lantaria.PapgenApi
 		public Boolean SwitchBook()
 		{
 			// The native boolean result is returned as it is, and false does not raise an error.
-			Boolean rc = Upc_SwitchBook(upc);
-			return rc;
+			return Upc_SwitchBook(upc);
 		}
 
 		public Boolean Commit()
 		{
-			Boolean rc = Upc_Commit(upc);
-			return rc;
+			return Upc_Commit(upc);
 		}
 		
 		public int GetRemaingPages()

@@ -54,8 +54,7 @@ namespace Lantaria.PapgenApi
 
     public static float InchToPixels(float inches)
     {
-      float pixels = dpiX * inches;
-      return pixels;
+      return dpiX * inches;
     }
 
     public static float ADToMM(float ad)
@@ -67,8 +66,7 @@ namespace Lantaria.PapgenApi
     {
       float mm = ADToMM(ad);
       float inch = MMToInch(mm);
-      float pt = InchToPT(inch);
-      return pt;
+      return InchToPT(inch);
     }
 
     public static float InchToPT(float inch)
