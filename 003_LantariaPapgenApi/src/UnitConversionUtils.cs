@@ -25,9 +25,9 @@ namespace Lantaria.PapgenApi
         dpiY = graphics.DpiY;
 
         // At 96 DPI, 96 pixels give 1 inch, which is 25.4 mm or about 84.7 AD.
-        float number = pixels / dpiX;
-        Trace.WriteLine("dpix: " + dpiX + ", dpiy: " + dpiY + ", inches: " + number + ", mm: " + InchToMM(number) + " ad: " + InchToAD(number));
-        return number;
+        float inches = pixels / dpiX;
+        Trace.WriteLine("dpix: " + dpiX + ", dpiy: " + dpiY + ", inches: " + inches + ", mm: " + InchToMM(inches) + " ad: " + InchToAD(inches));
+        return inches;
       }
     }
 
