@@ -139,47 +139,47 @@ namespace Lantaria.PapgenApi
 		}
 
 		[DllImport("papgen")]
-		private static extern int UserArea_GetName(HandleRef jarg1, StringBuilder jarg2, int jarg3);
+		private static extern int UserArea_GetName(HandleRef hUserArea, StringBuilder charBuf, int size);
 
 		[DllImport("papgen")]
-		private static extern int UserArea_GetNameW(HandleRef jarg1, HandleRef jarg2, int jarg3);
+		private static extern int UserArea_GetNameW(HandleRef hUserArea, HandleRef charBuf, int size);
 
 		[DllImport("papgen")]
-		private static extern float UserArea_GetTop(HandleRef jarg1);
+		private static extern float UserArea_GetTop(HandleRef hUserArea);
 
 		[DllImport("papgen")]
-		private static extern float UserArea_GetLeft(HandleRef jarg1);
+		private static extern float UserArea_GetLeft(HandleRef hUserArea);
 
 		[DllImport("papgen")]
-		private static extern float UserArea_GetWidth(HandleRef jarg1);
+		private static extern float UserArea_GetWidth(HandleRef hUserArea);
 
 		[DllImport("papgen")]
-		private static extern float UserArea_GetHeight(HandleRef jarg1);
+		private static extern float UserArea_GetHeight(HandleRef hUserArea);
 
 		[DllImport("papgen")]
 		private static extern int UserArea_SetAppInfo(
-		          HandleRef jarg1,
-		          string jarg2,
-		          [MarshalAs(UnmanagedType.LPWStr)] string jarg3);
+		          HandleRef hUserArea,
+		          string name,
+		          [MarshalAs(UnmanagedType.LPWStr)] string value);
 
 		[DllImport("papgen")]
 		private static extern int UserArea_GetAppInfo(
-		          HandleRef jarg1,
-		          string jarg2,
-		          [MarshalAs(UnmanagedType.LPWStr)] StringBuilder jarg3,
-		          int jarg4);
+		          HandleRef hUserArea,
+		          string name,
+		          [MarshalAs(UnmanagedType.LPWStr)] StringBuilder charBuf,
+		          int size);
 
 		[DllImport("papgen")]
 		private static extern int UserArea_GetAppInfoName(
-		          HandleRef jarg1,
-		          int jarg2,
-		          StringBuilder jarg3,
-		          int jarg4);
+		          HandleRef hUserArea,
+		          int index,
+		          StringBuilder charBuf,
+		          int size);
 
 		[DllImport("papgen")]
-		private static extern int UserArea_GetAppInfoCount(HandleRef jarg1);
+		private static extern int UserArea_GetAppInfoCount(HandleRef hUserArea);
 		
 		[DllImport("papgen")]
-		private static extern int UserArea_RemoveAppInfo(HandleRef jarg1, string jarg2);
+		private static extern int UserArea_RemoveAppInfo(HandleRef hUserArea, string name);
 	}
 }
