@@ -38,10 +38,10 @@ namespace Lantaria.PapgenApi
 		private static Context.Size currentSize = Context.Size.MEDIUM;
 
 		[DllImport("papgen", EntryPoint = "SetScale")]
-		private static extern  void Context_SetScale(int jarg1);
+		private static extern  void Context_SetScale(int scale);
 
 		[DllImport("papgen", EntryPoint = "SetOrigo")]
-		private static extern void Context_SetOrigo(int jarg1);
+		private static extern void Context_SetOrigo(int origo);
 
 		public static Scale CurrentScale 
 		{
