@@ -120,13 +120,13 @@ namespace Lantaria.PapgenApi
 		}
 		
 		[DllImport("papgen")]
-		private static extern IntPtr Upc_Enable(string jarg1, int jarg2);
+		private static extern IntPtr Upc_Enable(string path, int templateId);
 		
 		[DllImport("papgen")]
-		private static extern int Upc_GetUniquePage(HandleRef jarg1, StringBuilder jarg2, int jarg3);
+		private static extern int Upc_GetUniquePage(HandleRef hUpc, StringBuilder charBuf, int size);
 		
 		[DllImport("papgen")]
-		private static extern int Upc_GetNextAddress(HandleRef jarg1, StringBuilder jarg2, int jarg3);
+		private static extern int Upc_GetNextAddress(HandleRef hUpc, StringBuilder charBuf, int size);
 		
 		[DllImport("papgen")]
 		private static extern IntPtr Upc_GetLicense(HandleRef jarg1);
@@ -135,28 +135,28 @@ namespace Lantaria.PapgenApi
 		private static extern IntPtr Upc_SwitchLicense(HandleRef jarg1);
 
 		[DllImport("papgen")]
-		private static extern bool Upc_SwitchBook(HandleRef jarg1);
+		private static extern bool Upc_SwitchBook(HandleRef hUpc);
 
 		[DllImport("papgen")]
-		private static extern bool Upc_Commit(HandleRef jarg1);
+		private static extern bool Upc_Commit(HandleRef hUpc);
 
 		[DllImport("papgen")]
-		private static extern int Upc_GetRemainingPages(HandleRef jarg1);
+		private static extern int Upc_GetRemainingPages(HandleRef hUpc);
 
 		[DllImport("papgen")]
-		private static extern int Upc_GetRemainingPagesInBook(HandleRef jarg1);
+		private static extern int Upc_GetRemainingPagesInBook(HandleRef hUpc);
 
 		[DllImport("papgen")]
-		private static extern int Upc_GetRemainingBooksInShelf(HandleRef jarg1);
+		private static extern int Upc_GetRemainingBooksInShelf(HandleRef hUpc);
 
 		[DllImport("papgen")]
-		private static extern int Upc_GetRemainingShelvesInSegment(HandleRef jarg1);
+		private static extern int Upc_GetRemainingShelvesInSegment(HandleRef hUpc);
 
 		[DllImport("papgen")]
-		private static extern int Upc_ResetAll(HandleRef jarg1);
+		private static extern int Upc_ResetAll(HandleRef hUpc);
 
 		[DllImport("papgen")]
-		private static extern int Upc_Delete(HandleRef jarg1);
+		private static extern int Upc_Delete(HandleRef hUpc);
 
   }
 }
