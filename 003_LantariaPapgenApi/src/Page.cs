@@ -631,61 +631,61 @@ namespace Lantaria.PapgenApi {
     }
 
     [DllImport("papgen", EntryPoint="Page_GetAddress")]
-    private static extern int Page_GetAddress(HandleRef jarg1, System.Text.StringBuilder jarg2, int jarg3);
+    private static extern int Page_GetAddress(HandleRef hPage, System.Text.StringBuilder charBuf, int size);
     [DllImport("papgen", EntryPoint="Page_GetName")]
-    private static extern int Page_GetName(HandleRef jarg1, System.Text.StringBuilder jarg2, int jarg3);
+    private static extern int Page_GetName(HandleRef hPage, System.Text.StringBuilder charBuf, int size);
     [DllImport("papgen", EntryPoint="Page_GetNameW")]
-    private static extern int Page_GetNameW(HandleRef jarg1, IntPtr jarg2, int jarg3);
+    private static extern int Page_GetNameW(HandleRef hPage, IntPtr charBuf, int size);
     [DllImport("papgen", EntryPoint="Page_SetPaperLayout")]
-    private static extern int Page_SetPaperLayout(HandleRef jarg1, string jarg2);
+    private static extern int Page_SetPaperLayout(HandleRef hPage, string backgroundEps);
     [DllImport("papgen", EntryPoint="Page_AddImage")]
-    private static extern int Page_AddImage(HandleRef jarg1, string jarg2, float jarg3, float jarg4, float jarg5, float jarg6, float jarg7);
+    private static extern int Page_AddImage(HandleRef hPage, string epsImageFile, float bottom, float left, float width, float height, float angle);
     [DllImport("papgen", EntryPoint="Page_SetImageName")]
-    private static extern int Page_SetImageName(HandleRef jarg1, string jarg2);
+    private static extern int Page_SetImageName(HandleRef hPage, string imageName);
     [DllImport("papgen", EntryPoint="Page_CreateDrawingArea")]
-    private static extern IntPtr Page_CreateDrawingArea(HandleRef jarg1, string jarg2, float jarg3, float jarg4, float jarg5, float jarg6);
+    private static extern IntPtr Page_CreateDrawingArea(HandleRef hPage, string name, float top, float left, float width, float height);
     [DllImport("papgen", EntryPoint="Page_CreateDrawingAreaW")]
-    private static extern IntPtr Page_CreateDrawingAreaW(IntPtr jarg1, IntPtr jarg2, float jarg3, float jarg4, float jarg5, float jarg6);
+    private static extern IntPtr Page_CreateDrawingAreaW(IntPtr hPage, IntPtr name, float top, float left, float width, float height);
     [DllImport("papgen", EntryPoint="Page_GetDrawingAreas")]
-    private static extern int Page_GetDrawingAreas(HandleRef jarg1, IntPtr[] jarg2, int jarg3);
+    private static extern int Page_GetDrawingAreas(HandleRef hPage, IntPtr[] drawingAreaHandles, int noAreas);
     [DllImport("papgen", EntryPoint="Page_AddClearPattern")]
-    private static extern int Page_AddClearPattern(HandleRef jarg1, float jarg2, float jarg3, float jarg4, float jarg5);
+    private static extern int Page_AddClearPattern(HandleRef hPage, float bottom, float left, float width, float height);
     [DllImport("papgen", EntryPoint="Page_CreatePidget")]
-    private static extern IntPtr Page_CreatePidget(HandleRef jarg1, string jarg2, float jarg3, float jarg4);
+    private static extern IntPtr Page_CreatePidget(HandleRef hPage, string pidgetName, float top, float left);
     [DllImport("papgen", EntryPoint="Page_getPidgetWidth")]
-    private static extern float Page_getPidgetWidth(HandleRef jarg1, string jarg2);
+    private static extern float Page_getPidgetWidth(HandleRef hPage, string pidgetName);
     [DllImport("papgen", EntryPoint="Page_getPidgetHeight")]
-    private static extern float Page_getPidgetHeight(HandleRef jarg1, string jarg2);
+    private static extern float Page_getPidgetHeight(HandleRef hPage, string pidgetName);
     [DllImport("papgen", EntryPoint="Page_GetPidgets")]
-    private static extern int Page_GetPidgets(HandleRef jarg1, IntPtr[] jarg2, int jarg3);
+    private static extern int Page_GetPidgets(HandleRef hPage, IntPtr[] pidgetHandles, int noPidgets);
     [DllImport("papgen", EntryPoint="Page_CreateColorPidget")]
-    private static extern int Page_CreateColorPidget(HandleRef jarg1, float jarg2, float jarg3, int jarg4, int jarg5, int jarg6, int jarg7, bool jarg8);
+    private static extern int Page_CreateColorPidget(HandleRef hPage, float top, float left, int red, int green, int blue, int size, bool graphics);
     [DllImport("papgen", EntryPoint="Page_CreateLinePidget")]
     private static extern int Page_CreateLinePidget(HandleRef jarg1, float jarg2, float jarg3, int jarg4, int jarg5, bool jarg6);
     [DllImport("papgen", EntryPoint="Page_GetWidth")]
-    private static extern float Page_GetWidth(HandleRef jarg1);
+    private static extern float Page_GetWidth(HandleRef hPage);
     [DllImport("papgen", EntryPoint="Page_GetHeight")]
-    private static extern float Page_GetHeight(HandleRef jarg1);
+    private static extern float Page_GetHeight(HandleRef hPage);
     [DllImport("papgen", EntryPoint="Page_SetAppInfo")]
-    private static extern int Page_SetAppInfo(HandleRef jarg1, string jarg2, [MarshalAs(UnmanagedType.LPWStr)] string jarg3);
+    private static extern int Page_SetAppInfo(HandleRef hPage, string name, [MarshalAs(UnmanagedType.LPWStr)] string value);
     [DllImport("papgen", EntryPoint="Page_GetAppInfo")]
-    private static extern int Page_GetAppInfo(HandleRef jarg1, string jarg2, [MarshalAs(UnmanagedType.LPWStr)] System.Text.StringBuilder jarg3, int jarg4);
+    private static extern int Page_GetAppInfo(HandleRef hPage, string name, [MarshalAs(UnmanagedType.LPWStr)] System.Text.StringBuilder charBuf, int size);
     [DllImport("papgen", EntryPoint="Page_GetAppInfoName")]
-    private static extern int Page_GetAppInfoName(HandleRef jarg1, int jarg2, System.Text.StringBuilder jarg3, int jarg4);
+    private static extern int Page_GetAppInfoName(HandleRef hPage, int index, System.Text.StringBuilder charBuf, int size);
     [DllImport("papgen", EntryPoint="Page_GetAppInfoCount")]
-    private static extern int Page_GetAppInfoCount(HandleRef jarg1);
+    private static extern int Page_GetAppInfoCount(HandleRef hPage);
     [DllImport("papgen", EntryPoint="Page_RemoveAppInfo")]
-    private static extern int Page_RemoveAppInfo(HandleRef jarg1, string jarg2);
+    private static extern int Page_RemoveAppInfo(HandleRef hPage, string name);
     [DllImport("papgen", EntryPoint="Page_AddText")]
-    private static extern int Page_AddText(HandleRef jarg1, float jarg2, float jarg3, float jarg4, string jarg5, string jarg6, string jarg7);
+    private static extern int Page_AddText(HandleRef hPage, float top, float left, float angle, string text, string size, string font);
     [DllImport("papgen", EntryPoint="Page_AddTextW")]
-    private static extern int Page_AddTextW(HandleRef jarg1, float jarg2, float jarg3, float jarg4, [MarshalAs(UnmanagedType.LPWStr)] string jarg5, string jarg6, string jarg7, string jarg8);
+    private static extern int Page_AddTextW(HandleRef hPage, float top, float left, float angle, [MarshalAs(UnmanagedType.LPWStr)] string text, string size, string font, string encoding);
     [DllImport("papgen", EntryPoint="Page_RemoveAllText")]
-    private static extern int Page_RemoveAllText(HandleRef jarg1);
+    private static extern int Page_RemoveAllText(HandleRef hPage);
     [DllImport("papgen", EntryPoint="Page_SetPaperPrintcode")]
-    private static extern void Page_SetPaperPrintcode(HandleRef jarg1, string jarg2);
+    private static extern void Page_SetPaperPrintcode(HandleRef hPage, string printCode);
     [DllImport("papgen", EntryPoint="Page_SetPaperPrintcodeSize")]
-    private static extern void Page_SetPaperPrintcodeSize(HandleRef jarg1, string jarg2);
+    private static extern void Page_SetPaperPrintcodeSize(HandleRef hPage, string size);
 
     /**
      * setPaperLayout
