@@ -708,18 +708,18 @@ namespace Lantaria.PapgenApi
 		/// Get page
 		/// </summary>
 		///
-		/// <param name="pageAdress">the page address of the page to get</param>
+		/// <param name="pageAddress">the page address of the page to get</param>
 		/// <returns>Page</returns>
-		public Page GetPage(String pageAdress)
+		public Page GetPage(String pageAddress)
 		{
 			/*
 			 * C# Code to perform the action
 			 */
-			IntPtr pagePtr = AnotoDoc_GetPage(doc, pageAdress);
+			IntPtr pagePtr = AnotoDoc_GetPage(doc, pageAddress);
 			// The pointer is not checked, so an unknown address yields a Page around a zero
 			// pointer rather than an exception.
 			return new Page(pagePtr);
-		}//public Page GetPage(String pageAdress)
+		}//public Page GetPage(String pageAddress)
 
 		/// <remarks>
 		/// Get all pages
